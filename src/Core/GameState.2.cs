@@ -1,0 +1,7 @@
+namespace Selvador.Core;
+
+public enum GameState
+{
+    Playing,
+    Paused
+}

@@ -1,0 +1,10 @@
+namespace Selvador.Core;
+
+public enum PathMovementState
+{
+    Idle,
+    WaitingAtStart,
+    Moving,
+    WaitingAtEnd,
+    Completed
+}

@@ -1,0 +1,8 @@
+namespace Selvador.Data;
+
+public enum WeatherType
+{
+    Rain,
+    Snow,
+    Heat
+}

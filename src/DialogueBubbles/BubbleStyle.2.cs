@@ -1,0 +1,9 @@
+namespace Selvador.DialogueBubbles;
+
+public enum BubbleStyle
+{
+    Speech,
+    Thought,
+    Yell,
+    Narration
+}

@@ -1,0 +1,13 @@
+/*
+ * Dialogue bubble styles; Speech is the zero default value.
+ */
+namespace Selvador.DialogueBubbles
+{
+    public enum BubbleStyle
+    {
+        Speech,
+        Thought,
+        Yell,
+        Narration
+    }
+}

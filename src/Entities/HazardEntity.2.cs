@@ -1,0 +1,7 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Selvador.Entities
+{
+    public class HazardEntity : Entity { public HazardEntity(string id, string name, string inf, string desc, int roomId, Vector2 position, Texture2D texture, Rectangle sourceRect) : base(id, name, inf, desc, roomId, position, texture, sourceRect) { } }
+}

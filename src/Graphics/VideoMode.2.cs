@@ -1,0 +1,7 @@
+namespace Selvador.Graphics;
+
+public enum VideoMode
+{
+    IntegerLetterbox,
+    Stretch
+}

@@ -1,0 +1,14 @@
+namespace Selvador.Input;
+
+public enum InputAction
+{
+    MoveLeft,
+    MoveRight,
+    Jump,
+    Interact,
+    Up,
+    Down,
+    Pause,
+    EditorToggle,
+    Drop,
+}

@@ -1,0 +1,7 @@
+namespace Selvador.UI;
+
+public enum FileBrowserMode
+{
+    Save,
+    Open
+}

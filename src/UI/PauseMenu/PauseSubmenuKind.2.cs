@@ -1,0 +1,10 @@
+namespace Selvador.UI.PauseMenu;
+
+public enum PauseSubmenuKind
+{
+    None,
+    Save,
+    Load,
+    Stats,
+    Settings,
+}

@@ -1,0 +1,8 @@
+namespace Selvador.World;
+
+public enum ClimbableKind
+{
+    Back,
+    SideR,
+    SideL,
+}

@@ -1,0 +1,8 @@
+namespace Selvador.World;
+
+public enum LightingMode
+{
+    None,
+    Darken,
+    Lighten
+}
