@@ -13,13 +13,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System.Text.Json;
-using Selvador.Assets;
 using Selvador.Data;
 using Selvador.DialogueBubbles;
 using Selvador.Entities;
-using Selvador.Inventory;
-using Selvador.Rendering;
-using Selvador.Scripting;
 using Selvador.UI;
 using Selvador.World;
 

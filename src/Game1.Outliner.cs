@@ -179,7 +179,7 @@ public partial class Take1Game
         var coords = $"({(int)tile.X}, {(int)tile.Y})";
         // Only layer group 5 shows a lighting suffix, and only for a non-Normal mode. Any mode
         // other than Darken is shown as "Lighten".
-        if (GetTileLayerGroup(tile) == 5 && tile.LightingMode != LightingMode.Normal)
+        if (GetTileLayerGroup(tile) == 5 && tile.LightingMode != LightingMode.None)
         {
             var modeLabel = tile.LightingMode == LightingMode.Darken ? "Darken" : "Lighten";
             return $"{label} {coords} [{modeLabel}]";
@@ -545,7 +545,7 @@ public partial class Take1Game
     /// </summary>
     private bool UpdateOutlinerDragOrResize(Point pos, MouseState mouse)
     {
-        if (_editorMode != EditorPlacementMode.None) return false;
+        if (_editorMode != EditorPlacementMode.Room) return false;
 
         var window = _outlinerWindow;
         if ((window.Dragging) && mouse.LeftButton == ButtonState.Released)
@@ -652,7 +652,7 @@ public partial class Take1Game
     /// </summary>
     private bool TryScrollOutliner(Room room, Point pos, int wheelDelta)
     {
-        if (_editorMode != EditorPlacementMode.None) return false;
+        if (_editorMode != EditorPlacementMode.Room) return false;
 
         var contentRect = GetOutlinerContentRect(_outlinerWindow);
         if (!contentRect.Contains(pos)) return false;

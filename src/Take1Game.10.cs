@@ -26,7 +26,6 @@ using Selvador.Graphics;
 using Selvador.UI;
 using Selvador.Video;
 using Selvador.World;
-using Selvador.Zones;
 
 namespace Selvador;
 
@@ -498,7 +497,7 @@ public partial class Take1Game : Game
     private Point GetVirtualDeltaFromScreenDelta(Point screenDelta)
     {
         var pp = GraphicsDevice.PresentationParameters;
-        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, resetRenderTarget: false);
+        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, false);
         // Only the scale matters for a delta, since the letterbox offset cancels out in a
         // difference; a zero-sized destination falls back to scale 1 to avoid dividing by zero.
         float scaleX = destRect.Width > 0 ? (float)_vr.VirtualWidth / destRect.Width : 1f;
@@ -514,7 +513,7 @@ public partial class Take1Game : Game
     {
         pos = Point.Zero;
         var pp = GraphicsDevice.PresentationParameters;
-        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, resetRenderTarget: false);
+        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, false);
         // Positions in the letterbox bars outside the scaled canvas are rejected, so callers treat
         // them as not over the editor.
         if (!destRect.Contains(mouse.X, mouse.Y))
@@ -531,7 +530,7 @@ public partial class Take1Game : Game
     {
         pos = Point.Zero;
         var pp = GraphicsDevice.PresentationParameters;
-        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, resetRenderTarget: false);
+        var destRect = _vr.ComputeDestinationRectangle(pp.BackBufferWidth, pp.BackBufferHeight, false);
         // The same mapping with no containment test, so drags that leave the canvas keep tracking,
         // and this method always returns true.
         float virtualX = (mouse.X - destRect.X) / (float)destRect.Width * _vr.VirtualWidth;

@@ -260,7 +260,7 @@ namespace Selvador
             }
 
             // Check if hovering over quick palette
-            if (_editorMode == EditorPlacementMode.Tile)
+            if (_editorMode == EditorPlacementMode.Room)
             {
                 var quickPaletteRect = GetQuickPaletteRect();
                 if (quickPaletteRect.Contains(pos))
@@ -305,7 +305,7 @@ namespace Selvador
             // up by identity. It is left unchanged if the sprite is not found there.
             int paletteIndex = _editorSprites.IndexOf(selected);
             if (paletteIndex >= 0) _editorSelectedIndex = paletteIndex;
-            if (_editorMode == EditorPlacementMode.Tile && _animatedEntityEditor != null && _editorSelectedSprite != null)
+            if (_editorMode == EditorPlacementMode.Room && _animatedEntityEditor != null && _editorSelectedSprite != null)
             {
                 if (_visibleWindows.Contains(EditorWindowKind.AnimatedEntityEditor) && _animatedEntityEditor.ApplySpriteMode)
                 {
@@ -508,7 +508,7 @@ namespace Selvador
         /// </summary>
         private bool TryScrollQuickPalette(Point pos, int wheelDelta)
         {
-            if (_editorMode != EditorPlacementMode.Tile) return false;
+            if (_editorMode != EditorPlacementMode.Room) return false;
             var outer = GetQuickPaletteRect();
             if (!outer.Contains(pos)) return false;
             var content = GetQuickPaletteContentRect(outer);

@@ -138,7 +138,7 @@ public partial class Take1Game : Game
         }
         // Shape rows are for every kind except plain tiles and lights. Water and video skip the
         // generic fill rows below: water already has its own and video has none.
-        if (tile.Kind != TileKind.Tile && !tile.IsDynamicLight)
+        if (tile.Kind != TileKind.Sprite && !tile.IsDynamicLight)
         {
             rows.Add(new TileInfoRow($"Width: {tile.ShapeWidth}", () => AdjustShapeSize(tile, -1, 0), () => AdjustShapeSize(tile, 1, 0)));
             rows.Add(new TileInfoRow($"Height: {tile.ShapeHeight}", () => AdjustShapeSize(tile, 0, -1), () => AdjustShapeSize(tile, 0, 1)));
@@ -212,7 +212,7 @@ public partial class Take1Game : Game
         }
         // Crop rows appear only for plain tiles whose sprite can be found, because the bounds come
         // from the sprite's size.
-        if (tile.Kind == TileKind.Tile && TryGetTileSprite(tile, out SpriteDefinition spriteForCrop))
+        if (tile.Kind == TileKind.Sprite && TryGetTileSprite(tile, out SpriteDefinition spriteForCrop))
         {
             int spriteWidth = spriteForCrop.Width;
             int spriteHeight = spriteForCrop.Height;

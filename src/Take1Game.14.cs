@@ -14,11 +14,9 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
 using Selvador;
-using Selvador.Combat;
 using Selvador.Editor;
 using Selvador.Data;
 using Selvador.Entities;
-using Selvador.Entities.Components;
 using Selvador.Graphics;
 using Selvador.World;
 
@@ -435,12 +433,12 @@ public partial class Take1Game : Game
 
     /// <summary>
     /// Gathers the distinct colors of the selected sprite, with priority tile, then item, then
-    /// animated entity. A selected tile that is not TileKind.Tile, or has no sprite, falls through
+    /// animated entity. A selected tile that is not TileKind.Sprite, or has no sprite, falls through
     /// to the item check. The value 1024 is passed through to ExtractUniqueColors unchanged.
     /// </summary>
     private List<Color> BuildCurrentColorReplaceSourceColors()
     {
-        if (_selectedTile != null && _selectedTile.Kind == TileKind.Tile && TryGetTileSprite(_selectedTile, out SpriteDefinition spriteDefinition))
+        if (_selectedTile != null && _selectedTile.Kind == TileKind.Sprite && TryGetTileSprite(_selectedTile, out SpriteDefinition spriteDefinition))
         {
             Rectangle source = TileRenderUtils.GetCroppedSourceRect(_selectedTile, spriteDefinition);
             Texture2D tileTexture = GetTextureOrThrow("Textures/tiles");

@@ -398,7 +398,7 @@ namespace Selvador
                 var lineRect = new Rectangle(previewRect.X + 8, lineYAbs, previewRect.Width - 16, lineHeight - 4);
                 // An explicit BkColor wins. Otherwise, lines whose Source is Original get white
                 // and all others yellow, so the two kinds can be told apart.
-                var bkColor = ParseDialogueColor(line.BkColor, line.Source == DialogueLineSource.Original ? Color.White : Color.Yellow);
+                var bkColor = ParseDialogueColor(line.BkColor, line.Source == 0 ? Color.White : Color.Yellow);
                 var textColor = ParseDialogueColor(line.TextColor, Color.Black);
                 _spriteBatch.Draw(_pixel, lineRect, bkColor * 0.95f);
                 DrawRectOutline(lineRect, Color.Black * 0.8f);

@@ -488,7 +488,7 @@ private void LoadContentInternal()
         _loadingBarPhaseEndTime = 0.0;
         _loadingBarProgressAtJingleEnd = null;
         // The jingle plays once at full volume.
-        _soundManager?.PlayMusic("loading-jingle.ogg", repeats: 1, volume: 1.0f);
+        _soundManager?.PlayMusic("loading-jingle.ogg", loopCount: 1, volume: 1.0f);
         }
         else
         {

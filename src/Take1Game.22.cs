@@ -16,18 +16,15 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using FFmpeg.AutoGen;
 using System.Text.Json;
-using Selvador.Content;
 using Selvador.Core;
 using Selvador.Data;
 using Selvador.Entities;
-using Selvador.Factories;
 using Selvador.Graphics;
 using Selvador.Input;
 using Selvador.Player;
 using Selvador.Triggers;
 using Selvador.UI;
 using Selvador.UI.PauseMenu;
-using WideAspectLetterbox = Selvador.World.WideAspectLetterbox;
 using Selvador.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
@@ -336,7 +333,7 @@ namespace Selvador
                 return;
             }
             // Projector state machine takes priority over everything
-            if (_projectorState != ProjectorState.Inactive)
+            if (_projectorState != ProjectorState.None)
             {
                 // While the projector state machine is not Inactive, it owns the frame ahead of
                 // every later branch.

@@ -18,13 +18,9 @@ using Microsoft.Xna.Framework.Input;
 using Selvador.Core;
 using Selvador.Data;
 using Selvador.DialogueBubbles;
-using Selvador.Dump;
 using Selvador.Entities;
 using Selvador.Input;
-using Selvador.Rendering;
 using Selvador.SaveLoad;
-using Selvador.Sound;
-using Selvador.Spritesheets;
 using Selvador.Triggers;
 using Selvador.UI.PauseMenu;
 using Selvador.UI;
@@ -36,7 +32,6 @@ public partial class Take1Game
 {
     // ── Screen fade on room transition ──────────────────────────────────────
 
-    private enum ScreenFadeState { None, FadeOut, FadeIn }
 
     /// <summary>
     /// Does nothing unless data, world, player and inventory all exist.
@@ -195,7 +190,7 @@ public partial class Take1Game
                     // the get and lose triggers fire.
                     if (item.ImmediatelyConsumable)
                     {
-                        _ = _inventory!.TryRemoveItem(item.Id, room, _player.Position, consumeOnly: false, out _);
+                        _ = _inventory!.TryRemoveItem(item.Id, room, _player.Position, spawnDrop: false, out _);
                         _triggerSystem?.OnPlayerLosesItem(item);
                     }
                 }
@@ -654,7 +649,7 @@ public partial class Take1Game
         // and debug monitor are disposed. The base exit handling runs last.
         if (_editorDirty && _world != null)
         {
-            SaveCurrentRoomMap(_world.CurrentRoom, showSaveButton: false);
+            SaveCurrentRoomMap(_world.CurrentRoom, recordMapUndo: false);
             _editorDirty = false;
         }
         if (_editorDataDirty)

@@ -23,7 +23,7 @@ using Selvador.Entities;
 using Selvador.Graphics;
 using Selvador.Player;
 using Selvador.UI;
-using Selvador.UI.TriggerEditor;
+using static Selvador.UI.TriggerEditor;
 using Selvador.World;
 using Microsoft.Xna.Framework.Audio;
 using System.Text.Json;
@@ -31,10 +31,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Net.Http;
 using System.Net.Sockets;
-using Selvador.Graphics.Effects;
-using Selvador.Assets;
-using Selvador.Platform;
-using Selvador.Platform.Cartridge;
 using FFmpeg.AutoGen;
 using Microsoft.Xna.Framework.Media;
 
@@ -87,7 +83,6 @@ public partial class Take1Game : Game
     private List<SpriteDefinition> _editorSprites = new List<SpriteDefinition>();
     private Point _lastPlacedCell = new Point(-1, -1);
     private Vector2 _selectedTileDragOffset = Vector2.Zero;
-    private List<TileInstance> _selectionStack = new List<TileInstance>();
     /// <summary>
     /// Starts far out in negative space rather than at zero, so it cannot coincide with the origin
     /// cell or position.
@@ -98,7 +93,7 @@ public partial class Take1Game : Game
     /// Each copied tile is stored with an X and Y relative offset instead of its absolute room
     /// position.
     /// </summary>
-    private List<(TileInstance tile, float relativeRoomX, float relativeRoomY)> _tileClipboardTiles = new List<(TileInstance, float, float)>();
+    private List<(TileInstance tile, float XOffset, float YOffset)> _tileClipboardTiles = new List<(TileInstance, float, float)>();
     private HashSet<TileInstance> _selectedTiles = new HashSet<TileInstance>();
     private HashSet<ItemEntity> _selectedItems = new HashSet<ItemEntity>();
     private HashSet<AnimatedEntity> _selectedAnimatedEntities = new HashSet<AnimatedEntity>();
@@ -311,7 +306,7 @@ public partial class Take1Game : Game
     /// Context menu actions paired with their captions; the "Triggers &gt;" caption ends with a
     /// marker instead of the plain action name.
     /// </summary>
-    private static readonly (TileContextMenuAction action, string label)[] TileContextMenuItems =
+    private static readonly (TileContextMenuAction Action, string Label)[] TileContextMenuItems =
     {
         (TileContextMenuAction.SendToBack, "Send to back"),
         (TileContextMenuAction.BringToFront, "Bring to front"),

@@ -77,7 +77,7 @@ namespace Selvador
             public Func<bool> Decrement { get; }
             public Func<bool> Increment { get; }
 
-            public TileInfoRow(string text, Func<bool> decrement, Func<bool> increment)
+            public TileInfoRow(string text, Func<bool>? decrement = null, Func<bool>? increment = null)
             {
                 Text = text;
                 Decrement = decrement;

@@ -17,24 +17,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.IO.Compression;
-using Selvador.Combat;
 using Selvador.Data;
-using Selvador.GameObjects;
-using Selvador.LevelEditor;
-using Selvador.Lifecycle;
-using Selvador.Scripts;
 using Selvador.UI;
 using Selvador.World;
-using static Selvador.Render;
-using Tile = Selvador.World.Tile;
-using Player = Selvador.GameObjects.Player;
-using Enemy = Selvador.GameObjects.Enemy;
-using NPC = Selvador.GameObjects.NPC;
-using CollisionSystem = Selvador.World.CollisionSystem;
-using ItemDrop = Selvador.GameObjects.ItemDrop;
-using HostileProjectile = Selvador.GameObjects.HostileProjectile;
-using Tween = Selvador.UI.Tween;
-using ScreenChangeManager = Selvador.UI.ScreenChangeManager;
 
 namespace Selvador;
 
@@ -538,7 +523,7 @@ public partial class Take1Game : Game
         // Keyboard capture is true when any visible editor window has an active text field. It
         // suppresses the layer, tile-cycle, room-move and Delete hotkeys below, so typing digits
         // or letters does not also trigger them.
-        bool keyboardCaptured = (_editorMode == EditorPlacementMode.Dialogues && _dialogueEditor != null && _dialogueEditor.IsTextEditing)
+        bool keyboardCaptured = (_visibleWindows.Contains(EditorWindowKind.DialogueEditor) && _dialogueEditor != null && _dialogueEditor.IsTextEditing)
             || (_visibleWindows.Contains(EditorWindowKind.PresenterEditor) && _presenterEditor != null && _presenterEditor.IsTextEditing)
             || (_visibleWindows.Contains(EditorWindowKind.AnimatedEntityEditor) && _animatedEntityEditor != null && _animatedEntityEditor.IsAnyTextEditing)
             || (_visibleWindows.Contains(EditorWindowKind.PlaylistEditor) && _videoPlaylistEditor != null && _videoPlaylistEditor.IsTextEditing)
@@ -1031,7 +1016,7 @@ public partial class Take1Game : Game
 
                             if (panStartedButton)
                             {
-                                if (_animatedEntityEditor.StartPreviewPan(mousePos, trackPanCapture: true))
+                                if (_animatedEntityEditor.StartPreviewPan(mousePos, justPressed: true))
                                 {
                                     _prevMouseState = mouse;
                                     _prevEditorKeyboard = keyboard;
@@ -1062,7 +1047,7 @@ public partial class Take1Game : Game
                         if (clickedWindow == EditorWindowKind.AnimatedEntityEditor && _animatedEntityEditor != null && _animatedEntityEditor.HandleDrag(
                                 mousePos,
                                 leftDown: mouse.LeftButton == ButtonState.Pressed,
-                                prevLeftReleased: _prevMouseState.LeftButton == ButtonState.Released))
+                                justPressed: mouse.LeftButton == ButtonState.Pressed && _prevMouseState.LeftButton == ButtonState.Released))
                         {
                             _prevMouseState = mouse;
                             _prevEditorKeyboard = keyboard;
@@ -1081,7 +1066,7 @@ public partial class Take1Game : Game
                     _characterEditor.HandleDrag(
                         mousePos,
                         leftDown: mouse.LeftButton == ButtonState.Pressed,
-                        prevLeftReleased: _prevMouseState.LeftButton == ButtonState.Released))
+                        justPressed: mouse.LeftButton == ButtonState.Pressed && _prevMouseState.LeftButton == ButtonState.Released))
                 {
                     _prevMouseState = mouse;
                     _prevEditorKeyboard = keyboard;
@@ -1098,7 +1083,7 @@ public partial class Take1Game : Game
                     _dialogueEditor.HandleDrag(
                         mousePos,
                         leftDown: mouse.LeftButton == ButtonState.Pressed,
-                        prevLeftReleased: _prevMouseState.LeftButton == ButtonState.Released))
+                        justPressed: mouse.LeftButton == ButtonState.Pressed && _prevMouseState.LeftButton == ButtonState.Released))
                 {
                     _prevMouseState = mouse;
                     _prevEditorKeyboard = keyboard;
@@ -1115,7 +1100,7 @@ public partial class Take1Game : Game
                     _presenterEditor.HandleDrag(
                         mousePos,
                         leftDown: mouse.LeftButton == ButtonState.Pressed,
-                        prevLeftReleased: _prevMouseState.LeftButton == ButtonState.Released))
+                        justPressed: mouse.LeftButton == ButtonState.Pressed && _prevMouseState.LeftButton == ButtonState.Released))
                 {
                     _prevMouseState = mouse;
                     _prevEditorKeyboard = keyboard;
@@ -1447,7 +1432,7 @@ public partial class Take1Game : Game
                             _editorDirty = true;
                             // The room map is saved with history recorded, so the deletion can be
                             // undone. The dirty flag is cleared because the save just wrote it.
-                            SaveCurrentRoomMap(room, recordHistory: true);
+                            SaveCurrentRoomMap(room, recordMapUndo: true);
                             _editorDirty = false;
                         }
                     }

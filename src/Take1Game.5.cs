@@ -179,7 +179,7 @@ namespace Selvador
                             {
                                 _animatedEntityEditor.PlaceMode = true;
                                 _selectedAnimatedEntity = null;
-                                BeginPlacementDrag(PlacementDragKind.AnimatedEntity);
+                                BeginPlacementDrag(PlacementDragKind.AnimatedEntity, null);
                                 return true;
                             }
 
@@ -622,7 +622,7 @@ namespace Selvador
             }
 
             // Only check QuickPalette and TileInfo if in Entities mode
-            if (_editorMode == EditorPlacementMode.Entities)
+            if (_editorMode == EditorPlacementMode.Room)
             {
                 if (GetQuickPaletteRect().Contains(pos))
                 {
@@ -663,7 +663,7 @@ namespace Selvador
 
             // Each tool editor counts only in its own placement mode, while the flags window
             // counts whenever it is in the visible set.
-            if (_editorMode == EditorPlacementMode.Entities && _animatedEntityEditor != null && _animatedEntityEditor.Contains(pos))
+            if (_editorMode == EditorPlacementMode.Room && _animatedEntityEditor != null && _animatedEntityEditor.Contains(pos))
             {
                 return true;
             }

@@ -17,8 +17,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Selvador.Audio;
 using Selvador.Data;
 using Selvador.Entities;
-using Selvador.Rooms;
-using Selvador.Scripting;
 using Selvador.World;
 
 namespace Selvador;
@@ -51,7 +49,7 @@ public partial class Take1Game : Game
             .GroupBy(e => e.Id, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .OrderBy(e => e.Id, StringComparer.OrdinalIgnoreCase)
-            .Select(e => new UI.TriggerEditor.SelectorOption(e.Id, HumanizeEntityId(e.Id, e.Name, e.RoomId, e.X, e.Y)))
+            .Select(e => new UI.TriggerEditor.SelectorOption(e.Id, HumanizeEntityId(e.Id, e.Name, e.RoomId, e.Position.X, e.Position.Y)))
             .ToList();
         // Falls back to the data definitions when the world supplied no entity with an id. This
         // path sorts by name, or by id when the name is blank, so the order differs from the world

@@ -632,7 +632,7 @@ public partial class Take1Game : Game
     private bool TryHandleSpecialDropdownClick(Point pos)
     {
         // The special-tools dropdown only reacts in Tiles placement mode.
-        if (_editorMode != EditorPlacementMode.Tiles) return false;
+        if (_editorMode != EditorPlacementMode.Room) return false;
 
         var buttonRect = GetSpecialDropdownButtonRect();
         if (buttonRect.Contains(pos))

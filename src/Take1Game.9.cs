@@ -9,16 +9,10 @@
  */
 using System;
 using Selvador.Audio;
-using Selvador.AI;
-using Selvador.Cutscenes;
 using Selvador.Data;
 using Selvador.Graphics;
-using Selvador.Maps;
-using Selvador.Network;
 using Selvador.Video;
-using Selvador.Tmx;
 using Selvador.UI;
-using Selvador.Game;
 using System.IO.Compression;
 using System.Collections.Generic;
 using System.Drawing;
@@ -39,7 +33,6 @@ using Point = Microsoft.Xna.Framework.Point;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 using Regex = System.Text.RegularExpressions.Regex;
 using RegexOptions = System.Text.RegularExpressions.RegexOptions;
-using Vector2 = System.Numerics.Vector2;
 using WebUtility = System.Net.WebUtility;
 
 namespace Selvador

@@ -15,7 +15,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Selvador.Data;
-using Selvador.Entity;
 using Selvador.World;
 
 namespace Selvador;

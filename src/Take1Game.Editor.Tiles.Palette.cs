@@ -45,7 +45,7 @@ public partial class Take1Game
         GraphicsDevice.ScissorRectangle = listScissor;
         foreach (var entry in entries)
         {
-            string source = entry.Source;
+            string source = entry.Name;
             Rectangle rect = entry.Rect;
             // Entries lying wholly outside the list interior, such as those scrolled past, are
             // skipped. Partly visible entries are drawn and cut off by the scissor.

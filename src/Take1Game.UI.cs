@@ -215,7 +215,7 @@ public partial class Take1Game
     private void DrawSpecialDropdown()
     {
         if (_pixel == null) return;
-        if (_editorMode != EditorPlacementMode.Tiles) return; // only in Tiles tab
+        if (_editorMode != EditorPlacementMode.Room) return; // only in Tiles tab
         // Button
         var label = GetSpecialDropdownButtonLabel();
         var btn = GetSpecialDropdownButtonRect();
@@ -335,7 +335,7 @@ public partial class Take1Game
     /// </summary>
     private string GetSpecialDropdownButtonLabel()
     {
-        if (_editorTileTool == EditorTileTool.None)
+        if (_editorTileTool == EditorTileTool.Sprite)
             return "Special: NONE";
         foreach (var (tool, name) in ShapeToolButtons)
         {

@@ -24,16 +24,11 @@ using Selvador.World;
 using Selvador.Editor;
 using Selvador.Entities;
 using Selvador.Player;
-using Selvador.Logic;
-using Selvador.Presenter;
 using Selvador.Video;
-using Selvador.Websocket;
 using Selvador.Triggers;
 using Selvador.Weather;
 using Selvador.DebugMonitor;
-using Selvador.Messaging;
 using Selvador.UI.PauseMenu;
-using PauseEnergy = Selvador.UI.PauseMenu.Energy;
 
 namespace Selvador
 {
@@ -110,11 +105,10 @@ namespace Selvador
         private bool _playerDeathNotified;
 
         // Projector pause-menu state
-        private enum ProjectorState { Playing, WatchingEnd, Success }
         /// <summary>
-        /// Starts at Playing, one of the enum's three values. _projectorIsWinEnding starts false.
+        /// Starts at None (enum in Take1Game.27.cs). _projectorIsWinEnding starts false.
         /// </summary>
-        private ProjectorState _projectorState = ProjectorState.Playing;
+        private ProjectorState _projectorState = ProjectorState.None;
         private bool _projectorIsWinEnding;
         /// <summary>
         /// These are mutable fields rather than constants, so the presentation ids for the check
@@ -148,7 +142,7 @@ namespace Selvador
         private bool _layer1NeedsCache;
         private Selvador.Graphics.PostProcessRenderer? _postProcessRenderer;
         private bool _editorEnabled;
-        private EditorPlacementMode _editorMode = EditorPlacementMode.None;
+        private EditorPlacementMode _editorMode = EditorPlacementMode.Room;
         private int _editorSelectedIndex = 0;
         private MouseState _prevMouseState;
         private KeyboardState _prevEditorKeyboard;
@@ -169,7 +163,7 @@ namespace Selvador
         /// </summary>
         private TileInstance? _selectedTile;
         private int _selectionStackIndex = 0;
-        private TileHandleMode _tileHandleMode = TileHandleMode.Move;
+        private TileHandleMode _tileHandleMode = TileHandleMode.None;
         private bool _tileOffsetPanelActive;
         /// <summary>
         /// Tiles and animated entity data have separate clipboards, and both start null.
@@ -240,8 +234,8 @@ namespace Selvador
         private AnimatedEntity? _tileContextMenuAnimatedEntity;
         private TileGroup? _tileContextMenuGroup;
         private bool _tileContextMenuHasRoomPos;
-        private EditorTileTool _editorTileTool = EditorTileTool.Tile;
-        private BezierHandleMode _bezierHandleMode = BezierHandleMode.Cubic;
+        private EditorTileTool _editorTileTool = EditorTileTool.Sprite;
+        private BezierHandleMode _bezierHandleMode = BezierHandleMode.None;
         private bool _bezierDragging;
         /// <summary>
         /// Starts inactive, with kind None and no dragged tile.
@@ -329,7 +323,7 @@ namespace Selvador
         /// <summary>
         /// Starts targeting Outline.
         /// </summary>
-        private TileInfoTintTarget _tileTintPickerTarget = TileInfoTintTarget.Outline;
+        private TileInfoTintTarget _tileTintPickerTarget = TileInfoTintTarget.None;
 
         // Detached tint editor state (EditorColorPicker)
         private bool _tileTintDragActive;
@@ -516,7 +510,7 @@ namespace Selvador
         private Microsoft.Xna.Framework.Graphics.Effect? _pauseOverlayEffect;
 
         // --- Pause / unpause fade transition ---
-        private PauseFadePhase _pauseFadePhase = PauseFadePhase.Idle;
+        private PauseFadePhase _pauseFadePhase = PauseFadePhase.None;
         /// <summary>
         /// Starts Idle with 0 elapsed milliseconds.
         /// </summary>
@@ -628,7 +622,7 @@ namespace Selvador
         private GameTime? _currentGameTime;
         private const float RoomNameCaretBlinkInterval = 0.5f;
         private const int RoomNameMaxLength = 64;
-        private ScreenFadeState _screenFadeState = ScreenFadeState.Idle;
+        private ScreenFadeState _screenFadeState = ScreenFadeState.None;
         private float _screenFadeElapsedMs = 0f;
         /// <summary>
         /// -1 and null mean no room change and no player position are pending. The fade starts Idle

@@ -518,13 +518,13 @@ namespace Selvador
                     // Without a dragged tile, a new one is built by CreatePlacementTile on every
                     // frame. Its position is overwritten either way, and it is drawn at 70 %
                     // opacity with outline and wireframe at the room's draw offset.
-                    var tile = _placementDragTile ?? CreatePlacementTile(roomPos, preserveScale: false);
+                    var tile = _placementDragTile ?? CreatePlacementTile(roomPos, updateSelectionState: false);
                     if (tile == null)
                         return;
                     tile.X = roomPos.X;
                     tile.Y = roomPos.Y;
                     var roomOffset = GetRoomDrawOffset(room);
-                    _tilemapRenderer.DrawTile(_spriteBatch, tile, roomOffset, Color.White * 0.7f, outline: true, wireframe: true);
+                    _tilemapRenderer.DrawTile(_spriteBatch, tile, roomOffset, Color.White * 0.7f, withBorder: true, drawDynamicLightGlyph: true);
                     break;
                 case PlacementDragKind.Item:
                     DrawItemPreview(editorPos, Color.White * 0.7f);
@@ -669,13 +669,13 @@ namespace Selvador
                                     PlaceTileAt(room, roomPos);
                                 }
                                 _editorDirty = true;
-                                SaveCurrentRoomMap(room, createBackup: true);
+                                SaveCurrentRoomMap(room, recordMapUndo: true);
                                 _editorDirty = false;
                                 break;
                             case PlacementDragKind.Item:
                                 PlaceItemAt(room, roomPos);
                                 _editorDirty = true;
-                                SaveCurrentRoomMap(room, createBackup: true);
+                                SaveCurrentRoomMap(room, recordMapUndo: true);
                                 _editorDirty = false;
                                 break;
                             case PlacementDragKind.AnimatedEntity:
@@ -685,7 +685,7 @@ namespace Selvador
                                 {
                                     PlaceAnimatedEntityAt(room, roomPos, _animatedEntityEditor.Template);
                                     _editorDirty = true;
-                                    SaveCurrentRoomMap(room, createBackup: true);
+                                    SaveCurrentRoomMap(room, recordMapUndo: true);
                                     _editorDirty = false;
                                 }
                                 break;

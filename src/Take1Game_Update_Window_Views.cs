@@ -65,7 +65,7 @@ namespace Selvador
             // short-circuiting, currentPosition is used only when both lookups have succeeded.
             if (TryGetMouseWorldPosition(mouseState, room, out Vector2 worldPos) &&
                 TryGetPositionInRoom(room, worldPos, out Vector2 currentPosition) &&
-                _editorMode == EditorPlacementMode.Entities &&
+                _editorMode == EditorPlacementMode.Room &&
                 _placementDragActive)
             {
                 DrawPlacementDragPreview(room, currentPosition);
@@ -112,7 +112,7 @@ namespace Selvador
 
             DrawLayerIndicator();
             DrawEditorModeIndicator();
-            if (_editorMode == EditorPlacementMode.Entities)
+            if (_editorMode == EditorPlacementMode.Room)
             {
                 // The selection overlays are drawn in screen space in this batch and receive
                 // origin, the same offset used by the world transform.
@@ -129,7 +129,7 @@ namespace Selvador
                 DrawOutlinerClearRoomConfirmDialog();
             }
 
-            if (_editorMode == EditorPlacementMode.Entities)
+            if (_editorMode == EditorPlacementMode.Room)
             {
                 DrawTileContextMenu();
             }
@@ -209,21 +209,21 @@ namespace Selvador
                     case EditorWindowKind.Outliner:
                         // The outliner, tile info and quick palette are drawn only in Entities
                         // mode, which is the same condition used by both hit tests.
-                        if (_editorMode != EditorPlacementMode.Entities)
+                        if (_editorMode != EditorPlacementMode.Room)
                         {
                             break;
                         }
                         DrawOutliner(room);
                         break;
                     case EditorWindowKind.TileInfo:
-                        if (_editorMode != EditorPlacementMode.Entities)
+                        if (_editorMode != EditorPlacementMode.Room)
                         {
                             break;
                         }
                         DrawTileInfoPanel(room);
                         break;
                     case EditorWindowKind.QuickPalette:
-                        if (_editorMode != EditorPlacementMode.Entities)
+                        if (_editorMode != EditorPlacementMode.Room)
                         {
                             break;
                         }
@@ -415,7 +415,7 @@ namespace Selvador
             }
             // These panels are drawn only in Entities mode, so in other modes their rectangles are
             // not treated as UI.
-            if (_editorMode == EditorPlacementMode.Entities)
+            if (_editorMode == EditorPlacementMode.Room)
             {
                 if (GetQuickPaletteRect().Contains(pos))
                 {
@@ -513,19 +513,19 @@ namespace Selvador
                         }
                         break;
                     case EditorWindowKind.Outliner:
-                        if (_editorMode == EditorPlacementMode.Entities && _outlinerWindow.Bounds.Contains(pos))
+                        if (_editorMode == EditorPlacementMode.Room && _outlinerWindow.Bounds.Contains(pos))
                         {
                             return kind;
                         }
                         break;
                     case EditorWindowKind.TileInfo:
-                        if (_editorMode == EditorPlacementMode.Entities && GetTileInfoPanelRect().Contains(pos))
+                        if (_editorMode == EditorPlacementMode.Room && GetTileInfoPanelRect().Contains(pos))
                         {
                             return kind;
                         }
                         break;
                     case EditorWindowKind.QuickPalette:
-                        if (_editorMode == EditorPlacementMode.Entities && GetQuickPaletteRect().Contains(pos))
+                        if (_editorMode == EditorPlacementMode.Room && GetQuickPaletteRect().Contains(pos))
                         {
                             return kind;
                         }

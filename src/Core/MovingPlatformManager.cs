@@ -97,13 +97,13 @@ public sealed class MovingPlatformManager : IPlatformCollisionProvider
         float roomWidth = 454f,
         float roomHeight = 190f,
         int roomGridWidth = 256,
-        Action<string>? onTriggerFire = null)
+        Action<string>? onTransferCompleted = null)
     {
         _checkpoints = checkpoints;
         _roomWidth = roomWidth;
         _roomHeight = roomHeight;
         _roomGridWidth = roomGridWidth;
-        _onTriggerFire = onTriggerFire;
+        _onTriggerFire = onTransferCompleted;
     }
 
     private static void Log(string message)

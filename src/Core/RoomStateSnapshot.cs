@@ -10,12 +10,8 @@ using Selvador.Data;
 using Selvador.DialogueBubbles;
 using Selvador.Input;
 using Selvador.Player;
-using Selvador.Pearls;
-using Selvador.ScreenHalves;
-using Selvador.Serialization;
 using Selvador.Triggers;
 using Selvador.World;
-using Selvador.Dialogue;
 
 namespace Selvador.Core
 {

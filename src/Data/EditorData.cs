@@ -53,5 +53,10 @@ namespace Selvador.Data
         /// Hex-encoded RGB color for the room title bar.
         /// </summary>
         public string RoomTitleColor { get; set; } = "#ADD8E6"; // Light Blue
+
+        // Trigger editor list
+        public string TriggerEditorSelectedTriggerId { get; set; } = string.Empty;
+        public List<string> TriggerListCollapsedPaths { get; set; } = new();
+        public int TriggerListScroll { get; set; } = 0;
     }
 }

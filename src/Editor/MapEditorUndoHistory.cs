@@ -34,7 +34,7 @@ public sealed class MapEditorUndoHistory : System.IDisposable
     /// </summary>
     private int _trackedRoomId = int.MinValue;
 
-    public MapEditorUndoHistory(string sessionFilePath) => _sessionFilePath = sessionFilePath;
+    public MapEditorUndoHistory(string? sessionFilePath = null) => _sessionFilePath = sessionFilePath ?? GetDefaultSessionFilePath();
 
     public static string GetDefaultSessionFilePath() =>
         Path.Combine(System.AppContext.BaseDirectory, "Data", "map_editor_undo.session.json");

@@ -6,7 +6,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Selvador.Data;
-using Selvador.Debugging;
 using Selvador.UI;
 
 namespace Selvador.Graphics

@@ -15,12 +15,19 @@ public sealed class PostProcessRenderer
     private Effect? _phosphorEffect;
     private Effect? _scale2xEffect;
     private Effect? _vhsEffect;
+    private Effect? _oldMovieGameAreaEffect;
+    private Effect? _overexposedGameAreaEffect;
+
+    // Filter applied to the gameplay area only (set each frame by SetGameAreaFilter)
+    private string _gameAreaFilter = string.Empty;
+    private Rectangle _gameArea;
 
     // Render targets for intermediate passes
     private RenderTarget2D? _phosphorA;
     private RenderTarget2D? _phosphorB;
     private RenderTarget2D? _scale2xRT;
     private RenderTarget2D? _vhsRT;
+    private RenderTarget2D? _gameAreaRT;
     private bool _phosphorInit;
     private uint _vhsFrame;
     private uint _vhsRng = 0x12345678;
@@ -58,12 +65,24 @@ public sealed class PostProcessRenderer
         _spriteBatch = spriteBatch;
     }
 
-    public void LoadEffects(Effect? crtEffect, Effect? phosphorEffect, Effect? scale2xEffect, Effect? vhsEffect)
+    public void LoadEffects(Effect? crtEffect, Effect? phosphorEffect, Effect? scale2xEffect, Effect? vhsEffect, Effect? oldMovieGameAreaEffect = null, Effect? overexposedGameAreaEffect = null)
     {
         _crtEffect = crtEffect;
         _phosphorEffect = phosphorEffect;
         _scale2xEffect = scale2xEffect;
         _vhsEffect = vhsEffect;
+        _oldMovieGameAreaEffect = oldMovieGameAreaEffect;
+        _overexposedGameAreaEffect = overexposedGameAreaEffect;
+    }
+
+    /// <summary>
+    /// Sets the filter ("OldMovie", "Overexposed", or empty for none) that RenderToWindow applies to
+    /// the gameplay rectangle of the virtual frame, clipped to the virtual size.
+    /// </summary>
+    public void SetGameAreaFilter(string filterName, Rectangle gameArea, int virtualWidth, int virtualHeight)
+    {
+        _gameAreaFilter = filterName ?? string.Empty;
+        _gameArea = Rectangle.Intersect(gameArea, new Rectangle(0, 0, virtualWidth, virtualHeight));
     }
 
     /// <summary>
@@ -86,6 +105,14 @@ public sealed class PostProcessRenderer
         Texture2D workingTexture = sourceTexture;
         int workingWidth = sourceWidth;
         int workingHeight = sourceHeight;
+
+        // Apply the gameplay-area filter
+        Effect? gameAreaEffect = _gameAreaFilter == "OldMovie" ? _oldMovieGameAreaEffect
+            : _gameAreaFilter == "Overexposed" ? _overexposedGameAreaEffect : null;
+        if (gameAreaEffect != null && !_gameArea.IsEmpty)
+        {
+            workingTexture = ApplyGameAreaFilter(gameAreaEffect, workingTexture, workingWidth, workingHeight, totalSeconds);
+        }
 
         // Apply phosphor persistence effect
         if (UsePhosphor && _phosphorEffect != null)
@@ -287,6 +314,32 @@ public sealed class PostProcessRenderer
         return _vhsRT!;
     }
 
+    private Texture2D ApplyGameAreaFilter(Effect effect, Texture2D src, int w, int h, float timeSeconds)
+    {
+        if (_gameAreaRT == null || _gameAreaRT.Width != w || _gameAreaRT.Height != h)
+        {
+            _gameAreaRT?.Dispose();
+            _gameAreaRT = new RenderTarget2D(_device, w, h, false, SurfaceFormat.Color, DepthFormat.None);
+        }
+
+        _device.SetRenderTarget(_gameAreaRT);
+        _device.Clear(Color.Black);
+
+        // Copy the whole frame, then redraw the gameplay area through the filter.
+        _spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone, null);
+        _spriteBatch.Draw(src, new Rectangle(0, 0, w, h), Color.White);
+        _spriteBatch.End();
+
+        effect.Parameters["SourceSize"]?.SetValue(new Vector2(_gameArea.Width, _gameArea.Height));
+        effect.Parameters["Time"]?.SetValue(timeSeconds);
+        _spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone, effect);
+        _spriteBatch.Draw(src, _gameArea, _gameArea, Color.White);
+        _spriteBatch.End();
+
+        _device.SetRenderTarget(null);
+        return _gameAreaRT;
+    }
+
     private void EnsurePhosphorTargets(int w, int h)
     {
         if (_phosphorA != null && _phosphorA.Width == w && _phosphorA.Height == h)
@@ -348,5 +401,6 @@ public sealed class PostProcessRenderer
         _phosphorB?.Dispose();
         _scale2xRT?.Dispose();
         _vhsRT?.Dispose();
+        _gameAreaRT?.Dispose();
     }
 }

@@ -152,6 +152,12 @@ public sealed class Player
     public int MaxLives { get; private set; } = 100;
     public bool IsDeadAndWaitingForRespawn => _state == MoveState.Death && _isDeadAnimationFinished;
     public bool RespawnRequested => _respawnRequested;
+    /// <summary>While true, energy at zero does not kill the player (the energy refill sets it).</summary>
+    public bool DeferZeroEnergyDeath { get; set; }
+    public void SetEnergy(float energy)
+    {
+        Energy = Math.Clamp(energy, 0f, MaxEnergy);
+    }
     public void ApplyDamage(float amount)
     {
         Energy = Math.Max(0f, Energy - amount);
@@ -459,7 +465,7 @@ public sealed class Player
             return;
         }
 
-        if (Energy <= 0f && _state != MoveState.Death)
+        if (Energy <= 0f && !DeferZeroEnergyDeath && _state != MoveState.Death)
         {
             EnterDeath();
             return;

@@ -189,6 +189,18 @@ public sealed class TriggerSystem
         FireEvent("on_game_over", new TriggerContext(_world.CurrentRoomId));
     }
 
+    /// <summary>
+    /// Called once per death. A death with no life left to respawn with (the game respawns only
+    /// while Lives &gt; 1) ends the game and fires on_game_over.
+    /// </summary>
+    public void OnPlayerDeath()
+    {
+        if (_player.Lives <= 1)
+        {
+            OnGameOver();
+        }
+    }
+
     public void Update(GameTime gameTime)
     {
         float dt = (float)gameTime.ElapsedGameTime.TotalSeconds;

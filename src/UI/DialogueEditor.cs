@@ -148,11 +148,11 @@ namespace Selvador.UI
                     int colorsPerRow = Math.Max(1, (layout.ColorPickerUsedColorsRect.Width + 2) / 16);
                     int totalRows = (colors.Count + colorsPerRow - 1) / colorsPerRow;
                     int totalContentHeight = totalRows * 16 - 2;
-                    int maxOffset = Math.Max(0, totalContentHeight - layout.ColorPickerUsedColorsRect.Height);
+                    int maxUsedOffset = Math.Max(0, totalContentHeight - layout.ColorPickerUsedColorsRect.Height);
                     int step = wheelDelta / 120;
                     if (step == 0) step = Math.Sign(wheelDelta);
                     _colorUsedListScrollOffset += step * ScrollStep;
-                    _colorUsedListScrollOffset = Math.Clamp(_colorUsedListScrollOffset, 0, maxOffset);
+                    _colorUsedListScrollOffset = Math.Clamp(_colorUsedListScrollOffset, 0, maxUsedOffset);
                     return true;
                 }
             }

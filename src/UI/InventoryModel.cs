@@ -228,7 +228,7 @@ namespace Selvador.UI
             return true;
         }
 
-        public bool TryRemoveItem(string itemId, Room currentRoom, Vector2 dropPos, bool dropToWorld, out ItemEntity removed)
+        public bool TryRemoveItem(string itemId, Room currentRoom, Vector2 dropPos, bool spawnDrop, out ItemEntity removed)
         {
             removed = null;
             if (string.IsNullOrWhiteSpace(itemId)) return false;
@@ -251,7 +251,7 @@ namespace Selvador.UI
 
             int oldId = removed.RoomId;
 
-            if (dropToWorld)
+            if (spawnDrop)
             {
                 Vector2 targetTopLeft = new Vector2(dropPos.X - removed.SourceRect.Width / 2f, dropPos.Y - removed.SourceRect.Height / 2f);
                 Vector2 safeDropTopLeft = FindSafeDropPosition(currentRoom, dropPos, removed);

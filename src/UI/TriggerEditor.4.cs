@@ -438,7 +438,7 @@ public sealed partial class TriggerEditor
         {
             // With no animated entities, EntityId becomes empty, which then makes the animation
             // Value empty too.
-            act.EntityId = options.FirstOrDefault()?.Id ?? string.Empty;
+            act.EntityId = options.FirstOrDefault().Id ?? string.Empty;
         }
 
         // This runs after EntityId is settled, because the valid animation values depend on which

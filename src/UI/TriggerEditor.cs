@@ -124,7 +124,6 @@ namespace Selvador.UI
         private int _roomIdCaretPosition;
 
         // Text entry state for set_player_position action fields
-        private enum PlayerPosField { None, Room, X, Y }
         /// <summary>
         /// Says which set_player_position field (Room, X or Y) the shared buffer belongs to, with
         /// None meaning no position field is being typed; unlike the other fields, this buffer
@@ -145,7 +144,6 @@ namespace Selvador.UI
         private int _typeDropdownScroll;
 
         // Selector dropdown state (event, condition, and action selectors)
-        private enum SelectorDropdownKind { None, EventTarget, ConditionValue, ActionEntity, ActionValue, Recipe }
         /// <summary>
         /// Only one selector dropdown can be open because this is a single field; None means all
         /// are closed, and _selectorDropdownScroll is the offset of whichever one is open.

@@ -33,6 +33,75 @@ internal sealed partial class FfmpegVideoPlayer : IDisposable
     public int PlaythroughCount { get; private set; }
 
     /// <summary>
+    /// Opens the file, sets up the decoder of its best video stream and an RGBA converter, reads the
+    /// rate, length and frame count, and decodes the first frame. Returns false when any step fails.
+    /// </summary>
+    public unsafe bool Open(string path)
+    {
+        Close();
+        AVFormatContext* formatCtx = null;
+        if (ffmpeg.avformat_open_input(&formatCtx, path, null, null) < 0)
+            return false;
+
+        _formatCtx = formatCtx;
+        AVCodec* codec = null;
+        if (ffmpeg.avformat_find_stream_info(_formatCtx, null) < 0
+            || (_streamIndex = ffmpeg.av_find_best_stream(_formatCtx, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, &codec, 0)) < 0)
+        {
+            Close();
+            return false;
+        }
+
+        AVStream* stream = _formatCtx->streams[_streamIndex];
+        _codecCtx = ffmpeg.avcodec_alloc_context3(codec);
+        if (_codecCtx == null
+            || ffmpeg.avcodec_parameters_to_context(_codecCtx, stream->codecpar) < 0
+            || ffmpeg.avcodec_open2(_codecCtx, codec, null) < 0)
+        {
+            Close();
+            return false;
+        }
+
+        Width = _codecCtx->width;
+        Height = _codecCtx->height;
+        _swsCtx = ffmpeg.sws_getContext(Width, Height, _codecCtx->pix_fmt, Width, Height, AVPixelFormat.AV_PIX_FMT_RGBA, ffmpeg.SWS_BILINEAR, null, null, null);
+        _decodedFrame = ffmpeg.av_frame_alloc();
+        _packet = ffmpeg.av_packet_alloc();
+        if (Width <= 0 || Height <= 0 || _swsCtx == null || _decodedFrame == null || _packet == null)
+        {
+            Close();
+            return false;
+        }
+
+        _rgbaBuffer = new byte[Width * Height * 4];
+        AVRational rate = stream->avg_frame_rate.num > 0 ? stream->avg_frame_rate : stream->r_frame_rate;
+        FramesPerSecond = rate.num > 0 && rate.den > 0 ? (float)ffmpeg.av_q2d(rate) : 25f;
+        _frameDuration = 1.0 / FramesPerSecond;
+        DurationSeconds = stream->duration > 0
+            ? (float)(stream->duration * ffmpeg.av_q2d(stream->time_base))
+            : Math.Max(0f, _formatCtx->duration / (float)ffmpeg.AV_TIME_BASE);
+        TotalFrames = stream->nb_frames > 0 ? stream->nb_frames : (long)Math.Round(DurationSeconds * FramesPerSecond);
+        CurrentFrameIndex = 0;
+        PlaythroughCount = 0;
+        _elapsed = 0.0;
+        _hasFirstFrame = false;
+        _opened = true;
+        DecodeNextFrame();
+        return true;
+    }
+
+    /// <summary>
+    /// Converts the decoded frame into the RGBA buffer (4 bytes a pixel, rows packed).
+    /// </summary>
+    private unsafe void ConvertFrameToRgba()
+    {
+        fixed (byte* dst = _rgbaBuffer)
+        {
+            ffmpeg.sws_scale(_swsCtx, _decodedFrame->data, _decodedFrame->linesize, 0, Height, new[] { dst }, new[] { Width * 4 });
+        }
+    }
+
+    /// <summary>
     /// Advances the internal timeline. If the current frame is still displayed, returns false.
     /// Returns true when a new frame is ready for upload.
     /// </summary>

@@ -12,7 +12,7 @@ namespace Selvador.Video
     {
         bool TryGetVideoSize(string relativePath, out Point size);
         Texture2D? GetThumbnail(string relativePath);
-        Texture2D? GetFrame(string relativePath, bool loop, float deltaSeconds);
+        Texture2D? GetFrame(string relativePath, bool loop, float deltaSeconds = 0f);
         void Update(float deltaSeconds);
         int GetPlaythroughCount(string relativePath);
         void SeekToStart(string relativePath);

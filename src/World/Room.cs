@@ -191,10 +191,9 @@ public sealed class Room
 			2,
 			Vector2.Zero,
 			Color.White,
-			treatAsPreview: false,
-			applyPanelLock: false,
-			excludedSpriteSource: cloudTilesheet,
-			disableSolidCollisionBlocking: false);
+			includeWater: false,
+			includeClimbable: false,
+			excludedSource: cloudTilesheet);
 		spriteBatch.End();
 
 		if (previousTargets != null && previousTargets.Length > 0)
@@ -269,8 +268,7 @@ public sealed class Room
 			2,
 			Vector2.Zero,
 			Color.White,
-			cloudTilesheet,
-			treatAsPreview: false);
+			cloudTilesheet);
 		spriteBatch.End();
 
 		if (previousTargets != null && previousTargets.Length > 0)

@@ -23,11 +23,11 @@ public static class TileRenderUtils
         return new Rectangle(src.X + cx, src.Y + cy, cw, ch);
     }
 
-    public static Point GetBaseSize(TileInstance tile, SpriteDefinition? sprite)
+    public static Point GetBaseSize(TileInstance tile, SpriteDefinition? sprite = null)
     {
         int stretchX = Math.Max(0, tile.StretchX);
         int stretchY = Math.Max(0, tile.StretchY);
-        if (tile.Kind == TileKind.Image)
+        if (tile.Kind == TileKind.Sprite)
         {
             int srcW = sprite?.Width ?? 1;
             int srcH = sprite?.Height ?? 1;

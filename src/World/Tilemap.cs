@@ -17,6 +17,7 @@ public enum TileKind
 public sealed class TileInstance
 {
 	public TileKind Kind { get; set; } = TileKind.Sprite;
+	public string TileId { get; set; } = string.Empty;
 	public string SpriteName { get; set; } = string.Empty;
 	public float X { get; set; }
 	public float Y { get; set; }
@@ -50,6 +51,8 @@ public sealed class TileInstance
 	public bool Modifiable { get; set; }
 	public LightingMode LightingMode { get; set; }
 	public bool IsDynamicLight { get; set; }
+	public bool IsDynamicLightSource { get; set; }
+	public bool LightIgnoreCollision { get; set; }
 	public float LightIntensity { get; set; } = 1f;
 	public float LightRange { get; set; } = 160f;
 	public float LightAngleDeg { get; set; } = 360f;

@@ -52,9 +52,10 @@ public sealed class TilemapRenderer
         DrawTiles(spriteBatch, tilesToDraw, offset, color, includeWater, includeClimbable, drawDynamicLightGlyph);
     }
 
-    public void DrawTile(SpriteBatch spriteBatch, TileInstance tile, Vector2 offset, Color color, bool includeWater, bool includeClimbable = true, bool drawDynamicLightGlyph = false)
+    /// <summary>withBorder: shape tiles draw their stroke (border) colour as well as their fill.</summary>
+    public void DrawTile(SpriteBatch spriteBatch, TileInstance tile, Vector2 offset, Color color, bool includeWater = true, bool includeClimbable = true, bool drawDynamicLightGlyph = false, bool withBorder = true)
     {
-        DrawTiles(spriteBatch, new[] { tile }, offset, color, includeWater, includeClimbable, drawDynamicLightGlyph);
+        DrawTiles(spriteBatch, new[] { tile }, offset, color, includeWater, includeClimbable, drawDynamicLightGlyph, withBorder);
     }
 
     public void DrawExactLayer(SpriteBatch spriteBatch, Tilemap map, int exactLayer, Vector2 offset, Color color, bool includeWater, bool includeClimbable = true, bool drawDynamicLightGlyph = false)
@@ -112,7 +113,7 @@ public sealed class TilemapRenderer
         });
     }
 
-    private void DrawTiles(SpriteBatch spriteBatch, IEnumerable<TileInstance> tilesToDraw, Vector2 offset, Color color, bool includeWater, bool includeClimbable, bool drawDynamicLightGlyph)
+    private void DrawTiles(SpriteBatch spriteBatch, IEnumerable<TileInstance> tilesToDraw, Vector2 offset, Color color, bool includeWater, bool includeClimbable, bool drawDynamicLightGlyph, bool withBorder = true)
     {
         foreach (var tile in tilesToDraw.OrderBy(t => t.Layer).ToList())
         {
@@ -262,7 +263,7 @@ public sealed class TilemapRenderer
                     var tileDest = new Rectangle(dest.X + (int)offset.X, dest.Y + (int)offset.Y, dest.Width, dest.Height);
                     var rotation = MathHelper.ToRadians(tile.RotationDeg);
                     var fillColor = Selvador.Graphics.ColorizeHelper.Multiply(tile.FillColor, tileLayerColor);
-                    var strokeColor = tile.StrokeColor.HasValue ? Selvador.Graphics.ColorizeHelper.Multiply(tile.StrokeColor.Value, tileLayerColor) : (Color?)null;
+                    var strokeColor = withBorder && tile.StrokeColor.HasValue ? Selvador.Graphics.ColorizeHelper.Multiply(tile.StrokeColor.Value, tileLayerColor) : (Color?)null;
 
                     if (tile.IsDynamicLight)
                     {
