@@ -179,7 +179,7 @@ public partial class Take1Game
     {
         if (_animatedEntityEditor != null && _animatedEntityEditor.PlaceMode)
             return RoomPlacementKind.AnimatedEntity;
-        if (_editorTileTool != EditorTileTool.None)
+        if (_editorTileTool != EditorTileTool.Sprite)
             return RoomPlacementKind.Tile;
         if (_editorSelectedSprite != null
             && _editorSelectedSprite.Source.Equals("items", StringComparison.OrdinalIgnoreCase))
@@ -319,7 +319,7 @@ private void HandleRoomEditor(
         // whether a lasso starts.
         var placeAnimatedCandidate = leftClick && children == null && itemChildrenForCurrentTile == null && !tilesClickedAtPosition
             && !_tileHandleClickConsumed;
-        var placeEditorCandidate = (_editorTileTool != EditorTileTool.None) || _editorSelectedSprite != null;
+        var placeEditorCandidate = (_editorTileTool != EditorTileTool.Sprite) || _editorSelectedSprite != null;
 
         // Determine placement mode based on unified placement kind
         var placeAnimated = placementKind == RoomPlacementKind.AnimatedEntity

@@ -528,7 +528,7 @@ public partial class Take1Game : Game
                 OpenTilesheetForTile(_tileContextMenuTile);
                 return;
             case TileContextMenuAction.Rename:
-                StartOutlinerRenaming();
+                StartOutlinerRenaming(null, -1);
                 return;
             // No-op here, because trigger selection is handled by the submenu click.
             case TileContextMenuAction.TriggersInfo:

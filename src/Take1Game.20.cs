@@ -466,7 +466,7 @@ namespace Selvador
         /// </summary>
         private bool TryScrollTileInfoPanel(Point pos, int wheelDelta)
         {
-            if (_editorMode != EditorMode.Tiles)
+            if (_editorMode != EditorPlacementMode.Room)
             {
                 return false;
             }

@@ -70,7 +70,7 @@ namespace Selvador
         {
             // Outside Tile mode only the active editor layer is searched, exactly as
             // GetTilesAtPosition does.
-            if (_editorMode != EditorPlacementMode.Tile)
+            if (_editorMode != EditorPlacementMode.Room)
                 return GetTilesAtPosition(room, pos, _editorLayer);
 
             var tiles = new List<TileInstance>();

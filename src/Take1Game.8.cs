@@ -802,7 +802,7 @@ public partial class Take1Game : Game
         _editorDirty = true;
 
         // Save immediately
-        SaveCurrentRoomMap(room, saveFileToo: true);
+        SaveCurrentRoomMap(room, recordMapUndo: true);
         // Dirty is cleared because the map was just written to the file.
         _editorDirty = false;
     }

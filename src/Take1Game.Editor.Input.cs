@@ -627,12 +627,12 @@ public partial class Take1Game
     /// </summary>
     private void StartPalettePlacementDrag()
     {
-        if (_editorMode != EditorMode.TileMap)
+        if (_editorMode != EditorPlacementMode.Room)
             return;
         // When the tile tool is active, force tile placement regardless of
         // the palette's Source (the palette tab determines which sprites are
         // shown, but the tool determines what gets placed).
-        if (_editorTileTool == EditorTileTool.Tile && _editorSelectedSprite != null)
+        if (_editorTileTool == EditorTileTool.Sprite && _editorSelectedSprite != null)
         {
             // Sprites from the items source are placed as items
             if (_editorSelectedSprite.Source.Equals("items", StringComparison.OrdinalIgnoreCase))
@@ -655,7 +655,7 @@ public partial class Take1Game
                     var tile = CreatePlacementTile(Vector2.Zero, false);
                     // A null tile aborts only under the tile tool; in other tools
                     // BeginPlacementDrag receives null.
-                    if (tile == null && _editorTileTool == EditorTileTool.Tile)
+                    if (tile == null && _editorTileTool == EditorTileTool.Sprite)
                         return;
                     BeginPlacementDrag(PlacementDragKind.Tile, tile);
                     break;

@@ -77,7 +77,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             {
                 if (_editorDirty)
                 {
-                    SaveCurrentRoomMap(room, save: true);
+                    SaveCurrentRoomMap(room, recordMapUndo: true);
                     _editorDirty = false;
                 }
                 _tileHandleMode = TileHandleMode.None;
@@ -86,7 +86,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
         }
 
         // Placement tool: clicking an empty spot starts dragging a new tile.
-        if (allowPlacement && _editorTileTool != EditorTileTool.Select
+        if (allowPlacement && (_editorTileTool != EditorTileTool.Sprite || _editorSelectedSprite != null)
             && mouse.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Pressed
             && _prevMouseState.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Released
             && TryGetPositionInRoom(room, worldPosition, out var toolRoomPosition))
@@ -149,7 +149,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
 
                 // Handles exist for any tile that has a sprite and for any non-Path tile. A Path
                 // tile without a sprite has no handles and is skipped.
-                if (_selectedTile != null && (TryGetTileSprite(_selectedTile, out var clickSelSprite) || _selectedTile.Kind != Selvador.World.TileKind.Path))
+                if (_selectedTile != null && (TryGetTileSprite(_selectedTile, out var clickSelSprite) || _selectedTile.Kind != Selvador.World.TileKind.Sprite))
                 {
                     if (TryGetTileScreenHandleRects(_selectedTile, clickSelSprite, drawOffset, roomOrigin,
                             out var clickBoundsRect, out var clickSkewRect, out var clickTilingRect,
@@ -220,7 +220,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
                         {
                             // Same rule as for the selected tile: a Path tile without a sprite has
                             // no handle rectangles to hit.
-                            if (!TryGetTileSprite(candidate, out var candidateSprite) && candidate.Kind == Selvador.World.TileKind.Path)
+                            if (!TryGetTileSprite(candidate, out var candidateSprite) && candidate.Kind == Selvador.World.TileKind.Sprite)
                             {
                                 continue;
                             }
@@ -415,7 +415,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
                         // that same click lies on the new tile's flip buttons, the flip is applied
                         // now. roomPoint is reused to hold the virtual mouse position, because the
                         // flip rectangles are in screen space.
-                        if (_selectedTile != null && (TryGetTileSprite(_selectedTile, out clickSelSprite) || _selectedTile.Kind != Selvador.World.TileKind.Path))
+                        if (_selectedTile != null && (TryGetTileSprite(_selectedTile, out clickSelSprite) || _selectedTile.Kind != Selvador.World.TileKind.Sprite))
                         {
                             if (!TryGetMouseVirtualPosition(mouse, out roomPoint))
                             {
@@ -462,7 +462,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             if (_selectedTile != null)
             {
                 var selectedTile = _selectedTile;
-                if (TryGetTileSprite(selectedTile, out var selectedSprite) || selectedTile.Kind != Selvador.World.TileKind.Path)
+                if (TryGetTileSprite(selectedTile, out var selectedSprite) || selectedTile.Kind != Selvador.World.TileKind.Sprite)
                 {
                     if (TryGetMouseVirtualPosition(mouse, out var virtualMousePosition))
                     {
@@ -528,7 +528,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             // as "none" markers.
             if (_editorDirty)
             {
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
             }
             _selectedTilesDragOffsets.Clear();
@@ -628,7 +628,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             if (movedTiles)
             {
                 _editorDirty = true;
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
             }
             // Delete removes the whole multi-selection and saves. The return skips the single-tile
@@ -637,7 +637,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             {
                 RemoveSelectedItems(room);
                 _editorDirty = true;
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
                 return;
             }
@@ -714,14 +714,14 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
             {
                 RemoveSelectedTile(room);
                 _editorDirty = true;
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
                 return;
             }
             if (movedTile)
             {
                 _editorDirty = true;
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
             }
         }
@@ -742,7 +742,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
                 && TryAddBezierPointAt(_selectedTile, rcRoomPos))
             {
                 _editorDirty = true;
-                SaveCurrentRoomMap(room, save: true);
+                SaveCurrentRoomMap(room, recordMapUndo: true);
                 _editorDirty = false;
                 return;
             }
@@ -770,7 +770,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
         Selvador.Data.SpriteDefinition? sprite;
         // A Path tile without a sprite has no handles. For every other kind, sprite may still be
         // null, and the adjust methods receive it as it is.
-        if (!TryGetTileSprite(selectedTile, out sprite) && selectedTile.Kind == Selvador.World.TileKind.Path)
+        if (!TryGetTileSprite(selectedTile, out sprite) && selectedTile.Kind == Selvador.World.TileKind.Sprite)
         {
             return false;
         }
@@ -907,8 +907,8 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
     /// </summary>
     private void AdjustTileStretch(Selvador.World.TileInstance tile, Selvador.Data.SpriteDefinition sprite, Microsoft.Xna.Framework.Point roomPoint)
     {
-        var spriteWidth = tile.Kind == Selvador.World.TileKind.Path ? sprite?.Width ?? 1 : Math.Max(1, tile.ShapeWidth);
-        var spriteHeight = tile.Kind == Selvador.World.TileKind.Path ? sprite?.Height ?? 1 : Math.Max(1, tile.ShapeHeight);
+        var spriteWidth = tile.Kind == Selvador.World.TileKind.Sprite ? sprite?.Width ?? 1 : Math.Max(1, tile.ShapeWidth);
+        var spriteHeight = tile.Kind == Selvador.World.TileKind.Sprite ? sprite?.Height ?? 1 : Math.Max(1, tile.ShapeHeight);
         var rotationRadians = Microsoft.Xna.Framework.MathHelper.ToRadians(tile.RotationDeg);
         var baseSize = Selvador.World.TileRenderUtils.GetBaseSize(tile, sprite);
         var center = new Microsoft.Xna.Framework.Vector2(tile.X + baseSize.X * 0.5f, tile.Y + baseSize.Y * 0.5f);

@@ -108,7 +108,7 @@ public partial class Take1Game
         // The save runs while the dirty flag is set. The flag is cleared afterwards because the
         // paste has already been written with the tilemap JSON.
         _editorDirty = true;
-        SaveCurrentRoomMap(room, saveTilemapJson: true);
+        SaveCurrentRoomMap(room, recordMapUndo: true);
         _editorDirty = false;
     }
 
@@ -153,7 +153,7 @@ public partial class Take1Game
             StretchY = tile.StretchY,
             SkewV = tile.SkewV,
             SkewH = tile.SkewH,
-            SkewEasing = tile.SkewEasing == TileSkewEasing.None
+            SkewEasing = tile.SkewEasing == TileSkewEasing.Linear
                 ? null
                 : tile.SkewEasing.ToString(),
             RepeatX = tile.RepeatX,
@@ -232,7 +232,7 @@ public partial class Take1Game
         // Modifiable is saved as the number 1 or 0, not as a bool.
         data.Modifiable = tile.Modifiable ? 1 : 0;
 
-        data.LightingMode = tile.LightingMode == TileLightingMode.Normal
+        data.LightingMode = tile.LightingMode == LightingMode.None
             ? null
             : tile.LightingMode.ToString().ToLowerInvariant();
         data.IsDynamicLight = tile.IsDynamicLight;

@@ -1,0 +1,43 @@
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Selvador;
+using Selvador.World;
+using Xunit;
+using PlayerCharacter = Selvador.Player.Player;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Selvador.Tests;
+
+[CollectionDefinition("Graphics", DisableParallelization = true)]
+public sealed class GraphicsCollection
+{
+}
+
+/// <summary>Starts the real game (under Xvfb in CI) and runs it frame by frame.</summary>
+[Collection("Graphics")]
+public sealed class GameStartTests
+{
+    internal static T Field<T>(Take1Game game, string name)
+        => (T)typeof(Take1Game).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(game)!;
+
+    internal static void RunFrames(Take1Game game, int frames)
+    {
+        for (int i = 0; i < frames; i++)
+            game.RunOneFrame();
+    }
+
+    [Fact]
+    public void StartShowsFirstRoomWithPlayerStandingOnItsFloor()
+    {
+        using var game = new Take1Game();
+        RunFrames(game, 90);
+
+        WorldManager world = Field<WorldManager>(game, "_world");
+        PlayerCharacter player = Field<PlayerCharacter>(game, "_player");
+        Assert.Equal(0, world.CurrentRoomId);
+        Assert.True(player.OnGround);
+        Assert.True(player.Lives > 0);
+        Assert.InRange(player.Position.X, 13, 467);
+    }
+}
