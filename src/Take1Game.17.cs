@@ -446,7 +446,7 @@ namespace Selvador
         /// </summary>
         private static string GetDefaultVideoPath()
         {
-            string withCwd = TryFindRecursiveAssetPath(AppContext.BaseDirectory);
+            string withCwd = FindTestVideoPath(AppContext.BaseDirectory);
             if (!string.IsNullOrEmpty(withCwd))
             {
                 return withCwd;
@@ -458,7 +458,7 @@ namespace Selvador
             if (!string.IsNullOrEmpty(Environment.CurrentDirectory) &&
                 Environment.CurrentDirectory != AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
             {
-                withCwd = TryFindRecursiveAssetPath(Environment.CurrentDirectory);
+                withCwd = FindTestVideoPath(Environment.CurrentDirectory);
             }
 
             return withCwd;

@@ -1,9 +1,7 @@
 /*
  * Small editor helpers used by the built game files: the screen-space overlay of the selected
  * tiles (outlines, the transform handles laid out by TryGetTileScreenHandleRects and the Bezier
- * point handles), the labels of entities, items and triggers in the trigger editor's lists, and
- * two names joined onto existing helpers (Clamp255 onto ClampToByte, TryFindRecursiveAssetPath
- * onto FindTestVideoPath).
+ * point handles), and the labels of entities, items and triggers in the trigger editor's lists.
  */
 using Microsoft.Xna.Framework;
 using Selvador.Data;
@@ -79,8 +77,4 @@ public partial class Take1Game
     {
         return string.IsNullOrWhiteSpace(name) || string.Equals(name, id, StringComparison.OrdinalIgnoreCase) ? id : $"{name} ({id})";
     }
-
-    private static int Clamp255(int value) => ClampToByte(value);
-
-    private static string? TryFindRecursiveAssetPath(string baseDir) => FindTestVideoPath(baseDir);
 }

@@ -208,15 +208,15 @@ namespace Selvador
         }
 
         /// <summary>
-        /// Adds a signed delta to each channel and passes the sum through Clamp255. MonoGame's int
+        /// Adds a signed delta to each channel and passes the sum through ClampToByte. MonoGame's int
         /// Color constructor also keeps each channel within 0 to 255.
         /// </summary>
         private static Color AdjustColor(Color color, int dr, int dg, int db, int da)
         {
-            int r = Clamp255(color.R + dr);
-            int g = Clamp255(color.G + dg);
-            int b = Clamp255(color.B + db);
-            int a = Clamp255(color.A + da);
+            int r = ClampToByte(color.R + dr);
+            int g = ClampToByte(color.G + dg);
+            int b = ClampToByte(color.B + db);
+            int a = ClampToByte(color.A + da);
             return new Color(r, g, b, a);
         }
 
