@@ -683,7 +683,7 @@ private void EnsureCenteredStartRoom()
         var rooms = built2;
         _world = new WorldManager(rooms, newRoomId);
         _dialogue = new DialogueSystem(_data.ChatLines, _data.DialogueLinks, _world);
-        _dialogueUI = _pixel != null ? new DialogueUI(_pixel, _dialogue) : null;
+        _dialogueUI = _pixel != null ? new DialogueUI(_pixel, _dialogue, _bitmapFont) : null;
         if (_player != null)
         {
             _bubbleDialogue = new BubbleDialogueSystem(_data.DialogueList, _data.DialogueSources, _world, _player);

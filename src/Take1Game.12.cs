@@ -444,8 +444,11 @@ namespace Selvador
             }
             
             // Default position (right side)
-            _quickPaletteBounds = new Rectangle(x, y, QuickPaletteWidth, QuickPaletteHeight);
-            return _quickPaletteBounds;
+            // Kept only once the editor's own size is known; at load the gameplay size is in use.
+            var rect = new Rectangle(x, y, QuickPaletteWidth, QuickPaletteHeight);
+            if (_editorEnabled)
+                _quickPaletteBounds = rect;
+            return rect;
         }
 
         /// <summary>

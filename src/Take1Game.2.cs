@@ -306,7 +306,7 @@ private void LoadContentInternal()
 
         // Initialize regular dialogue system and UI
         _dialogue = new DialogueSystem(_data.ChatLines, _data.DialogueLinks, _world);
-        _dialogueUI = new DialogueUI(_pixel!, _dialogue);
+        _dialogueUI = new DialogueUI(_pixel!, _dialogue, _bitmapFont);
 
         // Initialize DialogueBubbles system with its own bitmap text renderer (not the main game renderer)
         _bubbleDialogue = new BubbleDialogueSystem(

@@ -76,7 +76,7 @@ public partial class Take1Game
         _inventory.ClearForNewGame();
 
         _dialogue = new DialogueSystem(data.ChatLines, data.DialogueLinks, _world);
-        _dialogueUI = new DialogueUI(_pixel, _dialogue);
+        _dialogueUI = new DialogueUI(_pixel, _dialogue, _bitmapFont);
         _bubbleDialogue = new BubbleDialogueSystem(data.DialogueList, data.DialogueSources, _world, _player);
         IBubbleTextRenderer? bubbleTextRenderer = CreateBubbleTextRenderer();
         // GetTextureOrThrow is called even when no bubble UI is built. The bubble UI is null when

@@ -658,6 +658,7 @@ namespace Selvador
             // A save without game data falls back to an empty GameData, and everything built below
             // is built from that.
             _data = state.GameData ?? new GameData();
+            _weatherSystem?.UpdateData(_data.Weather);
             _flags?.RestoreSnapshot(state.Flags);
 
             (List<Room> rooms, List<Entity> allEntities, List<AnimatedEntity> animatedEntities) gameObjects = WorldBuilder.Build(_data, _textures, _spriteLookupById, _flags);

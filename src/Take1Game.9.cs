@@ -491,12 +491,13 @@ namespace Selvador
                     bounds.Height);
             }
             // The saved window size is recorded even when _graphics is null. The back buffer is
-            // resized and ApplyChanges is called only when the graphics manager is present.
+            // resized and ApplyChanges is called only when the graphics manager is present and the
+            // editor is on (play keeps the 1280x720 game size).
             if (_editorData.EditorWindowWidth > 0 && _editorData.EditorWindowHeight > 0)
             {
                 _editorBackBufferWidth = _editorData.EditorWindowWidth;
                 _editorBackBufferHeight = _editorData.EditorWindowHeight;
-                if (_graphics != null)
+                if (_graphics != null && _editorEnabled)
                 {
                     _graphics.PreferredBackBufferWidth = _editorBackBufferWidth;
                     _graphics.PreferredBackBufferHeight = _editorBackBufferHeight;

@@ -4,7 +4,7 @@
  * animated entities; triggers and checkpoints stay out, since they are shared or must keep unique
  * ids. Importing replaces the target room's map and entities with the file's, through the same
  * path as an undo step, then saves and records the result for undo. A file that can't be read or
- * parsed leaves the room unchanged.
+ * parsed, or holds no room map, leaves the room unchanged.
  */
 using System.IO;
 using System.Text.Json;
@@ -72,7 +72,8 @@ public partial class Take1Game
         }
 
         var payload = JsonSerializer.Deserialize<RoomEditorUndoPayload>(CaptureRoomEditorUndoPayloadBytes(room), opt);
-        if (imported == null || payload == null)
+        // A file without a room map (options, game.json, ...) is no room: nothing is replaced.
+        if (imported?.Map == null || payload == null)
         {
             return;
         }

@@ -11,8 +11,9 @@ namespace Selvador.Data
         public int QuickPaletteScroll { get; set; } = 0;
         public int QuickPaletteX { get; set; } = 0;
         public int QuickPaletteY { get; set; } = 0;
-        public int QuickPaletteWidth { get; set; } = 240;
-        public int QuickPaletteHeight { get; set; } = 200;
+        // 0 until saved: the palette then takes its default place under the tile info panel.
+        public int QuickPaletteWidth { get; set; } = 0;
+        public int QuickPaletteHeight { get; set; } = 0;
         public List<string> QuickPaletteSprites { get; set; } = new();
         public string QuickPaletteSelected { get; set; } = string.Empty;
 

@@ -566,7 +566,7 @@ public sealed class Player
                 if (_state == MoveState.Climb || (hasClimbable && forceUp))
                 {
                     if (hasClimbable)
-                        HandleClimbUpdate(dt, input, room, climbRect, climbKind, dirInput, jumpPressed);
+                        HandleClimbUpdate(dt, input, room, climbRect, climbKind, dirInput, jumpPressed && !forceUp);
                     else if (!IsHorizontalLineFree(room, FeetY(Hitbox) + 1))
                         EnterKeyState(dirInput);
                     else

@@ -1171,6 +1171,9 @@ public sealed class TriggerSystem
             case "play_sound":
                 PlaySound(action);
                 return SequenceActionResult.Advance;
+            case "set_game_area_filter":
+                _handler?.SetGameAreaFilter(action.Value);
+                return SequenceActionResult.Advance;
             case "loop_start":
                 sequence.LoopIndex = Math.Clamp(sequence.Index + 1, 0, sequence.Actions.Count);
                 return SequenceActionResult.Advance;

@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Selvador.Graphics;
 
 namespace Selvador.UI
 {
@@ -7,11 +8,13 @@ namespace Selvador.UI
     {
         private readonly Texture2D _pixel;
         private readonly DialogueSystem _dialogue;
+        private readonly BitmapFont? _font;
 
-        public DialogueUI(Texture2D pixel, DialogueSystem dialogue)
+        public DialogueUI(Texture2D pixel, DialogueSystem dialogue, BitmapFont? font = null)
         {
             _pixel = pixel;
             _dialogue = dialogue;
+            _font = font;
         }
 
         public void Draw(SpriteBatch spriteBatch, int virtualWidth, int virtualHeight, string? language = null)
@@ -32,6 +35,8 @@ namespace Selvador.UI
 
             var speakerPos = new Vector2(box.X + 6, box.Y + 4);
             var textPos = new Vector2(box.X + 6, box.Y + 22);
+            _font?.DrawString(spriteBatch, speaker, speakerPos.X, speakerPos.Y, Color.Yellow);
+            _font?.DrawString(spriteBatch, text, textPos.X, textPos.Y, Color.White, box.Width - 12);
         }
     }
 }

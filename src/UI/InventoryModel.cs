@@ -232,7 +232,7 @@ namespace Selvador.UI
         {
             removed = null;
             if (string.IsNullOrWhiteSpace(itemId)) return false;
-            if (IsAnimating) return false;
+            if (spawnDrop && IsAnimating) return false;
 
             int idx = -1;
             for (int i = 0; i < _slots.Length; i++)

@@ -564,6 +564,14 @@ namespace Selvador.UI
                 return;
             }
 
+            if (type == "set_game_area_filter")
+            {
+                string filter = action.Value;
+                CycleValue(ref filter, lists.GameAreaFilterValues, delta);
+                action.Value = filter;
+                return;
+            }
+
             if (type == "set_visibility")
             {
                 // Toggles whatever delta is. Anything other than "false", in any case, counts as

@@ -1,0 +1,93 @@
+/*
+ * The animated entity, character, dialogue and presenter windows as the running game joins them:
+ * the real Take1Game, the window shown, a press routed through TryHandleTopmostEditorWindowClick at
+ * a button from the editor's own layout, and the edit read back from the Data/game.json it saved.
+ * Each test runs in a temporary copy of Data/.
+ */
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Selvador;
+using Selvador.Data;
+using Selvador.World;
+using Xunit;
+
+namespace Selvador.Tests;
+
+[Collection("Graphics")]
+public sealed class DataEditorsTests : IDisposable
+{
+    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+    private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-editors-").FullName;
+
+    public DataEditorsTests()
+    {
+        string source = Path.Combine(AppContext.BaseDirectory, "Data");
+        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        Directory.SetCurrentDirectory(_tempDirectory);
+    }
+
+    public void Dispose()
+    {
+        Directory.SetCurrentDirectory(_previousDirectory);
+        Directory.Delete(_tempDirectory, true);
+    }
+
+    // Shows the window, presses the centre of the named layout rectangle and returns the saved data.
+    private static GameData Press(string kindName, string editorField, string button)
+    {
+        using var game = new Take1Game();
+        typeof(Take1Game).GetMethod("SetEditorMode", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(game, new object[] { true });
+        GameStartTests.RunFrames(game, 2);
+        object editor = GameStartTests.Field<object>(game, editorField);
+        object layout = editor.GetType().GetMethod("BuildLayout", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(editor, null)!;
+        var pos = ((Rectangle)layout.GetType().GetField(button)!.GetValue(layout)!).Center;
+        var kindType = typeof(Take1Game).GetNestedType("EditorWindowKind", BindingFlags.NonPublic)!;
+        var kind = Enum.Parse(kindType, kindName);
+        foreach (string set in new[] { "_visibleWindows", "_windowZOrder" })
+        {
+            object windows = GameStartTests.Field<object>(game, set);
+            windows.GetType().GetMethod("Remove", new[] { kindType })!.Invoke(windows, new[] { kind });
+            windows.GetType().GetMethod("Add", new[] { kindType })!.Invoke(windows, new[] { kind });
+        }
+        var room = GameStartTests.Field<WorldManager>(game, "_world").CurrentRoom;
+        var mouse = new MouseState(pos.X, pos.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        var consumed = typeof(Take1Game).GetMethod("TryHandleTopmostEditorWindowClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(game, new object[] { pos, room, default(KeyboardState), mouse, default(MouseState) });
+        Assert.True((bool)consumed!);
+        return GameDataLoader.LoadFromFile("Data/game.json");
+    }
+
+    // The editor seeds an empty template list with the panel's template; New appends a second.
+    [Fact]
+    public void AnimatedEntityNewTemplateIsSaved()
+    {
+        Assert.Equal(2, Press("AnimatedEntityEditor", "_animatedEntityEditor", "NewTemplate").AnimatedEntityTemplates.Count);
+    }
+
+    [Fact]
+    public void CharacterGloveColourStepIsSaved()
+    {
+        byte before = GameDataLoader.LoadFromFile("Data/game.json").CharacterCustomization.GloveColorDark.R;
+        var saved = Press("CharacterEditor", "_characterEditor", "GloveDarkR_Plus");
+        Assert.Equal(Math.Min(255, before + 5), saved.CharacterCustomization.GloveColorDark.R);
+    }
+
+    // The dialogue and presenter editors start an empty list with one default entry.
+    [Fact]
+    public void DialogueSpeechAddIsSaved()
+    {
+        Assert.Equal(2, Press("DialogueEditor", "_dialogueEditor", "SpeechAdd").DialogueList.Count);
+    }
+
+    [Fact]
+    public void PresentationAddIsSaved()
+    {
+        Assert.Equal(2, Press("PresenterEditor", "_presenterEditor", "PresentationAdd").Presentations.Count);
+    }
+}
