@@ -828,11 +828,12 @@ public partial class Take1Game : Game
 
     /// <summary>
     /// An empty selection leaves the clipboard unchanged. Otherwise the tile clipboard is replaced
-    /// and the animated-entity clipboard is cleared, so only tiles are held.
+    /// and the animated-entity clipboard is cleared, so only tiles are held. Given tiles (a group's)
+    /// are copied instead of the selection.
     /// </summary>
-    private void CopySelectedTile()
+    private void CopySelectedTile(IEnumerable<TileInstance>? tiles = null)
     {
-        var tilesToCopy = GetTilesForCopy();
+        var tilesToCopy = tiles?.ToList() ?? GetTilesForCopy();
         if (tilesToCopy.Count == 0)
             return;
 

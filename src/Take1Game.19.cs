@@ -707,7 +707,7 @@ public partial class Take1Game : Game
     {
         // The room comes from the stored context position when it can be resolved, otherwise from
         // the current room, and is -1 when there is no world.
-        var roomId = _tileContextMenuHasRoomPos && _world != null && TryGetRoomAtWorldPosition(_tileContextMenuRoomPos, out var resolvedRoomId, out _)
+        var roomId = _tileContextMenuHasRoomPos && _world != null && TryGetRoomAtWorldPosition(_tileContextMenuRoomPos + GetRoomDrawOffset(_world.CurrentRoom) + new Vector2(GameplayRect.X, GameplayRect.Y), out var resolvedRoomId, out _)
             ? resolvedRoomId
             : _world?.CurrentRoomId ?? -1;
 

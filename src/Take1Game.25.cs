@@ -693,9 +693,13 @@ namespace Selvador
 
                 foreach (EntityStateSnapshot entitySnapshot in roomSnapshot.Entities ?? new List<EntityStateSnapshot>())
                 {
-                    Entity? entity = room.Entities.FirstOrDefault(e => e.Id == entitySnapshot.EntityId);
+                    // An item carried to another room is found where the rebuild put it and moved back.
+                    Entity? entity = room.Entities.FirstOrDefault(e => e.Id == entitySnapshot.EntityId)
+                        ?? _world.Rooms.SelectMany(r => r.Entities).OfType<ItemEntity>().FirstOrDefault(e => e.Id == entitySnapshot.EntityId);
                     if (entity == null)
                         continue;
+                    if (!room.Entities.Contains(entity))
+                        _world.TransferEntity(entity, entity.RoomId, room.Id);
 
                     // Restore only the state fields (not template properties which come from files)
                     entity.Position = entitySnapshot.Position;
@@ -742,6 +746,12 @@ namespace Selvador
                     }
                     return null;
                 });
+                // Held items leave the room the rebuild put them in, as a pickup does.
+                foreach (ItemEntity held in _inventory.Slots.OfType<ItemEntity>())
+                {
+                    _world.TransferEntity(held, held.RoomId, -1);
+                    held.RoomId = -1;
+                }
             }
 
             _dialogue?.RestoreStateSnapshot(state.Dialogue);

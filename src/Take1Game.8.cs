@@ -205,6 +205,7 @@ public partial class Take1Game : Game
 
     private void CopyGroup(Take1Game.TileGroup group)
     {
+        CopySelectedTile(GetAllTilesFromGroup(group));
     }
 
     /// <summary>

@@ -1,7 +1,8 @@
 /*
  * Editor panels on the real game, started in a temporary copy of Data/ with a second room:
  * general settings fields, the quick palette's default place, groups saved with the room and
- * read back, and a room exported through the file browser and imported into another room.
+ * read back, a room exported through the file browser and imported into another room, and the
+ * context menu of a tile outside room 0 listing the triggers aimed at that tile.
  */
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -99,9 +100,7 @@ public sealed class EditorPanelsTests : IDisposable
         Assert.NotNull(Saved().RoomMaps.First(m => m.RoomId == 0).GroupsRaw);
     }
 
-    // Passes alone; after another Take1Game in the same process the import leaves room 1 empty
-    // (not yet found why), so it stays skipped until that is mended.
-    [Fact(Skip = "Import does nothing after another game ran in this process; see report of helper i9b")]
+    [Fact]
     public void ExportedRoomImportsIntoAnotherRoomAndOtherFilesChangeNothing()
     {
         var browser = GameStartTests.Field<FileBrowserDialog>(_game, "_fileBrowserDialog");
@@ -123,5 +122,23 @@ public sealed class EditorPanelsTests : IDisposable
         Assert.NotEqual(0, sourceTiles);
         Assert.Equal(sourceTiles, Saved().RoomMaps.First(m => m.RoomId == 1).Tiles.Count);
         Assert.Equal(sourceTiles, target.Map.Tiles.Count);
+    }
+
+    [Fact]
+    public void ContextMenuOnATileOfAnotherRoomThanRoomZeroListsTheTriggersAimedAtIt()
+    {
+        GameStartTests.Field<WorldManager>(_game, "_world").SetCurrentRoom(1);
+        var room = RoomById(1);
+        room.Map.AddTile(new TileInstance("", 100, 100, 2) { Kind = TileKind.Rect, ShapeWidth = 40, ShapeHeight = 40 });
+        Data.Triggers.Triggers.Add(new TriggerData { Id = "hide", Actions = { new TriggerActionData { TileId = "room:1:tile:0" } } });
+
+        // Right-click on the tile's middle, found on screen as the editor draws the room.
+        float zoom = GameStartTests.Field<float>(_game, "_editorZoom");
+        var screen = (Vector2)Call("GetEditorRoomOrigin", room, zoom)! + (new Vector2(120, 120) + (Vector2)Call("GetRoomDrawOffset", room)!) * zoom;
+        var mouse = new Microsoft.Xna.Framework.Input.MouseState((int)screen.X, (int)screen.Y, 0, default, default, default, default, default);
+        Assert.True((bool)Call("TryHandleTileContextMenuRightClick", room, screen.ToPoint(), false, mouse)!);
+
+        var triggers = (System.Collections.IEnumerable)Call("BuildContextMenuAssociatedTriggers")!;
+        Assert.Single(triggers);
     }
 }

@@ -3,12 +3,15 @@
  * mode (no window needed), and the options and slot files round-tripping. The files are relative
  * to the current directory, so each test runs in its own temporary directory.
  */
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Selvador.Core;
 using Selvador.Data;
 using Selvador.Player;
 using Selvador.SaveLoad;
+using Selvador.UI;
 using Selvador.UI.PauseMenu;
+using Selvador.World;
 using Xunit;
 
 namespace Selvador.Tests
@@ -160,6 +163,98 @@ namespace Selvador.Tests
             File.WriteAllText("Data/Saves/slot4.json", "{ \"currentRoomId\": [ garbage");
             Assert.False(SaveLoadService.GetSlotInfo(3, true).Exists);
             Assert.Null(SaveLoadService.Load(3));
+        }
+    }
+
+    /// <summary>
+    /// The whole save/load job in the real game: a slot saved through OnSaveSlotSelected as
+    /// Take1Game wires it, the state changed, then the slot read back through ApplySavedState.
+    /// </summary>
+    [Collection("Graphics")]
+    public sealed class PauseMenuGameTests : IDisposable
+    {
+        private const string WorldJson = """
+        {
+          "settings": { "mapWidth": 2, "mapHeight": 1, "startRoomId": 0, "startX": 120, "startY": 200 },
+          "roomMaps": [
+            { "roomId": 0, "width": 480, "height": 270, "tiles": [ { "kind": "rect", "x": 13, "y": 241, "width": 454, "height": 16, "layer": 2 } ] },
+            { "roomId": 1, "width": 480, "height": 270, "tiles": [ { "kind": "rect", "x": 13, "y": 241, "width": 454, "height": 16, "layer": 2 } ] } ],
+          "entities": [ { "id": "key", "roomId": 0, "x": 60, "y": 225, "sprite": { "src": { "x": 32, "w": 16, "h": 16 } }, "pickable": true, "droppable": true } ],
+          "triggers": { "triggers": [ { "id": "gets", "events": [ { "triggerEvent": "player_gets_item", "targetEntityId": "key" } ], "actions": [ { "type": "set_flag", "entityId": "got" } ] } ] }
+        }
+        """;
+
+        private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+        private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-pausegame-").FullName;
+        private readonly Take1Game _game;
+
+        public PauseMenuGameTests()
+        {
+            string from = Path.Combine(AppContext.BaseDirectory, "Data");
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+                File.Copy(file, to);
+            }
+            File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
+            Directory.SetCurrentDirectory(_tempDirectory);
+            _game = new Take1Game();
+            GameStartTests.RunFrames(_game, 120);
+        }
+
+        public void Dispose()
+        {
+            _game.Dispose();
+            Directory.SetCurrentDirectory(_previousDirectory);
+            Directory.Delete(_tempDirectory, true);
+        }
+
+        private T Get<T>(string field) => GameStartTests.Field<T>(_game, field);
+
+        // Teleports the player as the debug monitor does, then interacts as UpdateGame does.
+        private void InteractAt(int roomId, float x)
+        {
+            typeof(Take1Game).GetMethod("ApplyDebugMonitorTeleport", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_game, new object[] { roomId, x, 230f });
+            GameStartTests.RunFrames(_game, 20);
+            typeof(Take1Game).GetMethod("HandleInteract", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_game, new object[] { Get<WorldManager>("_world").CurrentRoom! });
+            GameStartTests.RunFrames(_game, 60);
+        }
+
+        private void Load(int slot)
+        {
+            _game.ApplySavedState(SaveLoadService.Load(slot)!.Value.State);
+            GameStartTests.RunFrames(_game, 2);
+        }
+
+        private List<int> RoomsHolding(string entityId)
+            => Get<WorldManager>("_world").Rooms.Where(r => r.Entities.Any(e => e.Id == entityId)).Select(r => r.Id).ToList();
+
+        [Fact]
+        public void LoadingASavedSlotBringsBackRoomPlayerInventoryFlagsAndMovedItems()
+        {
+            var save = Get<PauseMenuController>("_pauseMenuController").OnSaveSlotSelected!;
+            InteractAt(0, 62);
+            Assert.True(Get<FlagMemory>("_flags").IsSet("got"));
+            Vector2 heldAt = Get<Selvador.Player.Player>("_player").Position;
+            save(1);
+
+            InteractAt(1, 300);
+            Get<FlagMemory>("_flags").Set("got", false);
+            save(2);
+
+            Load(1);
+            Assert.Equal(0, Get<WorldManager>("_world").CurrentRoomId);
+            Assert.Equal(heldAt, Get<Selvador.Player.Player>("_player").Position);
+            Assert.Equal("key", Get<InventoryModel>("_inventory").GetSlot(0)?.Id);
+            Assert.Empty(RoomsHolding("key"));
+            Assert.True(Get<FlagMemory>("_flags").IsSet("got"));
+
+            Load(2);
+            Assert.Equal(1, Get<WorldManager>("_world").CurrentRoomId);
+            Assert.Null(Get<InventoryModel>("_inventory").GetSlot(0));
+            Assert.Equal(new List<int> { 1 }, RoomsHolding("key"));
+            Assert.False(Get<FlagMemory>("_flags").IsSet("got"));
         }
     }
 }
