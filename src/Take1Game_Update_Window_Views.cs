@@ -76,6 +76,11 @@ namespace Selvador
             // which decides which effect lies on top.
             if (_weatherSystem != null && _pixel != null)
             {
+                // The weather draws in the first grid cell's coordinates; the batch is moved onto
+                // the current room's cell.
+                _spriteBatch.End();
+                _spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, editorSampler, null, null, null,
+                    Matrix.CreateTranslation(room.Id % GridWidth * GameplayRect.Width, room.Id / GridWidth * GameplayRect.Height, 0f) * editorTransform);
                 _weatherSystem.DrawRain(_spriteBatch, _pixel);
                 _weatherSystem.DrawSnow(_spriteBatch, _pixel);
                 _weatherSystem.DrawHeat(_spriteBatch, _pixel);

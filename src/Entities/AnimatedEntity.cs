@@ -759,7 +759,7 @@ public sealed class AnimatedEntity : Entity
             _movementFrameIndex = 0;
             _movementLoopsCompleted++;
 
-            if (movement.Loop != 0 && _movementLoopsCompleted >= movement.Loop)
+            if (movement.Loop > 0 && _movementLoopsCompleted >= movement.Loop)
             {
                 _movementFrameIndex = movement.MovementFrames.Count - 1;
             }

@@ -1467,7 +1467,9 @@ public sealed class TriggerSystem
 
         if (_world.TryGetRoom(targetRoomId, out Room? _))
         {
-            if (_handler != null)
+            // The game's RequestRoomChange ignores the room already shown, so a move inside it is
+            // applied here directly.
+            if (_handler != null && targetRoomId != _world.CurrentRoomId)
             {
                 _handler.RequestRoomChange(targetRoomId, new Vector2(targetX, targetY));
             }

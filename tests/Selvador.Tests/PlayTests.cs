@@ -67,6 +67,7 @@ public sealed class PlayTests : IDisposable
         File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
         Directory.SetCurrentDirectory(_tempDirectory);
         _game = new Take1Game();
+        _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
         GameStartTests.RunFrames(_game, 150);
         _input = Get<DemoInputManager>("_input");
         _input.SetDemoMode(true);
@@ -173,11 +174,18 @@ public sealed class PlayTests : IDisposable
     [Fact]
     public void StandingOnTheMovingPlatformCarriesThePlayer()
     {
-        PlaceAt(0, 330, 190);
+        PlaceAt(0, World.FindEntityById("lift")!.Position.X + 16, 190); // above the lift's middle, wherever it is now
         float x = Player.Position.X;
         GameStartTests.RunFrames(_game, 30);
         Assert.NotEqual(x, Player.Position.X);
         Assert.False(Player.Position.Y > 215);
+
+        // Its movement loops forever (-1): after both 2 s legs it starts the first leg again.
+        var lift = (Entities.AnimatedEntity)World.FindEntityById("lift")!;
+        lift.SetActiveMovement("move");
+        foreach (float seconds in new[] { 2f, 2f, 0.5f })
+            lift.Update(seconds);
+        Assert.Equal(320f, lift.Position.X, 0.01f);
     }
 
     [Fact]

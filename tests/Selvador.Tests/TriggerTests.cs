@@ -72,6 +72,7 @@ public sealed class TriggerTests : IDisposable
         File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
         Directory.SetCurrentDirectory(_tempDirectory);
         _game = new Take1Game();
+        _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
         GameStartTests.RunFrames(_game, 120);
         _input = Get<DemoInputManager>("_input");
         _input.SetDemoMode(true);

@@ -61,6 +61,7 @@ public sealed class WorldEffectsTests : IDisposable
         File.WriteAllText(Path.Combine(to, "options.json"), """{"musicVolume":50,"sfxVolume":100,"skipLoadingScreen":true}""");
         Directory.SetCurrentDirectory(_tempDirectory);
         _game = new Take1Game();
+        _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
         GameStartTests.RunFrames(_game, 30);
     }
 
@@ -163,8 +164,12 @@ public sealed class WorldEffectsTests : IDisposable
         Assert.Equal(MediaState.Playing, MediaPlayer.State);
         Assert.Equal(0.8f * 0.5f, MediaPlayer.Volume, 3);
 
+        // The pool of playing instances is static: count only those of the jump effect THIS game loaded.
         var playing = (IList)typeof(SoundEffect).Assembly.GetType("Microsoft.Xna.Framework.Audio.SoundEffectInstancePool")!
             .GetField("_playingInstances", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        var sounds = (Dictionary<string, SoundEffect>)typeof(SoundManager).GetField("_sounds", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Get<SoundManager>("_soundManager"))!;
+        FieldInfo effect = typeof(SoundEffectInstance).GetField("_effect", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        int Jumps() => playing.Cast<SoundEffectInstance>().Count(s => effect.GetValue(s) == sounds["Seymour_jump.wav"]);
         int heard = 0;
         var input = Get<DemoInputManager>("_input");
         input.SetDemoMode(true);
@@ -172,15 +177,16 @@ public sealed class WorldEffectsTests : IDisposable
         for (int i = 0; i < 4; i++)
         {
             _game.RunOneFrame();
-            heard = Math.Max(heard, playing.Count);
+            heard = Math.Max(heard, Jumps());
         }
         input.SetDemoInput(default);
         Assert.Equal(1, heard);
 
-        GameStartTests.RunFrames(_game, 30);
-        Assert.Empty(playing);
+        for (int i = 0; i < 120 && Jumps() > 0; i++) // the 0.1 s clip ends in real (mixer) time
+            _game.RunOneFrame();
+        Assert.Equal(0, Jumps());
         Get<TriggerSystem>("_triggerSystem").FireTriggerById("sound");
-        Assert.Single(playing);
+        Assert.Equal(1, Jumps());
     }
 }
 
