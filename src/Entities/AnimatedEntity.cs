@@ -635,7 +635,7 @@ public sealed class AnimatedEntity : Entity
                 _currentFrameIndex = 0;
                 _loopsCompleted++;
 
-                if (animation.Loop != 0 && _loopsCompleted >= animation.Loop)
+                if (animation.Loop > 0 && _loopsCompleted >= animation.Loop)
                 {
                     _currentFrameIndex = animation.Frames.Count - 1;
                     _animationPaused = true;
