@@ -17,26 +17,9 @@ namespace Selvador.Tests;
 [Collection("Graphics")]
 public sealed class DataEditorsTests : IDisposable
 {
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-    private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-editors-").FullName;
+    private readonly TempDataFolder _data = new();
 
-    public DataEditorsTests()
-    {
-        string source = Path.Combine(AppContext.BaseDirectory, "Data");
-        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-        Directory.SetCurrentDirectory(_tempDirectory);
-    }
-
-    public void Dispose()
-    {
-        Directory.SetCurrentDirectory(_previousDirectory);
-        Directory.Delete(_tempDirectory, true);
-    }
+    public void Dispose() => _data.Dispose();
 
     // Shows the window, presses the centre of the named layout rectangle and returns the saved data.
     private static GameData Press(string kindName, string editorField, string button)

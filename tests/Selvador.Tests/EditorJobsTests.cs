@@ -19,26 +19,9 @@ namespace Selvador.Tests;
 [Collection("Graphics")]
 public sealed class EditorJobsTests : IDisposable
 {
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-    private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-editorjobs-").FullName;
+    private readonly TempDataFolder _data = new();
 
-    public EditorJobsTests()
-    {
-        string source = Path.Combine(AppContext.BaseDirectory, "Data");
-        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-        Directory.SetCurrentDirectory(_tempDirectory);
-    }
-
-    public void Dispose()
-    {
-        Directory.SetCurrentDirectory(_previousDirectory);
-        Directory.Delete(_tempDirectory, true);
-    }
+    public void Dispose() => _data.Dispose();
 
     // Room -1 means the room already shown, which the game's RequestRoomChange ignores.
     [Fact]

@@ -41,3 +41,33 @@ public sealed class GameStartTests
         Assert.InRange(player.Position.X, 13, 467);
     }
 }
+
+/// <summary>
+/// A temporary copy of the game's Data folder (with an optional game.json of the test's own) made
+/// the current directory, so the game run by a test reads and saves there; Dispose puts it back.
+/// </summary>
+internal sealed class TempDataFolder : IDisposable
+{
+    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+    private readonly string _directory = Directory.CreateTempSubdirectory("selvador-").FullName;
+
+    public TempDataFolder(string? gameJson = null)
+    {
+        string from = Path.Combine(AppContext.BaseDirectory, "Data");
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(_directory, "Data", Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(file, to);
+        }
+        if (gameJson != null)
+            File.WriteAllText(Path.Combine(_directory, "Data", "game.json"), gameJson);
+        Directory.SetCurrentDirectory(_directory);
+    }
+
+    public void Dispose()
+    {
+        Directory.SetCurrentDirectory(_previousDirectory);
+        Directory.Delete(_directory, true);
+    }
+}

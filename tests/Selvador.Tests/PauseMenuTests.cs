@@ -184,21 +184,11 @@ namespace Selvador.Tests
         }
         """;
 
-        private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-        private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-pausegame-").FullName;
+        private readonly TempDataFolder _data = new(WorldJson);
         private readonly Take1Game _game;
 
         public PauseMenuGameTests()
         {
-            string from = Path.Combine(AppContext.BaseDirectory, "Data");
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-                File.Copy(file, to);
-            }
-            File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
-            Directory.SetCurrentDirectory(_tempDirectory);
             _game = new Take1Game();
             _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
             GameStartTests.RunFrames(_game, 120);
@@ -207,8 +197,7 @@ namespace Selvador.Tests
         public void Dispose()
         {
             _game.Dispose();
-            Directory.SetCurrentDirectory(_previousDirectory);
-            Directory.Delete(_tempDirectory, true);
+            _data.Dispose();
         }
 
         private T Get<T>(string field) => GameStartTests.Field<T>(_game, field);

@@ -55,22 +55,12 @@ public sealed class TriggerTests : IDisposable
     }
     """;
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-    private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-trigger-").FullName;
+    private readonly TempDataFolder _data = new(WorldJson);
     private readonly Take1Game _game;
     private readonly DemoInputManager _input;
 
     public TriggerTests()
     {
-        string from = Path.Combine(AppContext.BaseDirectory, "Data");
-        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-        {
-            string to = Path.Combine(_tempDirectory, "Data", Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Copy(file, to);
-        }
-        File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
-        Directory.SetCurrentDirectory(_tempDirectory);
         _game = new Take1Game();
         _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
         GameStartTests.RunFrames(_game, 120);
@@ -81,8 +71,7 @@ public sealed class TriggerTests : IDisposable
     public void Dispose()
     {
         _game.Dispose();
-        Directory.SetCurrentDirectory(_previousDirectory);
-        Directory.Delete(_tempDirectory, true);
+        _data.Dispose();
     }
 
     private T Get<T>(string field) => GameStartTests.Field<T>(_game, field);
