@@ -17,14 +17,11 @@ namespace Selvador.Tests
     public sealed class MapEditorTests : IDisposable
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-        private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-        private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-editor-").FullName;
+        private readonly TempDataFolder _data = new();
         private readonly Take1Game _game;
 
         public MapEditorTests()
         {
-            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Data"), Path.Combine(_tempDirectory, "Data"));
-            Directory.SetCurrentDirectory(_tempDirectory);
             _game = new Take1Game();
             GameStartTests.RunFrames(_game, 3);
         }
@@ -32,17 +29,7 @@ namespace Selvador.Tests
         public void Dispose()
         {
             _game.Dispose();
-            Directory.SetCurrentDirectory(_previousDirectory);
-            Directory.Delete(_tempDirectory, true);
-        }
-
-        private static void CopyDirectory(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (var file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (var dir in Directory.GetDirectories(from))
-                CopyDirectory(dir, Path.Combine(to, Path.GetFileName(dir)));
+            _data.Dispose();
         }
 
         private object? Call(string name, params object?[] args)

@@ -56,16 +56,12 @@ public sealed class PlayTests : IDisposable
     }
     """;
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-    private readonly string _tempDirectory = Directory.CreateTempSubdirectory("selvador-play-").FullName;
+    private readonly TempDataFolder _data = new(WorldJson);
     private readonly Take1Game _game;
     private readonly DemoInputManager _input;
 
     public PlayTests()
     {
-        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Data"), Path.Combine(_tempDirectory, "Data"));
-        File.WriteAllText(Path.Combine(_tempDirectory, "Data", "game.json"), WorldJson);
-        Directory.SetCurrentDirectory(_tempDirectory);
         _game = new Take1Game();
         _game.MaxElapsedTime = _game.TargetElapsedTime; // one 1/60 s update per RunOneFrame, however slow the machine
         GameStartTests.RunFrames(_game, 150);
@@ -76,17 +72,7 @@ public sealed class PlayTests : IDisposable
     public void Dispose()
     {
         _game.Dispose();
-        Directory.SetCurrentDirectory(_previousDirectory);
-        Directory.Delete(_tempDirectory, true);
-    }
-
-    private static void CopyDirectory(string from, string to)
-    {
-        foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
-            Directory.CreateDirectory(dir.Replace(from, to));
-        Directory.CreateDirectory(to);
-        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            File.Copy(file, file.Replace(from, to));
+        _data.Dispose();
     }
 
     private T Get<T>(string field) => GameStartTests.Field<T>(_game, field);
