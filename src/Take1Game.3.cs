@@ -887,10 +887,10 @@ public partial class Take1Game : Game
                 // example, a 1920px wide buffer gives X 1112 for an 800px window.
                 _flagsWindowBounds = new Rectangle(_editorBackBufferWidth - 808, 72, 800, 600);
             }
-            else
+
             {
-                // Otherwise the saved editor values override each part separately: a negative
-                // stored X or Y, or a non-positive width or height, keeps the current value.
+                // Then the saved editor values override each part separately: a negative stored X
+                // or Y, or a non-positive width or height, keeps the current value.
                 _flagsWindowBounds = new Rectangle(
                     _editorData.FlagsWindowX >= 0 ? _editorData.FlagsWindowX : _flagsWindowBounds.X,
                     _editorData.FlagsWindowY >= 0 ? _editorData.FlagsWindowY : _flagsWindowBounds.Y,

@@ -71,3 +71,19 @@ internal sealed class TempDataFolder : IDisposable
         Directory.Delete(_directory, true);
     }
 }
+
+[Collection("Graphics")]
+public sealed class EditorWindowPositionTests
+{
+    [Fact]
+    public void FlagsWindowOpensWhereEditorJsonKeptIt()
+    {
+        using var data = new TempDataFolder();
+        File.WriteAllText("Data/editor.json", """{"flagsWindowX":300,"flagsWindowY":120}""");
+        using var game = new Take1Game();
+        GameStartTests.RunFrames(game, 3);
+        typeof(Take1Game).GetMethod("SetEditorMode", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(game, new object[] { true });
+
+        Assert.Equal(new Point(300, 120), GameStartTests.Field<Rectangle>(game, "_flagsWindowBounds").Location);
+    }
+}
