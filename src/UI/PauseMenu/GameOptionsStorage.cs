@@ -41,8 +41,7 @@ namespace Selvador.UI.PauseMenu
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(OptionsPath)!);
-                File.WriteAllText(OptionsPath, JsonSerializer.Serialize(options, GameDataSaver.GetOptions()));
+                GameDataSaver.WriteJson(OptionsPath, JsonSerializer.Serialize(options, GameDataSaver.GetOptions()));
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
