@@ -260,9 +260,8 @@ namespace Selvador
 
             // Poll input.
             _input.Update();
-            _soundManager?.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
 
-            // V2: Update TriggerSystem at frame start (before input/state updates) so wait commands track frame-level elapsed time.
+            // The one TriggerSystem update of the frame, at frame start (before state updates), so wait commands track frame-level elapsed time.
             if (!_editorEnabled)
                 _triggerSystem?.Update(gameTime);
 
@@ -356,7 +355,7 @@ namespace Selvador
                 return;
             }
             // Presenter (ChatScript victory/game-over/intro): take priority over jingle and normal gameplay.
-            // When active, update presenter then TriggerSystem (so wait-times track frames) then return.
+            // When active, update presenter then return; the frame-start TriggerSystem update keeps wait-times counting.
             if (_presenterSystem != null && _presenterSystem.IsActive)
             {
                 // In game-over mode, any of Jump, Interact, Pause or Drop stops the presentation
@@ -377,9 +376,6 @@ namespace Selvador
                 {
                     _presenterSystem.Update(gameTime);
                 }
-                // Triggers are updated after the presenter so that wait commands keep counting
-                // frames while a presentation runs.
-                _triggerSystem?.Update(gameTime);
                 TryBeginDeferredInitialEnergyRefillAfterIntro();
                 base.Update(gameTime);
                 return;
@@ -740,8 +736,6 @@ namespace Selvador
                 _wasBubbleDialogueActive = currentBubbleActive;
                 _wasDialogueActive = currentDialogueActive;
 
-                // V1 TriggerSystem update
-                _triggerSystem?.Update(gameTime);
                 TryBeginDeferredInitialEnergyRefillAfterIntro();
 
                 // Exit/Enter room triggers only on room change; not during recording playback

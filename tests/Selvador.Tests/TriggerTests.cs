@@ -51,6 +51,10 @@ public sealed class TriggerTests : IDisposable
         { "id": "demo", "actions": [ { "type": "start_demo", "roomId": 0, "x": 300, "y": 200, "value": "1" }, { "type": "set_flag", "entityId": "demo_done" } ] },
         { "id": "rec", "actions": [ { "type": "start_recording", "value": "1" } ] },
         { "id": "play", "actions": [ { "type": "play_recorded_video" }, { "type": "set_flag", "entityId": "played" } ] },
+        { "id": "timer", "enabled": false, "timerSeconds": 1, "events": [ { "triggerEvent": "on_timer_end" } ], "actions": [ { "type": "set_flag", "entityId": "timed" } ] },
+        { "id": "start_timer", "actions": [ { "type": "enable_trigger", "entityId": "timer" } ] },
+        { "id": "k_again", "events": [ { "triggerEvent": "on_key_press", "targetEntityId": "K" } ], "conditions": [ { "type": "flag", "entityId": "k_once" } ], "actions": [ { "type": "set_flag", "entityId": "k_twice" } ] },
+        { "id": "k", "events": [ { "triggerEvent": "on_key_press", "targetEntityId": "K" } ], "actions": [ { "type": "set_flag", "entityId": "k_once" } ] },
         { "id": "film", "actions": [ { "type": "instant_roll_down_film_strip" }, { "type": "roll_up_film_strip" }, { "type": "set_flag", "entityId": "rolled_up" } ] } ] }
     }
     """;
@@ -106,6 +110,23 @@ public sealed class TriggerTests : IDisposable
 
         Fire("off");
         Assert.False(Flags.IsSet("off"));
+    }
+
+    [Fact]
+    public void TimersAndKeyTriggersAdvanceOncePerFrame()
+    {
+        Fire("start_timer", 50);
+        Assert.False(Flags.IsSet("timed"));
+        GameStartTests.RunFrames(_game, 20);
+        Assert.True(Flags.IsSet("timed"));
+
+        var keys = (List<Microsoft.Xna.Framework.Input.Keys>)typeof(Microsoft.Xna.Framework.Input.Keyboard)
+            .GetField("_keys", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        keys.Add(Microsoft.Xna.Framework.Input.Keys.K);
+        GameStartTests.RunFrames(_game, 3);
+        keys.Remove(Microsoft.Xna.Framework.Input.Keys.K);
+        Assert.True(Flags.IsSet("k_once"));
+        Assert.False(Flags.IsSet("k_twice"));
     }
 
     [Fact]
