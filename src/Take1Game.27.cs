@@ -285,7 +285,22 @@ namespace Selvador
                 return true;
             }
 
-            public bool IsPlaybackActive => _game._roomRecordingSystem.IsPlaying;
+            /// <summary>
+            /// Polled by a trigger sequence that waits on its replay. Once the replay has ended, the
+            /// game switches back from the playback room and restores the state StartPlaybackOnce
+            /// saved, as the projector's replay does, before the sequence goes on.
+            /// </summary>
+            public bool IsPlaybackActive
+            {
+                get
+                {
+                    if (_game._roomRecordingSystem.IsPlaying)
+                        return true;
+                    _game.SwitchBackFromPlayback();
+                    _game._roomRecordingSystem.RestoreGameplayState(_game._world?.CurrentRoom, _game._player, _game._world, _game._movingPlatformManager, _game._inventory, _game._dialogue, _game._bubbleDialogue);
+                    return false;
+                }
+            }
 
             /// <summary>
             /// Pure pass-through; the optional defaults (zero position, zero duration, empty outro

@@ -212,7 +212,7 @@ public sealed class TriggerTests : IDisposable
     }
 
     [Fact]
-    public void RecordedRoomPlaysBackUnderTheOldMovieFilterThenGoesOn()
+    public void RecordedRoomPlaysBackUnderTheOldMovieFilterThenTheGameGoesOnWhereItWas()
     {
         RoomRecordingSystem recording = Get<RoomRecordingSystem>("_roomRecordingSystem");
         Fire("play");
@@ -225,6 +225,8 @@ public sealed class TriggerTests : IDisposable
         Assert.False(recording.IsRecording);
         Assert.True(recording.HasRecording);
 
+        Fire("act", 90);
+        var before = (World.CurrentRoomId, Player.Position);
         Flags.Set("played", false);
         Fire("play");
         Assert.True(recording.IsPlaying);
@@ -237,6 +239,8 @@ public sealed class TriggerTests : IDisposable
         GameStartTests.RunFrames(_game, 80);
         Assert.False(recording.IsPlaying);
         Assert.True(Flags.IsSet("played"));
+        Assert.Equal(before, (World.CurrentRoomId, Player.Position));
+        Assert.True(Get<InventoryModel>("_inventory").HasItem("key"));
     }
 
     [Fact]
