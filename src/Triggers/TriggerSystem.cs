@@ -1359,12 +1359,14 @@ public sealed class TriggerSystem
 
     private void TriggerDialogue(TriggerActionData action)
     {
-        if (string.IsNullOrWhiteSpace(action.DialogueId))
+        // The editor's 'Dialogue:' row keeps the dialogue in EntityId, its value row in DialogueId.
+        string dialogueId = string.IsNullOrWhiteSpace(action.DialogueId) ? action.EntityId : action.DialogueId;
+        if (string.IsNullOrWhiteSpace(dialogueId))
         {
             return;
         }
 
-        _bubbleDialogue?.TryStart(action.DialogueId);
+        _bubbleDialogue?.TryStart(dialogueId);
     }
 
     private void KillEntity(TriggerActionData action, TriggerContext ctx)

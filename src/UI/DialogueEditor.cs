@@ -430,7 +430,11 @@ namespace Selvador.UI
 
             if (layout.TextPaste.Contains(pos) && GetCurrentMessage() != null)
             {
-                GetCurrentMessage();
+                if (ClipboardHelper.TryGetText(out var clipboard))
+                {
+                    GetCurrentMessage()!.SetText(_editorLanguage, clipboard);
+                    _textCaretPosition = clipboard.Length;
+                }
                 return true;
             }
 

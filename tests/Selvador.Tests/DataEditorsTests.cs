@@ -21,15 +21,18 @@ public sealed class DataEditorsTests : IDisposable
 
     public void Dispose() => _data.Dispose();
 
-    // Shows the window, presses the centre of the named layout rectangle and returns the saved data.
-    private static GameData Press(string kindName, string editorField, string button)
+    private const string Clipboard = "HELLO THERE";
+
+    // Shows the window, puts Clipboard on the clipboard, presses the centre of each named layout
+    // rectangle in turn and returns the saved data.
+    private static GameData Press(string kindName, string editorField, params string[] buttons)
     {
         using var game = new Take1Game();
         typeof(Take1Game).GetMethod("SetEditorMode", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(game, new object[] { true });
         GameStartTests.RunFrames(game, 2);
+        Assert.True(Selvador.UI.ClipboardHelper.TrySetText(Clipboard));
         object editor = GameStartTests.Field<object>(game, editorField);
         object layout = editor.GetType().GetMethod("BuildLayout", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(editor, null)!;
-        var pos = ((Rectangle)layout.GetType().GetField(button)!.GetValue(layout)!).Center;
         var kindType = typeof(Take1Game).GetNestedType("EditorWindowKind", BindingFlags.NonPublic)!;
         var kind = Enum.Parse(kindType, kindName);
         foreach (string set in new[] { "_visibleWindows", "_windowZOrder" })
@@ -39,10 +42,14 @@ public sealed class DataEditorsTests : IDisposable
             windows.GetType().GetMethod("Add", new[] { kindType })!.Invoke(windows, new[] { kind });
         }
         var room = GameStartTests.Field<WorldManager>(game, "_world").CurrentRoom;
-        var mouse = new MouseState(pos.X, pos.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-        var consumed = typeof(Take1Game).GetMethod("TryHandleTopmostEditorWindowClick", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(game, new object[] { pos, room, default(KeyboardState), mouse, default(MouseState) });
-        Assert.True((bool)consumed!);
+        foreach (string button in buttons)
+        {
+            var pos = ((Rectangle)layout.GetType().GetField(button)!.GetValue(layout)!).Center;
+            var mouse = new MouseState(pos.X, pos.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+            var consumed = typeof(Take1Game).GetMethod("TryHandleTopmostEditorWindowClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(game, new object[] { pos, room, default(KeyboardState), mouse, default(MouseState) });
+            Assert.True((bool)consumed!);
+        }
         return GameDataLoader.LoadFromFile("Data/game.json");
     }
 
@@ -66,6 +73,13 @@ public sealed class DataEditorsTests : IDisposable
     public void DialogueSpeechAddIsSaved()
     {
         Assert.Equal(2, Press("DialogueEditor", "_dialogueEditor", "SpeechAdd").DialogueList.Count);
+    }
+
+    // Add selects the new message, whose text Paste sets.
+    [Fact]
+    public void DialoguePastePutsTheClipboardIntoTheMessage()
+    {
+        Assert.Equal(Clipboard, Press("DialogueEditor", "_dialogueEditor", "MessageAdd", "TextPaste").DialogueList[0].Speech[1].Text);
     }
 
     [Fact]

@@ -235,6 +235,24 @@ public sealed class PlayTests : IDisposable
         Assert.False(bubbles.IsActive);
     }
 
+    // The trigger editor's 'Dialogue:' row picks the dialogue into EntityId, not DialogueId.
+    [Fact]
+    public void DialogueChosenInTheTriggerEditorsDialogueRowStartsOnEntering()
+    {
+        var triggers = Get<Data.GameData>("_data").Triggers;
+        triggers.Triggers.Single(t => t.Id == "enter1").Actions[0].DialogueId = "";
+        var editor = Get<TriggerEditor>("_triggerEditor");
+        var lists = (TriggerEditor.TriggerEditorLists)Call("BuildTriggerEditorLists")!;
+        editor.SelectTriggerById(triggers, "enter1", lists);
+        object layout = typeof(TriggerEditor).GetMethod("BuildLayout", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(editor, null)!;
+        var next = ((Rectangle)layout.GetType().GetProperty("ActEntityNext")!.GetValue(layout)!).Center;
+        Assert.True(editor.HandleClick(next, true, triggers, lists, 0, false).DataChanged);
+
+        PlaceAt(0, 440);
+        Hold(new DemoInput { MoveRight = true }, 60);
+        Assert.Equal("welcome", Get<DialogueBubbles.BubbleDialogueSystem>("_bubbleDialogue").ActiveDialogueId);
+    }
+
     [Fact]
     public void SpikesKillRespawnCostsALifeAndTheLastDeathEndsTheGame()
     {
