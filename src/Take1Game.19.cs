@@ -414,12 +414,18 @@ public partial class Take1Game : Game
                 return;
             case TileContextMenuAction.Group:
                 GroupSelectedTiles(room);
+                _editorDirty = true;
+                SaveCurrentRoomMap(room);
+                _editorDirty = false;
                 return;
             case TileContextMenuAction.Ungroup:
                 if (_tileContextMenuTile != null)
                 {
                     UngroupTile(_tileContextMenuTile, room);
                 }
+                _editorDirty = true;
+                SaveCurrentRoomMap(room);
+                _editorDirty = false;
                 return;
             // For items the flag is set on the matching entry in _data.Entities, found by exact id
             // equality. If no entry matches, nothing is locked, but the room map is still saved.

@@ -122,6 +122,10 @@ namespace Selvador
                 FlipH = t.FlipH,
                 FlipV = t.FlipV,
                 Hue = t.Hue,
+                CropX = t.CropX,
+                CropY = t.CropY,
+                CropWidth = t.CropWidth,
+                CropHeight = t.CropHeight,
                 TintColor = t.TintColor?.ToColor(),
             };
             // Copies each color replacement channel by channel into new objects, so the tile never

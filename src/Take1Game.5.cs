@@ -621,7 +621,7 @@ namespace Selvador
                 return true;
             }
 
-            // Only check QuickPalette and TileInfo if in Entities mode
+            // Only check QuickPalette and TileInfo if in Room mode
             if (_editorMode == EditorPlacementMode.Room)
             {
                 if (GetQuickPaletteRect().Contains(pos))

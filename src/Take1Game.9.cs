@@ -626,7 +626,7 @@ namespace Selvador
                     }
                 }
 
-                if (kind == EditorWindowKind.TileInfo && _visibleWindows.Contains(kind))
+                if (kind == EditorWindowKind.TileInfo && _editorMode == EditorPlacementMode.Room)
                 {
                     var panel = GetTileInfoPanelRect();
                     var panelHeaderRect = new Rectangle(panel.X, panel.Y, panel.Width, 20);

@@ -61,7 +61,7 @@ namespace Selvador
 
             MouseState mouseState = _effectiveMouseState;
             // The preview appears only while the mouse maps to a world position inside the current
-            // room, the editor is in Entities mode and a placement drag is under way. Because of
+            // room, the editor is in Room mode and a placement drag is under way. Because of
             // short-circuiting, currentPosition is used only when both lookups have succeeded.
             if (TryGetMouseWorldPosition(mouseState, room, out Vector2 worldPos) &&
                 TryGetPositionInRoom(room, worldPos, out Vector2 currentPosition) &&
@@ -418,7 +418,7 @@ namespace Selvador
                     return true;
                 }
             }
-            // These panels are drawn only in Entities mode, so in other modes their rectangles are
+            // These panels are drawn only in Room mode, so in other modes their rectangles are
             // not treated as UI.
             if (_editorMode == EditorPlacementMode.Room)
             {

@@ -1,12 +1,14 @@
 /*
  * Editor panels on the real game, started in a temporary copy of Data/ with a second room:
- * general settings fields, the quick palette's default place, groups saved with the room and
- * read back, a room exported through the file browser and imported into another room, and the
+ * general settings fields, the quick palette's default place, groups made and undone from the
+ * context menu saved with the room and read back, the tile info panel dragged by its header and
+ * its place saved, a room exported through the file browser and imported into another room, and the
  * context menu of a tile outside room 0 listing the triggers aimed at that tile.
  */
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Selvador.Data;
 using Selvador.UI;
 using Selvador.World;
@@ -55,6 +57,9 @@ public sealed class EditorPanelsTests : IDisposable
     private void Set(string name, object? value)
         => typeof(Take1Game).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(_game, value);
 
+    private void ContextMenu(string action, Room room)
+        => Call("ApplyTileContextMenuAction", Enum.Parse(typeof(Take1Game).GetNestedType("TileContextMenuAction", BindingFlags.NonPublic)!, action), room, new MouseState());
+
     private GameData Data => GameStartTests.Field<GameData>(_game, "_data");
 
     private Room RoomById(int id) => GameStartTests.Field<WorldManager>(_game, "_world").Rooms.First(r => r.Id == id);
@@ -84,20 +89,36 @@ public sealed class EditorPanelsTests : IDisposable
     }
 
     [Fact]
-    public void GroupIsSavedWithTheRoomAndReadBack()
+    public void GroupAndUngroupFromTheContextMenuAreSavedWithTheRoom()
     {
         var room = RoomById(0);
         var selected = GameStartTests.Field<HashSet<TileInstance>>(_game, "_selectedTiles");
         foreach (var tile in room.Map.Tiles.Where(t => t.Layer == 2).Take(2))
             selected.Add(tile);
-        Call("GroupSelectedTiles", room);
-        Call("SaveCurrentRoomMap", room, true);
+        ContextMenu("Group", room);
 
         var groups = (System.Collections.IDictionary)GameStartTests.Field<object>(_game, "_tileGroups");
         groups.Clear();
         Call("LoadGroupsForRoom", room, Saved().RoomMaps.First(m => m.RoomId == 0));
         Assert.True(groups.Contains(0));
-        Assert.NotNull(Saved().RoomMaps.First(m => m.RoomId == 0).GroupsRaw);
+
+        Set("_tileContextMenuTile", selected.First());
+        ContextMenu("Ungroup", room);
+        Assert.Null(Saved().RoomMaps.First(m => m.RoomId == 0).GroupsRaw);
+    }
+
+    [Fact]
+    public void TileInfoPanelIsDraggedByItsHeaderAndItsPlaceIsSaved()
+    {
+        var start = ((Rectangle)Call("GetTileInfoPanelRect")!).Location;
+        var press = new MouseState(start.X + 10, start.Y + 5, 0, ButtonState.Pressed, default, default, default, default);
+        var moved = new MouseState(start.X - 190, start.Y + 105, 0, ButtonState.Pressed, default, default, default, default);
+        Call("UpdateEditorWindowDrag", press.Position, press, new MouseState());
+        Call("UpdateEditorWindowDrag", moved.Position, moved, press);
+        Call("SaveEditorDataIfChanged");
+
+        Assert.Equal(start + new Point(-200, 100), ((Rectangle)Call("GetTileInfoPanelRect")!).Location);
+        Assert.Equal(start.X - 200, JsonNode.Parse(File.ReadAllText("Data/editor.json"))!["tileInfoPanelX"]!.GetValue<int>());
     }
 
     [Fact]

@@ -142,6 +142,18 @@ namespace Selvador.Tests
             Assert.True(tile.Locked);
             Assert.Matches("\"locked\": ?true", SavedGame);
         }
+
+        [Fact]
+        public void CtrlZOfALaterChangeKeepsTheCropOfATile()
+        {
+            var tile = PlaceRectAtViewCentre();
+            tile.CropWidth = 15;
+            Call("SaveCurrentRoomMap", CurrentRoom, true);
+            Set("_tileContextMenuTile", tile);
+            Call("ApplyTileContextMenuAction", EnumArg("ApplyTileContextMenuAction", 0, "Lock"), CurrentRoom, new MouseState());
+            Call("TryHandleMapEditorUndoRedoHotkeys", CurrentRoom, new KeyboardState(Keys.LeftControl, Keys.Z));
+            Assert.Contains(CurrentRoom.Map.Tiles, t => t.CropWidth == 15 && !t.Locked);
+        }
     }
 
     public sealed class MapEditorUndoHistoryTests : IDisposable
