@@ -888,15 +888,13 @@ public partial class Take1Game : Game
                 _flagsWindowBounds = new Rectangle(_editorBackBufferWidth - 808, 72, 800, 600);
             }
 
-            {
-                // Then the saved editor values override each part separately: a negative stored X
-                // or Y, or a non-positive width or height, keeps the current value.
-                _flagsWindowBounds = new Rectangle(
-                    _editorData.FlagsWindowX >= 0 ? _editorData.FlagsWindowX : _flagsWindowBounds.X,
-                    _editorData.FlagsWindowY >= 0 ? _editorData.FlagsWindowY : _flagsWindowBounds.Y,
-                    _editorData.FlagsWindowWidth > 0 ? _editorData.FlagsWindowWidth : _flagsWindowBounds.Width,
-                    _editorData.FlagsWindowHeight > 0 ? _editorData.FlagsWindowHeight : _flagsWindowBounds.Height);
-            }
+            // Then the saved editor values override each part separately: a negative stored X or Y,
+            // or a non-positive width or height, keeps the current value.
+            _flagsWindowBounds = new Rectangle(
+                _editorData.FlagsWindowX >= 0 ? _editorData.FlagsWindowX : _flagsWindowBounds.X,
+                _editorData.FlagsWindowY >= 0 ? _editorData.FlagsWindowY : _flagsWindowBounds.Y,
+                _editorData.FlagsWindowWidth > 0 ? _editorData.FlagsWindowWidth : _flagsWindowBounds.Width,
+                _editorData.FlagsWindowHeight > 0 ? _editorData.FlagsWindowHeight : _flagsWindowBounds.Height);
 
             // Focused flags are rebuilt from editor data each time the editor opens, which drops
             // any flag not stored there.
