@@ -265,6 +265,8 @@ public sealed class SoundManager
             return;
         }
 
+        _pendingCrossfadeFile = null;
+
         if (!_musicFadeActive || _musicFadeMode != MusicFadeMode.FadeOut)
         {
             _musicFadeActive = true;
@@ -408,7 +410,13 @@ public sealed class SoundManager
 
             _musicFadeRemaining -= Math.Max(0f, dt);
             var t = duration <= 0f ? 1f : Math.Clamp(1f - (_musicFadeRemaining / duration), 0f, 1f);
-            MediaPlayer.Volume = MathHelper.Lerp(_musicFadeStartVolume, _musicFadeTargetVolume, t);
+            var fadeVolume = MathHelper.Lerp(_musicFadeStartVolume, _musicFadeTargetVolume, t);
+            if (_pauseMuffleActive)
+            {
+                _preMuffleMusicVolume = fadeVolume;
+                fadeVolume = Math.Max(0f, fadeVolume * 0.4f);
+            }
+            MediaPlayer.Volume = fadeVolume;
 
             if (_musicFadeRemaining <= 0f)
             {
@@ -556,7 +564,7 @@ public sealed class SoundManager
 
         _sounds.Clear();
 
-        StopMusic(null, true);
+        StopMusic(null, false);
 
         foreach (var song in _music.Values)
         {
