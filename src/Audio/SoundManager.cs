@@ -31,8 +31,8 @@ namespace Selvador.Audio
         }
 
         /// <summary>
-        /// Update uses this as the interpolation length for every fade-out, including cross-fades
-        /// whose remaining time comes from CrossFadeTo.
+        /// Length of a fade-out started by StopMusic; cross-fades use the duration passed to
+        /// CrossFadeTo.
         /// </summary>
         private const float MusicFadeOutDurationSeconds = 1.0f;
         private const float MusicFadeInDurationSeconds = 0.3f;
@@ -66,6 +66,8 @@ namespace Selvador.Audio
         /// zero.
         /// </summary>
         private float _musicFadeRemaining = 0f;
+        /// <summary>Full length of the current fade, used by Update to interpolate.</summary>
+        private float _musicFadeTotalSeconds = 0f;
         private float _musicFadeStartVolume = 1f;
         private float _musicFadeTargetVolume = 0f;
         private MusicFadeMode _musicFadeMode = MusicFadeMode.None;
@@ -224,6 +226,7 @@ namespace Selvador.Audio
             _musicFadeActive = true;
             _musicFadeMode = MusicFadeMode.FadeIn;
             _musicFadeRemaining = MusicFadeInDurationSeconds;
+            _musicFadeTotalSeconds = _musicFadeRemaining;
             _musicFadeStartVolume = 0f;
             _musicFadeTargetVolume = targetVolume;
             // Starting at zero keeps the first frames silent until Update raises the level; the
@@ -279,6 +282,7 @@ namespace Selvador.Audio
                 // The 0.01 second floor makes a zero or negative duration still finish on the next
                 // Update.
                 _musicFadeRemaining = Math.Max(0.01f, crossfadeDurationSeconds);
+                _musicFadeTotalSeconds = _musicFadeRemaining;
                 _musicFadeStartVolume = MediaPlayer.Volume;
                 _musicFadeTargetVolume = 0f;
                 _musicVolumeRequested = 0f;
@@ -309,13 +313,15 @@ namespace Selvador.Audio
                 return;
             }
 
-            // A fade-out that is already running keeps its timing, and any pending cross-fade
-            // track stays set, so it still starts when this fade-out ends.
+            // A fade-out that is already running keeps its timing, and a pending cross-fade track
+            // is dropped, so nothing starts when this fade-out ends.
+            _pendingCrossfadeFile = null;
             if (!_musicFadeActive || _musicFadeMode != MusicFadeMode.FadeOut)
             {
                 _musicFadeActive = true;
                 _musicFadeMode = MusicFadeMode.FadeOut;
                 _musicFadeRemaining = MusicFadeOutDurationSeconds;
+                _musicFadeTotalSeconds = _musicFadeRemaining;
                 _musicFadeStartVolume = MediaPlayer.Volume;
                 _musicFadeTargetVolume = 0f;
                 _musicVolumeRequested = 0f;
@@ -489,15 +495,13 @@ namespace Selvador.Audio
 
             if (_musicFadeActive)
             {
-                float totalFadeSeconds = _musicFadeMode == MusicFadeMode.FadeIn
-                    ? MusicFadeInDurationSeconds
-                    : MusicFadeOutDurationSeconds;
+                float totalFadeSeconds = _musicFadeTotalSeconds;
                 _musicFadeRemaining -= Math.Max(0f, dt);
                 // t is the fraction of the fade that has elapsed. In a fade-in of 0.3 s total, a
                 // dt of 0.1 leaves 0.2, so t is about 0.33 and the volume sits a third of the way
                 // from start to target.
                 float t = totalFadeSeconds <= 0f ? 1f : Math.Clamp(1f - (_musicFadeRemaining / totalFadeSeconds), 0f, 1f);
-                MediaPlayer.Volume = MathHelper.Lerp(_musicFadeStartVolume, _musicFadeTargetVolume, t);
+                MediaPlayer.Volume = MediaVolumeForPauseState(MathHelper.Lerp(_musicFadeStartVolume, _musicFadeTargetVolume, t));
 
                 if (_musicFadeRemaining <= 0f)
                 {
