@@ -146,6 +146,10 @@ public sealed class MovingPlatformManager : IPlatformCollisionProvider
         {
             _playerGroundedPlatform = null;
         }
+        if (_crossRoomRidingPlatform == entity)
+        {
+            _crossRoomRidingPlatform = null;
+        }
     }
 
     public void Clear()
@@ -153,6 +157,7 @@ public sealed class MovingPlatformManager : IPlatformCollisionProvider
         _platforms.Clear();
         _pathControllers.Clear();
         _playerGroundedPlatform = null;
+        _crossRoomRidingPlatform = null;
     }
 
     /// <summary>
