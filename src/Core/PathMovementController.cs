@@ -265,6 +265,7 @@ public sealed class PathMovementController
             _targetCheckpointId = null;
             _targetSegmentIndex = -1;
             _state = PathMovementState.Idle;
+            _started = false;
             return;
         }
 
