@@ -36,6 +36,8 @@ public sealed class RoomRecordingSystem
     private bool _isShowingPlaybackDialogue;
     private bool _playerVisibleDuringPlayback;
     private bool _playbackStateInitialized;
+    private string _activeRecordedDialogueText;
+    private string _activeRecordedBubbleText;
     private readonly Dictionary<string, ItemEntity> _knownItems = new(StringComparer.Ordinal);
     private readonly Dictionary<string, bool> _savedTargetRoomEntityVisibility = new(StringComparer.Ordinal);
     private readonly List<(AnimatedEntity entity, int originalRoomId)> _entitiesTransferredForPlayback = new();
@@ -494,6 +496,10 @@ public sealed class RoomRecordingSystem
             if (dialogue != null)
             {
                 snapshot.DialogueState = dialogue.GetStateSnapshot(lang);
+                if (!dialogue.IsActive || dialogue.CurrentLine == null)
+                {
+                    _activeRecordedDialogueText = null;
+                }
 
                 // Record dialogue start for playback - capture COMPLETE dialogue info
                 if (dialogue.IsActive && dialogue.CurrentLine != null)
@@ -502,11 +508,12 @@ public sealed class RoomRecordingSystem
                     
                     if (!string.IsNullOrEmpty(dialogueText))
                     {
-                        // Check if this exact dialogue is already in the list for this timestamp
+                        // Check if this exact dialogue is still the one recorded on earlier snapshots
                         var existing = _playbackDialogues.LastOrDefault(d => !d.IsBubbleDialogue);
                         bool alreadyRecorded = existing != null && 
                                              existing.Text == dialogueText && 
-                                             Math.Abs(existing.Timestamp - timestamp) < 0.5f;
+                                             _activeRecordedDialogueText == dialogueText;
+                        _activeRecordedDialogueText = dialogueText;
                         
                         if (!alreadyRecorded)
                         {
@@ -529,6 +536,10 @@ public sealed class RoomRecordingSystem
             if (bubbleDialogue != null)
             {
                 snapshot.BubbleDialogueState = bubbleDialogue.GetStateSnapshot(lang);
+                if (!bubbleDialogue.IsActive || bubbleDialogue.CurrentLine == null)
+                {
+                    _activeRecordedBubbleText = null;
+                }
 
                 // Record bubble dialogue start for playback
                 if (bubbleDialogue.IsActive && bubbleDialogue.CurrentLine != null)
@@ -539,7 +550,8 @@ public sealed class RoomRecordingSystem
                         var existing = _playbackDialogues.LastOrDefault(d => d.IsBubbleDialogue);
                         bool alreadyRecorded = existing != null && 
                                              existing.Text == bubbleDialogueText && 
-                                             Math.Abs(existing.Timestamp - timestamp) < 0.5f;
+                                             _activeRecordedBubbleText == bubbleDialogueText;
+                        _activeRecordedBubbleText = bubbleDialogueText;
                         
                         if (!alreadyRecorded)
                         {
@@ -972,6 +984,7 @@ public sealed class RoomRecordingSystem
 
     public void ClearRecording()
     {
+        StopPlayback();
         _snapshots.Clear();
         _playbackDialogues.Clear();
         _knownItems.Clear();
