@@ -43,6 +43,9 @@ public class DialogueSetDataConverter : JsonConverter<DialogueSetData>
                                 .Deserialize<List<DialogueLineData>>(ref reader, options)
                                 ?? new List<DialogueLineData>();
                         break;
+                    default:
+                        reader.Skip();
+                        break;
                 }
             }
         }
