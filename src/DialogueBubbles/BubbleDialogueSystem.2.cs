@@ -150,7 +150,7 @@ namespace Selvador.DialogueBubbles
 
             if (snapshot.IsActive && !string.IsNullOrEmpty(snapshot.ActiveDialogueId))
             {
-                if (_dialogues.TryGetValue(snapshot.ActiveDialogueId, out var set))
+                if (_dialogues.TryGetValue(snapshot.ActiveDialogueId, out var set) && set.Speech.Count > 0)
                 {
                     _activeSet = set;
                     _index = Math.Clamp(snapshot.CurrentLineIndex, 0, set.Speech.Count - 1);
