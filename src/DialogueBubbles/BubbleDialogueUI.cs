@@ -1262,7 +1262,7 @@ namespace Selvador.DialogueBubbles
         /// <summary>
         /// Chooses the sprite flips for each orientation. The unflipped tile serves South and
         /// SouthEast, and SouthWest mirrors it horizontally. North orientations flip it vertically:
-        /// NorthEast also mirrors it, and straight North mirrors it only when the speaker is left
+        /// NorthWest also mirrors it, and straight North mirrors it only when the speaker is left
         /// of the bubble centre.
         /// </summary>
         private static SpriteEffects CalloutSpriteEffects(BubbleCalloutOrientation callout, Vector2 emitter, Rectangle bubble)
@@ -1280,9 +1280,9 @@ namespace Selvador.DialogueBubbles
                     return flip;
                 }
                 case BubbleCalloutOrientation.NorthEast:
-                    return SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
-                case BubbleCalloutOrientation.NorthWest:
                     return SpriteEffects.FlipVertically;
+                case BubbleCalloutOrientation.NorthWest:
+                    return SpriteEffects.FlipVertically | SpriteEffects.FlipHorizontally;
                 case BubbleCalloutOrientation.South:
                     return SpriteEffects.None;
                 case BubbleCalloutOrientation.SouthEast:
@@ -1672,7 +1672,7 @@ namespace Selvador.DialogueBubbles
             /// </summary>
             public static BubbleLayout Compute(DialogueLineData line, BubbleStyle style, Vector2? emitter, IBubbleTextRenderer textRenderer, Rectangle gameplayRect, string? resolvedText = null)
             {
-                string text = string.IsNullOrEmpty(resolvedText) ? line.Text ?? string.Empty : resolvedText;
+                string text = resolvedText ?? line.Text ?? string.Empty;
                 int screenW = gameplayRect.Width;
                 int screenH = gameplayRect.Height;
 
