@@ -234,10 +234,10 @@ private void HandleRoomEditor(
             // nothing from the old room stays selected.
             if (leftClick && ctrlDown && _world != null)
             {
-                if (TryGetRoomAtWorldPosition(mouseWorldPosition, out var clickedId, out var clickedPosInRoom) && clickedId != room.Id && _world.TryGetRoom(clickedId, out var targetRoom))
+                if (TryGetRoomAtWorldPosition(mouseWorldPosition, out var clickedId, out var clickedPosInRoom) && clickedId != room.Id)
                 {
                     EnsureRoomExists(clickedId, room.PixelWidth, room.PixelHeight, addToData: false);
-                    if (_world.TryGetRoom(clickedId, out targetRoom))
+                    if (_world.TryGetRoom(clickedId, out var targetRoom))
                     {
                         // The clicked room position goes through the same editor-to-room mapping
                         // used for hit tests in the current room.
