@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.Xna.Framework;
@@ -64,6 +65,9 @@ public sealed class AnimatedEntity : Entity
     private Vector2 _basePosition;
     private Vector2 _movementOffset;
     private Vector2 _previousPosition;
+    private Vector2 _movementFrameStartOffset;
+    private int _travelStartRoomId;
+    private Vector2 _travelStartLocal;
     private PathMovementController? _pathMovementController;
     private readonly float _pathRoomWidth;
     private readonly float _pathRoomHeight;
@@ -171,7 +175,8 @@ public sealed class AnimatedEntity : Entity
     {
         var originalPos = new Vector2(Data.X, Data.Y);
         SetBasePosition(originalPos);
-        SetActiveMovement(string.Empty);
+        _activeMovementId = string.Empty;
+        ResetMovementState();
     }
 
     public AnimatedEntityStateSnapshot GetStateSnapshot()
@@ -225,6 +230,8 @@ public sealed class AnimatedEntity : Entity
         _movementFrameIndex = snapshot.MovementFrameIndex;
         _movementElapsedMs = snapshot.MovementElapsedMs;
         _movementLoopsCompleted = snapshot.MovementLoopsCompleted;
+        _pathMovementController = null;
+        _pathMovementSignature = string.Empty;
     }
 
     public override void Update(float dt)
@@ -527,7 +534,9 @@ public sealed class AnimatedEntity : Entity
                 for (int tx = 0; tx < tileH; tx++)
                 {
                     var tileOffset = new Vector2(sprite.X + tx * cellW, sprite.Y + ty * cellH);
-                    var localOrigin = new Vector2(definition.Width / 2f, definition.Height / 2f);
+                    var localOrigin = new Vector2(
+                        definition.Width / 2f * ((float)cellW / definition.Width),
+                        definition.Height / 2f * ((float)cellH / definition.Height));
                     var rawTopLeft = basePos + tileOffset - localOrigin;
                     var topLeft = new Vector2((float)(int)rawTopLeft.X, (float)(int)rawTopLeft.Y);
                     result.Add(new Rectangle((int)topLeft.X, (int)topLeft.Y, cellW, cellH));
@@ -682,6 +691,9 @@ public sealed class AnimatedEntity : Entity
             return;
         }
 
+        if (movement.Loop > 0 && _movementLoopsCompleted >= movement.Loop)
+            return;
+
         var time = GetVariable(frame, "time", 0f);
 
         if (time <= 0f)
@@ -692,6 +704,8 @@ public sealed class AnimatedEntity : Entity
             return;
         }
 
+        if (_movementElapsedMs <= 0f)
+            _movementFrameStartOffset = _movementOffset;
         _movementElapsedMs += elapsedMs;
         var t = Math.Clamp(_movementElapsedMs / time, 0f, 1f);
         ApplyMovementFrameInterpolated(frame, t);
@@ -798,8 +812,8 @@ public sealed class AnimatedEntity : Entity
                 }
             case 1:
                 {
-                    var startX = GetVariable(frame, "startX", _movementOffset.X);
-                    var startY = GetVariable(frame, "startY", _movementOffset.Y);
+                    var startX = GetVariable(frame, "startX", _movementFrameStartOffset.X);
+                    var startY = GetVariable(frame, "startY", _movementFrameStartOffset.Y);
                     var dx = GetVariable(frame, "dx", 0f);
                     var dy = GetVariable(frame, "dy", 0f);
                     _movementOffset = new Vector2(
@@ -818,7 +832,7 @@ public sealed class AnimatedEntity : Entity
                 return number;
 
             if (value.ValueKind == JsonValueKind.String &&
-                float.TryParse(value.GetString(), out var parsed))
+                float.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
             {
                 return parsed;
             }
@@ -923,10 +937,16 @@ public sealed class AnimatedEntity : Entity
         if (movement.Loop > 0 && _movementLoopsCompleted >= movement.Loop)
             return;
 
+        if (_movementElapsedMs <= 0f)
+        {
+            _travelStartRoomId = Data.RoomId;
+            _travelStartLocal = new Vector2(Data.X, Data.Y);
+        }
+
         // Get travel parameters
-        var fromRoom = (int)GetVariable(frame, "fromRoom", Data.RoomId);
-        var fromX = GetVariable(frame, "fromX", Data.X);
-        var fromY = GetVariable(frame, "fromY", Data.Y);
+        var fromRoom = (int)GetVariable(frame, "fromRoom", _travelStartRoomId);
+        var fromX = GetVariable(frame, "fromX", _travelStartLocal.X);
+        var fromY = GetVariable(frame, "fromY", _travelStartLocal.Y);
         var toRoom = (int)GetVariable(frame, "toRoom", fromRoom);
         var toX = GetVariable(frame, "toX", fromX);
         var toY = GetVariable(frame, "toY", fromY);
