@@ -740,6 +740,15 @@ public partial class Take1Game : Game
                 RemoveGroupFromLookup(nested);
             }
 
+            // 每个tile指向直接包含它的组（与DeserializeGroup一致）
+            AddGroupToLookup(parentGroup);
+
+            // 从原来的位置移除父组
+            if (parentGroup.Parent != null)
+                parentGroup.Parent.NestedGroups.Remove(parentGroup);
+            else
+                _tileGroups[room.Id][layerGroup].Remove(parentGroup);
+
             parentGroup.Parent = group;
             group.NestedGroups.Add(parentGroup);
         }
