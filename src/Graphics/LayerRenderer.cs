@@ -29,7 +29,9 @@ public sealed class LayerRenderer : IDisposable
                 height,
                 false,
                 SurfaceFormat.Color,
-                DepthFormat.None
+                DepthFormat.None,
+                0,
+                RenderTargetUsage.PreserveContents
             );
         }
     }
