@@ -11,6 +11,9 @@ public sealed partial class LightingRenderer
     private readonly Texture2D? _tileset;
     private readonly Dictionary<string, SpriteDefinition>? _spriteLookup;
     private readonly GraphicsDevice _graphicsDevice;
+    private BlendState? _darkenBlend;
+    private BlendState? _lightenBlend;
+    private BlendState? _bloomBlend;
 
     public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2D? tileset = null, Dictionary<string, SpriteDefinition>? spriteLookup = null)
     {
@@ -35,7 +38,7 @@ public sealed partial class LightingRenderer
         _graphicsDevice.Clear(Color.White);
 
         // Stage 1: Render darkening tiles (shadows) by multiplying the destination with the source color
-        var darkenBlend = new BlendState
+        var darkenBlend = _darkenBlend ??= new BlendState
         {
             ColorSourceBlend = Blend.Zero,
             ColorDestinationBlend = Blend.SourceColor,
@@ -60,7 +63,7 @@ public sealed partial class LightingRenderer
         spriteBatch.End();
 
 		// Stage 2: Render lightening tiles (glow) using additive blending
-		var lightenBlend = new BlendState
+		var lightenBlend = _lightenBlend ??= new BlendState
 		{
 			ColorSourceBlend = Blend.SourceAlpha,
 			ColorDestinationBlend = Blend.One, // Additive
@@ -103,7 +106,7 @@ public sealed partial class LightingRenderer
             {
                 SetBloomEffectMatrix(bloomEffect);
 
-                spriteBatch.Begin(SpriteSortMode.Deferred, new BlendState
+                spriteBatch.Begin(SpriteSortMode.Immediate, _bloomBlend ??= new BlendState
                 {
                     ColorSourceBlend = Blend.SourceAlpha,
                     ColorDestinationBlend = Blend.One,
@@ -160,7 +163,7 @@ public sealed partial class LightingRenderer
 
         SetBloomEffectMatrix(bloomEffect);
 
-        spriteBatch.Begin(SpriteSortMode.Immediate, new BlendState
+        spriteBatch.Begin(SpriteSortMode.Immediate, _bloomBlend ??= new BlendState
         {
             ColorSourceBlend = Blend.SourceAlpha,
             ColorDestinationBlend = Blend.One,
@@ -320,7 +323,7 @@ public sealed partial class LightingRenderer
             
             // For darkening: higher brightness = less darkening, lower brightness = more darkening
             // When brightness=0 (black), alpha=1 should fully darken; when brightness=1 (white), alpha=1 should have minimal effect
-            float darkeningFactor = brightness * alphaNorm;
+            float darkeningFactor = brightness;
             
             // Preserve hue by using the brightest channel as reference
             float maxChannel = Math.Max(Math.Max(color.R, color.G), color.B);
@@ -331,16 +334,16 @@ public sealed partial class LightingRenderer
                 float bRatio = color.B / maxChannel;
                 
                 // Apply darkening by reducing intensity while preserving hue ratios
-                float r = rRatio * darkeningFactor;
-                float g = gRatio * darkeningFactor;
-                float b = bRatio * darkeningFactor;
+                float r = MathHelper.Lerp(1f, rRatio * darkeningFactor, alphaNorm);
+                float g = MathHelper.Lerp(1f, gRatio * darkeningFactor, alphaNorm);
+                float b = MathHelper.Lerp(1f, bRatio * darkeningFactor, alphaNorm);
                 
                 color = new Color(r, g, b, 1f);
             }
             else
             {
-                // Black input = full darkening (shadow)
-                color = new Color(0f, 0f, 0f, 1f);
+                // Black input = darkening scaled by alpha (shadow)
+                color = new Color(1f - alphaNorm, 1f - alphaNorm, 1f - alphaNorm, 1f);
             }
         }
         else if (tile.LightingMode == LightingMode.Lighten)
@@ -604,6 +607,15 @@ public sealed partial class LightingRenderer
             }
 
             int rowX = cx - (int)(dx / 2f);
+            if (Math.Abs(rotation) >= 0.001f)
+            {
+                var pivot = new Vector2(rect.X + rect.Width / 2f, rect.Y + rect.Height / 2f);
+                var offset = new Vector2(rowX + (int)dx / 2f - pivot.X, y + 0.5f - pivot.Y);
+                var rowCenter = pivot + Vector2.Transform(offset, Matrix.CreateRotationZ(rotation));
+                spriteBatch.Draw(_pixel!, rowCenter, null, color, rotation, new Vector2(0.5f, 0.5f), new Vector2((int)dx, 1f), SpriteEffects.None, 0f);
+                continue;
+            }
+
             var rowRect = new Rectangle(rowX, y, (int)dx, 1);
             spriteBatch.Draw(_pixel!, rowRect, color);
         }
@@ -824,5 +836,8 @@ public sealed partial class LightingRenderer
 
     public void Dispose()
     {
+        _darkenBlend?.Dispose();
+        _lightenBlend?.Dispose();
+        _bloomBlend?.Dispose();
     }
 }
