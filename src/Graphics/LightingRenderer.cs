@@ -30,6 +30,9 @@ namespace Selvador.Graphics
         /// <summary>
         /// Optional; sprite lighting tiles are skipped when this or the lookup is null.
         /// </summary>
+        private BlendState _multiplyBlend;
+        private BlendState _additiveBlend;
+        private BlendState _bloomBlend;
         private readonly Texture2D _tileset;
         /// <summary>
         /// Keyed by tile.SpriteName; a tile whose name has no entry draws nothing.
@@ -72,7 +75,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             // Destination stays white where no darken shapes are drawn
             spriteBatch.Begin(
                 sortMode: SpriteSortMode.Deferred,
-                blendState: new BlendState
+                blendState: _multiplyBlend ??= new BlendState
                 {
                     ColorSourceBlend = Blend.Zero,
                     ColorDestinationBlend = Blend.SourceColor,   // Multiply dest by shape color
@@ -98,7 +101,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             // Pass 2: Add lighten shapes on top of the darkened layer
             spriteBatch.Begin(
                 sortMode: SpriteSortMode.Deferred,
-                blendState: new BlendState
+                blendState: _additiveBlend ??= new BlendState
                 {
                     ColorSourceBlend = Blend.SourceAlpha,
                     ColorDestinationBlend = Blend.One,         // Keep existing dest
@@ -145,8 +148,8 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                     // targetLayer.
                     SetBloomEffectMatrix(bloomEffect);
                     spriteBatch.Begin(
-                        sortMode: SpriteSortMode.Deferred,
-                        blendState: new BlendState
+                        sortMode: SpriteSortMode.Immediate,
+                        blendState: _bloomBlend ??= new BlendState
                         {
                             ColorSourceBlend = Blend.SourceAlpha,
                             ColorDestinationBlend = Blend.One,
@@ -209,7 +212,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             // affects only the draws that follow it.
             spriteBatch.Begin(
                 sortMode: SpriteSortMode.Immediate,
-                blendState: new BlendState
+                blendState: _bloomBlend ??= new BlendState
                 {
                     ColorSourceBlend = Blend.SourceAlpha,
                     ColorDestinationBlend = Blend.One,
@@ -372,7 +375,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             }
 
             // Starts from the tile colour; both modes below replace it with an opaque colour whose
-            // strength is average brightness times alpha.
+            // effect grows with alpha.
             Color drawColor = tile.FillColor;
 
             // Modify color based on lighting mode and intensity.
@@ -381,26 +384,25 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                 // Example (128, 64, 0, 255): lum = 192/765 ≈ 0.251 and strength ≈ 0.251; dividing
                 // by the largest channel gives hue (1, 0.5, 0), so the multiply colour is about
                 // (0.251, 0.125, 0). A brighter fill multiplies by more and darkens less, and
-                // white leaves the layer unchanged.
+                // white leaves the layer unchanged; a lower alpha moves the colour towards white.
                 float lum = (drawColor.R + drawColor.G + drawColor.B) / 765f;
                 float a = drawColor.A / 255f;
-                float strength = lum * a;
                 float maxComp = Math.Max(Math.Max(drawColor.R, drawColor.G), drawColor.B);
-                // A pure black fill has no channel to normalise by, so it becomes opaque black and
-                // fully darkens the area.
+                // A pure black fill has no channel to normalise by, so it darkens the area by its
+                // alpha alone.
                 if (maxComp > 0)
                 {
                     float rr = drawColor.R / maxComp;
                     float gg = drawColor.G / maxComp;
                     float bb = drawColor.B / maxComp;
-                    float r = rr * strength;
-                    float g = gg * strength;
-                    float b = bb * strength;
+                    float r = 1f - a + rr * lum * a;
+                    float g = 1f - a + gg * lum * a;
+                    float b = 1f - a + bb * lum * a;
                     drawColor = new Color(r, g, b, 1f);
                 }
                 else
                 {
-                    drawColor = new Color(0f, 0f, 0f, 1f);
+                    drawColor = new Color(1f - a, 1f - a, 1f - a, 1f);
                 }
             }
             else if (tile.LightingMode == LightingMode.Lighten)
@@ -741,10 +743,10 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             }
 
             // With rotation
-            Vector2 origin = new Vector2(rect.Width / 2f, rect.Height / 2f);
+            Vector2 origin = new Vector2(0.5f, 0.5f);
             // On the rotated path the position is the rectangle centre and the scale is the
             // rectangle size.
-            Vector2 position = new Vector2(rect.X + origin.X, rect.Y + origin.Y);
+            Vector2 position = new Vector2(rect.X + rect.Width / 2f, rect.Y + rect.Height / 2f);
             Vector2 scale = new Vector2(rect.Width, rect.Height);
 
             spriteBatch.Draw(
@@ -770,6 +772,9 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
             int centerY = rect.Y + rect.Height / 2;
             float radiusX = rect.Width / 2f;
             float radiusY = rect.Height / 2f;
+            float cos = MathF.Cos(rotation);
+            float sin = MathF.Sin(rotation);
+            Vector2 ellipseCenter = new Vector2(rect.X + rect.Width / 2f, rect.Y + rect.Height / 2f);
 
             for (int y = rect.Top; y < rect.Bottom; y++)
             {
@@ -785,7 +790,17 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                 {
                     int x = centerX - dx / 2;
                     var lineRect = new Rectangle(x, y, dx, 1);
-                    spriteBatch.Draw(_pixel, lineRect, color);
+                    if (Math.Abs(rotation) < 0.001f)
+                    {
+                        spriteBatch.Draw(_pixel, lineRect, color);
+                    }
+                    else
+                    {
+                        float ox = x + dx / 2f - ellipseCenter.X;
+                        float oy = y + 0.5f - ellipseCenter.Y;
+                        var linePos = ellipseCenter + new Vector2(ox * cos - oy * sin, ox * sin + oy * cos);
+                        spriteBatch.Draw(_pixel, linePos, null, color, rotation, new Vector2(0.5f, 0.5f), new Vector2(dx, 1f), SpriteEffects.None, 0f);
+                    }
                 }
             }
         }
@@ -834,7 +849,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
 
                     Vector2 pos;
                     // When rotated, the corner and origin are rounded to whole pixels and the
-                    // position is corner plus origin, so the sprite pivots on a pixel-aligned
+                    // position is corner plus scaled origin, so the sprite pivots on a pixel-aligned
                     // centre.
                     if (Math.Abs(rotationRad) > 0.001f)
                     {
@@ -842,7 +857,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                         float destCenterY = (float)Math.Round((float)dest.Y);
                         float originCenterX = (float)Math.Round(origin.X);
                         float originCenterY = (float)Math.Round(origin.Y);
-                        pos = new Vector2(destCenterX + originCenterX, destCenterY + originCenterY);
+                        pos = new Vector2(destCenterX + originCenterX * scale.X, destCenterY + originCenterY * scale.Y);
                         origin = new Vector2(originCenterX, originCenterY);
                     }
                     else
@@ -853,7 +868,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                     }
 
                     // Flips are applied by SpriteBatch here; the skewed path mirrors source
-                    // coordinates instead.
+                    // coordinates and flips only its full-length strips.
                     var flip = SpriteEffects.None;
                     if (tile.FlipH) flip |= SpriteEffects.FlipHorizontally;
                     if (tile.FlipV) flip |= SpriteEffects.FlipVertically;
@@ -1013,7 +1028,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                         rotation: rotationRad,
                         origin: sourceOriginForRotation,
                         scale: new Vector2(stepX, stepY),
-                        effects: SpriteEffects.None,
+                        effects: tile.FlipV ? SpriteEffects.FlipVertically : SpriteEffects.None,
                         layerDepth: 0f
                     );
                 }
@@ -1064,7 +1079,7 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
                         rotation: rotationRad,
                         origin: sourceOriginForRotation,
                         scale: new Vector2(stepX, stepY),
-                        effects: SpriteEffects.None,
+                        effects: tile.FlipH ? SpriteEffects.FlipHorizontally : SpriteEffects.None,
                         layerDepth: 0f
                     );
                 }
@@ -1119,12 +1134,15 @@ public LightingRenderer(Texture2D pixel, GraphicsDevice graphicsDevice, Texture2
         }
 
         /// <summary>
-        /// Holds no resources of its own; the textures and device it uses are passed in through the
-        /// constructor.
+        /// Releases its cached blend states; the textures and device it uses are passed in through
+        /// the constructor.
         /// </summary>
         public void Dispose()
         {
             // Texture2D instances are content-managed; no manual disposal.
+            _multiplyBlend?.Dispose();
+            _additiveBlend?.Dispose();
+            _bloomBlend?.Dispose();
         }
     }
 }
