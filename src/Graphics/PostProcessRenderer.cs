@@ -152,6 +152,8 @@ public sealed class PostProcessRenderer
             SetupCrtParameters(workingWidth, workingHeight, destRect.Width, destRect.Height);
         }
 
+        _device.Clear(Color.Black);
+
         _spriteBatch.Begin(
             SpriteSortMode.Deferred,
             BlendState.Opaque,
