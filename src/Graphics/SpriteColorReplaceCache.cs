@@ -113,7 +113,7 @@ public static class SpriteColorReplaceCache
 
         lock (CacheLock)
         {
-            ColorListCache[key] = new ColorListCacheEntry(colors, ++_useTick);
+            ColorListCache[key] = new ColorListCacheEntry(colors.ToList(), ++_useTick);
         }
 
         return colors;
