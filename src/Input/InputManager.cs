@@ -16,6 +16,7 @@ public class InputManager
     // Per-player persistent gamepad state so "JustPressed" can be detected per-index across updates.
     private readonly GamePadState[] _prevGamepadByIndex = new GamePadState[(int)PlayerIndex.Four + 1];
     private readonly GamePadState[] _curGamepadByIndex = new GamePadState[(int)PlayerIndex.Four + 1];
+    private readonly HashSet<InputAction> _consumedGamepadActions = new HashSet<InputAction>();
 
     public InputManager()
     {
@@ -88,15 +89,16 @@ public class InputManager
         );
     }
 
-    public void Update()
+    public virtual void Update()
     {
         // Keep previous keyboard state in sync across frames so JustPressed
         // reflects transitions that occur while the window is focused
         _prevKeyboard = _curKeyboard;
         _curKeyboard = Keyboard.GetState();
 
-        // Remove keys that are no longer down
-        _justPressedKeys.RemoveWhere(key => !_curKeyboard.IsKeyDown(key));
+        // Clear keys that were just pressed in the previous frame
+        _justPressedKeys.Clear();
+        _consumedGamepadActions.Clear();
 
         // Add newly pressed keys (keys that were down this frame but not last frame)
         foreach (var key in _curKeyboard.GetPressedKeys())
@@ -275,6 +277,9 @@ public class InputManager
         if (!_gamepadBindings.TryGetValue(action, out var binding))
             return false;
 
+        if (_consumedGamepadActions.Contains(action))
+            return false;
+
         // Check any connected controller for a fresh transition between the persistent
         // per-index previous and current states.
         for (int i = (int)PlayerIndex.One; i <= (int)PlayerIndex.Four; i++)
@@ -340,15 +345,18 @@ public class InputManager
         // Check for gamepad just-pressed (includes thumbstick/D-Pad)
         if (IsGamepadActionJustPressed(action))
         {
-            // Mark the gamepads' previous state as matching current so further
-            // JustPressed checks return false until a new transition occurs.
+            // Mark this action as consumed so further JustPressed checks for it
+            // return false until a new transition occurs.
             if (_gamepadBindings.TryGetValue(action, out var binding))
             {
-                for (int i = (int)PlayerIndex.One; i <= (int)PlayerIndex.Four; i++)
+                // Actions sharing a button (Jump and Up share D-Pad Up) are consumed too,
+                // as the keyboard path removes the shared key. Update() clears the set.
+                foreach (var (other, b) in _gamepadBindings)
                 {
-                    // Sync persistent previous state with current; the next Update() refreshes
-                    // both states from the hardware.
-                    _prevGamepadByIndex[i] = _curGamepadByIndex[i];
+                    if (other == action
+                        || (b.Button.HasValue && (b.Button == binding.Button || b.Button == binding.Button2))
+                        || (b.Button2.HasValue && (b.Button2 == binding.Button || b.Button2 == binding.Button2)))
+                        _consumedGamepadActions.Add(other);
                 }
             }
 
