@@ -9,6 +9,16 @@ namespace Selvador.Player
         
         private bool _prevJump;
         private bool _prevInteract;
+        private bool _seenJump;
+        private bool _seenInteract;
+
+        // A demo press stays fresh for the whole frame in which it is first seen.
+        public override void Update()
+        {
+            base.Update();
+            _prevJump = _seenJump;
+            _prevInteract = _seenInteract;
+        }
 
         public void SetDemoMode(bool enabled)
         {
@@ -16,8 +26,8 @@ namespace Selvador.Player
             if (enabled)
             {
                 _demoInput = default;
-                _prevJump = false;
-                _prevInteract = false;
+                _prevJump = _seenJump = false;
+                _prevInteract = _seenInteract = false;
             }
         }
 
@@ -59,14 +69,14 @@ namespace Selvador.Player
             if (action == InputAction.Jump)
             {
                 bool justPressed = current && !_prevJump;
-                _prevJump = current;
+                _seenJump = current;
                 return justPressed;
             }
             
             if (action == InputAction.Interact)
             {
                 bool justPressed = current && !_prevInteract;
-                _prevInteract = current;
+                _seenInteract = current;
                 return justPressed;
             }
             
@@ -89,14 +99,14 @@ namespace Selvador.Player
             if (action == InputAction.Jump)
             {
                 bool justPressed = current && !_prevJump;
-                _prevJump = current;
+                _prevJump = _seenJump = current;
                 return justPressed;
             }
             
             if (action == InputAction.Interact)
             {
                 bool justPressed = current && !_prevInteract;
-                _prevInteract = current;
+                _prevInteract = _seenInteract = current;
                 return justPressed;
             }
             
