@@ -172,6 +172,7 @@ public sealed class DemoModeController
     {
         _ = _currentAction;
         _actionTimer = 0;
+        _wasJumpPressed = false;
 
         var analysis = AnalyzeEnvironment(player, room, collision);
 
@@ -450,7 +451,7 @@ public sealed class DemoModeController
                 if (entity is not ItemEntity) continue;
 
                 var distance = Vector2.Distance(player.Position, entity.Position);
-                if (distance < 80f)
+                if (distance < ScanDistance)
                 {
                     analysis.NearbyItems.Add(entity);
                 }
@@ -644,7 +645,7 @@ public sealed class DemoModeController
             _navTargetRoomId == room.Id &&
             Vector2.Distance(player.Position, _navTargetPos) <= NavArrivalRadius;
 
-        if ((_navPath.Count == 0 || reachedTarget) && _navRepathTimer >= NavRepathInterval)
+        if ((_navPathIndex >= _navPath.Count || reachedTarget) && _navRepathTimer >= NavRepathInterval)
         {
             ChooseNavigationTarget(player, room, world);
             _navRepathTimer = 0f;
