@@ -1159,6 +1159,7 @@ public sealed class Player
         _deathBottomY = spriteHeight * 0.5f + RenderYOffset;
 
         bool wasAirborne = _state == MoveState.Jump || _state == MoveState.Fall;
+        int powAtDeath = _state == MoveState.Fall ? _pow : 1;
         _state = MoveState.Death;
         _dir = 0;
         _pow = 0;
@@ -1174,7 +1175,7 @@ public sealed class Player
         _isDeadAnimationFinished = false;
         _deathGroundY = Position.Y;
         _wasAirborneAtDeath = wasAirborne;
-        _deathFallPow = wasAirborne ? Math.Max(1, _pow) : 0;
+        _deathFallPow = wasAirborne ? Math.Max(1, powAtDeath) : 0;
 
         _deathFallTickCarry = 0f;
     }
