@@ -234,7 +234,7 @@ namespace Selvador
             var layout = GetFlagsWindowLayout();
             // A positive wheel delta, meaning wheel up, moves the list back 40 pixels, which is
             // two rows.
-            var scrollDelta = wheelDelta > 0 ? -40 : OutlinerFooterHeight;
+            var scrollDelta = wheelDelta > 0 ? -40 : 40;
 
             if (layout.LeftListRect.Contains(pos))
             {
