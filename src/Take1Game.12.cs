@@ -293,6 +293,7 @@ namespace Selvador
             // (40+64)/32 = 3, so the index is 3*7+2 = 23.
             int localY = pos.Y - content.Y + window.Scroll;
             int col = localX / cell;
+            if (col >= columns) return;
             int row = localY / cell;
             int itemIndex = row * columns + col;
             // A click past the last sprite in a partly filled row gives an index beyond the list

@@ -152,7 +152,7 @@ namespace Selvador
             int col = localX / cellSize;
             int row = localY / cellSize;
             int index = row * columns + col;
-            if (index < 0 || index >= spritesForSource.Count)
+            if (col >= columns || index < 0 || index >= spritesForSource.Count)
             {
                 return false;
             }

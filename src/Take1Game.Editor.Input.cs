@@ -848,7 +848,7 @@ public partial class Take1Game
         int row = localY / cellSize;
         int index = row * columns + col;
 
-        if (index < 0 || index >= _quickPaletteSprites.Count)
+        if (col >= columns || index < 0 || index >= _quickPaletteSprites.Count)
             return true;
 
         var spriteName = _quickPaletteSprites[index];
@@ -902,7 +902,7 @@ public partial class Take1Game
         int row = localY / cellSize;
         int index = row * columns + col;
         
-        if (index < 0 || index >= sortedSprites.Count)
+        if (col >= columns || index < 0 || index >= sortedSprites.Count)
             return false;
             
         sprite = sortedSprites[index];
@@ -931,7 +931,7 @@ public partial class Take1Game
         int col = localX / cellSize;
         int row = localY / cellSize;
         int index = row * columns + col;
-        if (index < 0 || index >= _quickPaletteSprites.Count)
+        if (col >= columns || index < 0 || index >= _quickPaletteSprites.Count)
             return false;
 
         var spriteName = _quickPaletteSprites[index];
