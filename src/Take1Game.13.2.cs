@@ -633,6 +633,7 @@ namespace Selvador
             int relY = pos.Y - content.Y + _quickPaletteScroll;
             int col = relX / cellSize;
             int row = relY / cellSize;
+            if (col >= columns) return true;
             int index = row * columns + col;
             if (index < 0 || index >= _quickPaletteSprites.Count) return true;
 
@@ -670,6 +671,7 @@ namespace Selvador
             int relY = pos.Y - content.Y + window.Scroll;
             int col = relX / cellSize;
             int row = relY / cellSize;
+            if (col >= columns) return false;
             int index = row * columns + col;
             if (index < 0 || index >= orderedSprites.Count) return false;
 
@@ -693,6 +695,7 @@ namespace Selvador
             int col = relX / cellSize;
             int row = relY / cellSize;
             int index = row * columns + col;
+            if (col >= columns) return false;
             if (index < 0 || index >= _quickPaletteSprites.Count) return false;
 
             var spriteName = _quickPaletteSprites[index];
