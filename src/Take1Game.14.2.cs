@@ -227,7 +227,7 @@ namespace Selvador
             int col = contentX / cellSize;
             int row = contentY / cellSize;
             int index = row * cols + col;
-            if (index < 0 || index >= sprites.Count)
+            if (col >= cols || index < 0 || index >= sprites.Count)
             {
                 return;
             }
