@@ -184,7 +184,7 @@ namespace Selvador
             {
                 if (TryGetRoomAtWorldPosition(mouseWorld, out int roomId, out Vector2 roomPos) && roomId != room.Id)
                 {
-                    if (_world.TryGetRoom(roomId, out Room linked))
+                    if (_world.TryGetRoom(roomId, out Room linked) || _data.RoomMaps.Any(m => m.RoomId == roomId))
                     {
                         EnsureRoomExists(roomId, room.PixelWidth, room.PixelHeight, false);
                         if (_world.TryGetRoom(roomId, out var newRoom))
