@@ -194,16 +194,19 @@ public partial class Take1Game : Game
             // switches on the same codes.
             if (teleportRoomRowIndex >= 0 && GetTileInfoRowLabelRect(layout, teleportRoomRowIndex).Contains(pos))
             {
+                if (_itemTeleportEditing) TryCommitItemTeleportEdit();
                 StartItemTeleportFieldEdit(1, itemData.TeleportRoom);
                 return true;
             }
             if (teleportXRowIndex >= 0 && GetTileInfoRowLabelRect(layout, teleportXRowIndex).Contains(pos))
             {
+                if (_itemTeleportEditing) TryCommitItemTeleportEdit();
                 StartItemTeleportFieldEdit(2, itemData.Tx);
                 return true;
             }
             if (teleportYRowIndex >= 0 && GetTileInfoRowLabelRect(layout, teleportYRowIndex).Contains(pos))
             {
+                if (_itemTeleportEditing) TryCommitItemTeleportEdit();
                 StartItemTeleportFieldEdit(3, itemData.Ty);
                 return true;
             }
