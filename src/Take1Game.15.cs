@@ -815,10 +815,10 @@ public partial class Take1Game : Game
 
         var current = data.AttachedTriggerIds[slot] ?? string.Empty;
         var index = sortedTriggers.FindIndex(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase));
-        // An empty or unknown id starts from index 0, so stepping forward from it lands on the
-        // second trigger, not the first.
+        // An empty or unknown id starts before index 0 when stepping forward, so it lands on the
+        // first trigger.
         if (index < 0)
-            index = 0;
+            index = delta > 0 ? -1 : 0;
 
         // Stepping back from an empty slot removes the slot instead of wrapping to the last
         // trigger. This gives the user a way to delete placeholders.
@@ -884,7 +884,7 @@ public partial class Take1Game : Game
         var current = data.AttachedTriggerIds[slot] ?? string.Empty;
         var index = sortedTriggers.FindIndex(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase));
         if (index < 0)
-            index = 0;
+            index = delta > 0 ? -1 : 0;
 
         if (delta < 0 && index == 0 && string.IsNullOrWhiteSpace(current))
             return RemoveAttachedTriggerSlot(data, runtime, slot);

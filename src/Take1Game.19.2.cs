@@ -677,7 +677,7 @@ public partial class Take1Game : Game
 		int index = orderedIds.FindIndex(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase));
 		if (index < 0)
 		{
-			index = 0;
+			index = delta > 0 ? -1 : 0;
 		}
 		if (delta < 0 && index == 0 && string.IsNullOrWhiteSpace(current))
 		{
@@ -734,7 +734,7 @@ public partial class Take1Game : Game
 		int index = orderedIds.FindIndex(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase));
 		if (index < 0)
 		{
-			index = 0;
+			index = delta > 0 ? -1 : 0;
 		}
 		if (delta < 0 && index == 0 && string.IsNullOrWhiteSpace(current))
 		{
