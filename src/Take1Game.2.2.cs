@@ -33,10 +33,11 @@ public partial class Take1Game : Game
             _data            = GameDataLoader.LoadFromFile("Data/game.json");
             _initialGameData = GameDataLoader.DeepCopy(_data);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             _data            = new GameData();
             _initialGameData = new GameData();
+            throw new InvalidOperationException("Failed to load game data from Data/game.json.", ex);
         }
 
         _gameVirtualWidth  = _data.Settings.VirtualWidth;
@@ -226,7 +227,11 @@ public partial class Take1Game : Game
             if (hasSolid) _movingPlatformManager.RegisterPlatform(ent);
             entIndex++;
         }
-        File.WriteAllLines(logPath, logLines);
+        try { File.WriteAllLines(logPath, logLines); }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            Debug.WriteLine($"[Platform Debug] Could not write {logPath}: {ex.Message}");
+        }
 
         if (_data.Weather == null)
             _data.Weather = new WeatherData();
