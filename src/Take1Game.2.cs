@@ -394,7 +394,14 @@ private void LoadContentInternal()
             }
             idx++;
         }
-        File.WriteAllLines(debugLogPath, debugLog);
+        try
+        {
+            File.WriteAllLines(debugLogPath, debugLog);
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine($"Failed to write platform debug log: {ex.Message}");
+        }
 
         if (_data.Weather == null)
         {
