@@ -132,7 +132,7 @@ namespace Selvador
             int width = Math.Max(200, layout.PanelRect.Width - 16);
             int visibleRows = Math.Min(8, Math.Max(1, optionsCount));
             int height = visibleRows * layout.RowHeight + 4;
-            int x = Math.Clamp(rowRect.X, layout.PanelRect.X + 4, layout.PanelRect.Right - width - 4);
+            int x = Math.Clamp(rowRect.X, layout.PanelRect.X + 4, Math.Max(layout.PanelRect.X + 4, layout.PanelRect.Right - width - 4));
             int y = Math.Min(rowRect.Bottom + 2, layout.PanelRect.Bottom - height - 4);
             return new Rectangle(x, y, width, height);
         }
@@ -143,7 +143,7 @@ namespace Selvador
             int width = Math.Max(200, layout.PanelRect.Width - 16);
             int visibleRows = Math.Min(8, Math.Max(1, optionsCount));
             int height = visibleRows * layout.RowHeight + 4;
-            int x = Math.Clamp(rowRect.X, layout.PanelRect.X + 4, layout.PanelRect.Right - width - 4);
+            int x = Math.Clamp(rowRect.X, layout.PanelRect.X + 4, Math.Max(layout.PanelRect.X + 4, layout.PanelRect.Right - width - 4));
             int y = Math.Min(rowRect.Bottom + 2, layout.PanelRect.Bottom - height - 4);
             return new Rectangle(x, y, width, height);
         }
