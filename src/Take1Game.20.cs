@@ -177,7 +177,7 @@ namespace Selvador
                 // new position is the start bounds plus the total movement, so rounding never
                 // builds up. Example: start bounds at (1032, 70) and a mouse movement of (-50, 20)
                 // give (982, 90).
-                _tileInfoDragStartMouse = new Point(mouse.X, mouse.Y);
+                _tileInfoDragStartMouse = new Point(pos.X, pos.Y);
                 _tileInfoDragStartBounds = panel;
                 return true;
             }
@@ -190,9 +190,9 @@ namespace Selvador
                     return true;
                 }
 
-                var delta = new Point(mouse.X - _tileInfoDragStartMouse.X, mouse.Y - _tileInfoDragStartMouse.Y);
-                int newX = _tileInfoDragStartBounds.X + delta.X;
-                int newY = _tileInfoDragStartBounds.Y + delta.Y;
+                var delta = new Point(pos.X - _tileInfoDragStartMouse.X, pos.Y - _tileInfoDragStartMouse.Y);
+                int newX = Math.Max(0, _tileInfoDragStartBounds.X + delta.X);
+                int newY = Math.Max(0, _tileInfoDragStartBounds.Y + delta.Y);
                 _tileInfoPanelX = newX;
                 _tileInfoPanelY = newY;
                 // _editorDataDirty is set on every frame of the drag, not only on release.
