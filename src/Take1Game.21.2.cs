@@ -653,6 +653,10 @@ public partial class Take1Game
             }
             parentGroup.Parent = newGroup;
             newGroup.NestedGroups.Add(parentGroup);
+            foreach (var nestedTile in GetAllTilesFromGroup(parentGroup))
+            {
+                _tileToGroup[nestedTile] = newGroup;
+            }
         }
         
         _tileGroups[room.Id][layerGroup].Add(newGroup);
