@@ -503,8 +503,8 @@ namespace Selvador
 
                 var dx = mouse.X - _tileInfoDragStartMouse.X;
                 var dy = mouse.Y - _tileInfoDragStartMouse.Y;
-                var newX = _tileInfoDragStartBounds.X + dx;
-                var newY = _tileInfoDragStartBounds.Y + dy;
+                var newX = Math.Max(0, _tileInfoDragStartBounds.X + dx);
+                var newY = Math.Max(0, _tileInfoDragStartBounds.Y + dy);
                 _tileInfoPanelX = newX;
                 _tileInfoPanelY = newY;
                 _editorDataDirty = true;

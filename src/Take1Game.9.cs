@@ -743,8 +743,8 @@ namespace Selvador
                 // (320,45). With the mouse now at (400,100), the delta is (80,55) and the panel
                 // moves to (380,95).
                 var delta = new Point(mouse.X - _generalSettingsDragStartMouse.X, mouse.Y - _generalSettingsDragStartMouse.Y);
-                int newX = _generalSettingsDragStartBounds.X + delta.X;
-                int newY = _generalSettingsDragStartBounds.Y + delta.Y;
+                int newX = Math.Max(0, _generalSettingsDragStartBounds.X + delta.X);
+                int newY = Math.Max(0, _generalSettingsDragStartBounds.Y + delta.Y);
                 _generalSettingsPanelX = newX;
                 _generalSettingsPanelY = newY;
                 _editorDataDirty = true;
