@@ -303,13 +303,6 @@ public partial class Take1Game : Game
 
         _input.Update();
 
-        _soundManager?.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
-
-        if (!_editorEnabled)
-        {
-            _triggerSystem?.Update(gameTime);
-        }
-
         if (_input.ConsumeJustPressed(InputAction.Pause))
         {
             if (_stateManager.State == GameState.Playing)
