@@ -29,6 +29,8 @@ using Microsoft.Xna.Framework.Input;
 namespace Selvador;
 
 public partial class Take1Game : Game {
+    private BlendState? _lightingMultiplyBlendState;
+
     /// <summary>
     /// Nothing is drawn until both the sprite batch and the layer renderer exist. Every branch
     /// except the editor reaches the shared tail, which draws the standalone playback dialogue,
@@ -349,7 +351,7 @@ public partial class Take1Game : Game {
             // Layer 5: lighting multiplied over the scene
             if (dynamicLights.Count > 0 || lightSourceTiles.Count > 0) {
                 _spriteBatch.End();
-                _spriteBatch.Begin(SpriteSortMode.Deferred, new BlendState {
+                _spriteBatch.Begin(SpriteSortMode.Deferred, _lightingMultiplyBlendState ??= new BlendState {
                     ColorSourceBlend = Blend.DestinationColor,
                     ColorDestinationBlend = Blend.Zero, // Multiply
                     ColorBlendFunction = BlendFunction.Add,

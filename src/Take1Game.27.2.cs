@@ -28,6 +28,8 @@ namespace Selvador
 {
     public partial class Take1Game : Game
     {
+                private BlendState? _lightingMultiplyBlendState;
+
                 private void DrawGame(GameTime gameTime)
         {
             if (_spriteBatch == null || _layerRenderer == null) return;
@@ -403,7 +405,7 @@ namespace Selvador
                     _spriteBatch.End();
                     
                     // Layer 5 (lighting) - multiplied with the scene
-                    var additiveBlendState = new BlendState
+                    var additiveBlendState = _lightingMultiplyBlendState ??= new BlendState
                     {
                         ColorSourceBlend = Blend.DestinationColor,
                         ColorDestinationBlend = Blend.Zero,
