@@ -161,8 +161,13 @@ public partial class Take1Game : Game
 
         if (_selectedAnimatedEntity != null && !isUiTextInputActive && IsKeyJustPressed(Keys.Delete, keyboard))
         {
-            var pos = _selectedAnimatedEntity.Position;
-            RemoveAnimatedEntityAt(room, pos);
+            var entity = _selectedAnimatedEntity;
+            if (!entity.Data.Locked)
+            {
+                _movingPlatformManager?.UnregisterPlatform(entity);
+                room.Entities.Remove(entity);
+                _data.AnimatedEntities.Remove(entity.Data);
+            }
             _editorDirty = true;
             SaveCurrentRoomMap(room);
             _editorDirty = false;
