@@ -255,10 +255,15 @@ public partial class Take1Game : Game
         // Delete selected enemy.
         if (_selectedAnimatedEntity != null && !allowTextInput && IsKeyJustPressed(Keys.Delete, keyboard))
         {
-            // Removal works by position: RemoveAnimatedEntityAt hit-tests this point and takes
-            // what it finds out of the room, the data list and the platform manager.
-            var pos = _selectedAnimatedEntity.Position;
-            RemoveAnimatedEntityAt(room, pos);
+            // The selected entity itself is taken out of the room, the data list and the platform
+            // manager; locked entities are kept.
+            var target = _selectedAnimatedEntity;
+            if (!target.Data.Locked)
+            {
+                _movingPlatformManager?.UnregisterPlatform(target);
+                room.Entities.Remove(target);
+                _data.AnimatedEntities.Remove(target.Data);
+            }
             _editorDirty = true;
             SaveCurrentRoomMap(room, true);
             _editorDirty = false;

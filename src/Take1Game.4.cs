@@ -1417,12 +1417,25 @@ public partial class Take1Game : Game
                         }
                         else if (_selectedItem != null)
                         {
-                            RemoveItemAt(room, _selectedItem.Position);
+                            var item = _selectedItem;
+                            if (_data.Entities.FirstOrDefault(e => e.Id == item.Id)?.Locked != true)
+                            {
+                                room.Entities.Remove(item);
+                                RemoveItemAndAssociatedTriggers(item.Id);
+                                _data.Entities.RemoveAll(e => e.Id == item.Id);
+                                _selectedItem = null;
+                            }
                             deleted = true;
                         }
                         else if (_selectedAnimatedEntity != null)
                         {
-                            RemoveAnimatedEntityAt(room, _selectedAnimatedEntity.Position);
+                            var target = _selectedAnimatedEntity;
+                            if (!target.Data.Locked)
+                            {
+                                _movingPlatformManager?.UnregisterPlatform(target);
+                                room.Entities.Remove(target);
+                                _data.AnimatedEntities.Remove(target.Data);
+                            }
                             _selectedAnimatedEntity = null;
                             deleted = true;
                         }

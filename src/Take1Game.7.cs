@@ -496,12 +496,14 @@ public partial class Take1Game : Game
             }
         }
 
-        // Delete removes the topmost unlocked item whose bounds contain the selected item's
-        // Position. The map is saved even when nothing was hit.
+        // Delete removes the selected item. The map is saved afterwards.
         if (IsKeyJustPressed(Keys.Delete, keyboard) && _selectedItem is not null)
         {
-            var itemPos = _selectedItem.Position;
-            RemoveItemAt(room, itemPos);
+            var item = _selectedItem;
+            room.Entities.Remove(item);
+            RemoveItemAndAssociatedTriggers(item.Id);
+            _data.Entities.RemoveAll(e => e.Id == item.Id);
+            _selectedItem = null;
             _editorDirty = true;
             SaveCurrentRoomMap(room, true);
             _editorDirty = false;
