@@ -1481,8 +1481,8 @@ public partial class Take1Game : Game
         if (IsActive)
         {
             // In gamepad mode, the stored previous mouse is built at the virtual cursor's screen
-            // position. It uses the _prevVirtual scroll and button values, with the middle and X
-            // buttons released, instead of the synthetic state used this frame.
+            // position. It uses this frame's virtual scroll and button values, with the middle and
+            // X buttons taken from the synthetic state used this frame.
             if (_gamepadMouseActive)
             {
                 var pp = GraphicsDevice.PresentationParameters;
@@ -1492,10 +1492,10 @@ public partial class Take1Game : Game
 
                 _prevMouseState = new MouseState(
                     screenX, screenY,
-                    _prevVirtualMouseScroll,
-                    _prevVirtualLeftButton, _prevVirtualRightButton,
-                    ButtonState.Released, ButtonState.Released, ButtonState.Released,
-                    _prevVirtualMouseScroll);
+                    _virtualMouseScroll,
+                    _virtualLeftButton, _virtualRightButton,
+                    mouse.MiddleButton, mouse.XButton1, mouse.XButton2,
+                    _virtualMouseScroll);
             }
             else
             {
