@@ -401,8 +401,11 @@ namespace Selvador
 
             if (IsKeyJustPressed(Keys.Delete, keyboard) && _selectedItem != null)
             {
-                var pos = _selectedItem.Position;
-                RemoveItemAt(room, pos);
+                var hit = _selectedItem;
+                room.Entities.Remove(hit);
+                RemoveItemAndAssociatedTriggers(hit.Id);
+                _data.Entities.RemoveAll(e => e.Id == hit.Id);
+                _selectedItem = null;
                 _editorDirty = true;
                 SaveCurrentRoomMap(room);
                 _editorDirty = false;
