@@ -111,8 +111,9 @@ namespace Selvador
         {
             foreach (var tile in group.Tiles)
                 _tileToGroup.Remove(tile);
-            foreach (var nested in group.NestedGroups)
-                RemoveGroupFromLookup(nested);
+            if (group.Parent == null)
+                foreach (var nested in group.NestedGroups)
+                    RemoveGroupFromLookup(nested);
 
             if (group.Parent != null)
             {
@@ -131,10 +132,10 @@ namespace Selvador
             }
             else
             {
-                int resolvedLayerGroup = GetTileLayerGroup(group.Tiles.FirstOrDefault() ?? room.Map.Tiles.First());
-                if (_tileGroups.ContainsKey(room.Id) && _tileGroups[room.Id].ContainsKey(resolvedLayerGroup))
+                if (_tileGroups.ContainsKey(room.Id))
                 {
-                    _tileGroups[room.Id][resolvedLayerGroup].Remove(group);
+                    foreach (var layerGroups in _tileGroups[room.Id].Values)
+                        layerGroups.Remove(group);
                 }
             }
 
