@@ -168,6 +168,7 @@ public partial class Take1Game : Game
             {
                 nested.Parent = group.Parent;
                 group.Parent.NestedGroups.Add(nested);
+                AddGroupToLookup(nested);
             }
         }
         else
@@ -200,6 +201,18 @@ public partial class Take1Game : Game
         foreach (var nested in group.NestedGroups)
         {
             RemoveGroupFromLookup(nested);
+        }
+    }
+
+    private void AddGroupToLookup(Take1Game.TileGroup group)
+    {
+        foreach (var tile in group.Tiles)
+        {
+            _tileToGroup[tile] = group;
+        }
+        foreach (var nested in group.NestedGroups)
+        {
+            AddGroupToLookup(nested);
         }
     }
 
