@@ -344,6 +344,10 @@ public partial class Take1Game
             && _videoPlaylistEditor.IsOpen
             && _videoPlaylistEditor.Contains(pos))
             return true;
+
+        if (_visibleWindows.Contains(EditorWindowKind.Flags)
+            && _flagsWindowBounds.Contains(pos))
+            return true;
         return false;
     }
 
