@@ -643,7 +643,7 @@ public partial class Take1Game
                 }
             }
 
-            if (gamepadState is { } pad)
+            if (gamepadState is { } pad && !_selectedTile.Locked)
             {
                 var left = pad.DPad.Left == ButtonState.Pressed && _prevGamepadState.DPad.Left == ButtonState.Released;
                 var right = pad.DPad.Right == ButtonState.Pressed && _prevGamepadState.DPad.Right == ButtonState.Released;
