@@ -532,6 +532,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
                 _editorDirty = false;
             }
             _selectedTilesDragOffsets.Clear();
+            _selectedTileDragOffset = new Microsoft.Xna.Framework.Vector2(float.MinValue, float.MinValue);
             _selectedItemsDragOffsets.Clear();
             _selectedAnimatedDragOffsets.Clear();
             _lastPlacedCell = new Microsoft.Xna.Framework.Point(-1, -1);
