@@ -493,6 +493,10 @@ namespace Selvador
             {
                 return true;
             }
+            if (_visibleWindows.Contains(EditorWindowKind.Flags) && _flagsWindowBounds.Contains(pos))
+            {
+                return true;
+            }
             return false;
         }
 
