@@ -45,6 +45,7 @@ public sealed class TriggerSystem
     private sealed class TriggerRuntimeState
     {
         public bool InRect;
+        public bool InRectExit;
         public bool InProximity;
         public bool HadItem;
         public bool TimerActive;
@@ -356,16 +357,24 @@ public sealed class TriggerSystem
             return;
         }
 
-        if (!state.InRect && inRect && type == "on_enter_rectangle")
+        bool wasInRect = type == "on_exit_rectangle" ? state.InRectExit : state.InRect;
+        if (!wasInRect && inRect && type == "on_enter_rectangle")
         {
             TryFireTrigger(trigger, ctx, triggerEvent);
         }
-        else if (state.InRect && !inRect && type == "on_exit_rectangle")
+        else if (wasInRect && !inRect && type == "on_exit_rectangle")
         {
             TryFireTrigger(trigger, ctx, triggerEvent);
         }
 
-        state.InRect = inRect;
+        if (type == "on_exit_rectangle")
+        {
+            state.InRectExit = inRect;
+        }
+        else
+        {
+            state.InRect = inRect;
+        }
     }
 
     private void UpdateApproachTrigger(TriggerData trigger, TriggerEventData triggerEvent)
@@ -436,9 +445,8 @@ public sealed class TriggerSystem
             return;
         }
 
-        state.EntityTouchFired = true;
         var ctx = new TriggerContext(source.RoomId, source, targetId);
-        TryFireTrigger(trigger, ctx, triggerEvent);
+        state.EntityTouchFired = TryFireTrigger(trigger, ctx, triggerEvent);
     }
 
     private void UpdatePlayerHasItemTrigger(TriggerData trigger, TriggerEventData triggerEvent)
@@ -744,7 +752,7 @@ public sealed class TriggerSystem
                 case "player_has_item":
                     if (string.IsNullOrWhiteSpace(value))
                     {
-                        value = ctx.ItemId ?? ctx.TargetEntityId;
+                        value = string.IsNullOrWhiteSpace(ctx.ItemId) ? ctx.TargetEntityId : ctx.ItemId;
                     }
                     if (!string.IsNullOrWhiteSpace(value) && !_inventory.HasItem(value))
                     {
@@ -754,7 +762,7 @@ public sealed class TriggerSystem
                 case "player_lacks_item":
                     if (string.IsNullOrWhiteSpace(value))
                     {
-                        value = ctx.ItemId ?? ctx.TargetEntityId;
+                        value = string.IsNullOrWhiteSpace(ctx.ItemId) ? ctx.TargetEntityId : ctx.ItemId;
                     }
                     if (!string.IsNullOrWhiteSpace(value) && _inventory.HasItem(value))
                     {
@@ -865,6 +873,11 @@ public sealed class TriggerSystem
 
             ActionSequence seq = _activeSequences[seqIndex];
             UpdateSequence(seq, dt);
+
+            if (seq.Completed && seqIndex < _activeSequences.Count && ReferenceEquals(_activeSequences[seqIndex], seq))
+            {
+                _activeSequences.RemoveAt(seqIndex);
+            }
 
             if (_clearSequencesRequested)
             {
@@ -1597,6 +1610,8 @@ public sealed class TriggerSystem
 
         TriggerRuntimeState state = GetState(trigger);
         state.InRect = false;
+        state.InRectExit = false;
+        state.EntityTouchFired = false;
         state.InProximity = false;
         state.HadItem = false;
         state.TimerActive = false;
