@@ -78,6 +78,7 @@ namespace Selvador.UI
         private Point _previewPanStart;
         private Vector2 _previewPanStartOffset;
         private Vector2 _previewPan = Vector2.Zero;
+        private readonly RasterizerState _scissorRasterizerState = new RasterizerState { ScissorTestEnable = true };
         // Movement
         private static readonly string[] EasingOptions = new[] { "Linear", "InQuad", "OutQuad", "InOutQuad", "InSine", "OutSine", "InOutSine", "InCubic", "OutCubic", "InOutCubic" };
         private static readonly string[] StartModeOptions = new[] { "autoStart", "idle" };
@@ -402,6 +403,12 @@ namespace Selvador.UI
             // Commit pending numeric movement edit when clicking elsewhere
             bool changed = CommitMovementNumericEdit(data);
 
+            var contentRegion = new Rectangle(Bounds.X, Bounds.Y + 70, Bounds.Width - 220, Bounds.Height - 70 - 50);
+            bool onPreviewControl = layout.PreviewPause.Contains(pos) || layout.PreviewPlay.Contains(pos) || layout.PreviewPrev.Contains(pos)
+                || layout.PreviewNext.Contains(pos) || layout.ResetView.Contains(pos) || layout.PreviewZoomIn.Contains(pos) || layout.PreviewZoomOut.Contains(pos);
+            if (!contentRegion.Contains(pos) && !onPreviewControl)
+                return new UiResult(true, changed, Command.None, -1);
+
             // Check for movement numeric field clicks (start editing)
             var numericField = HitTestMovementNumericField(layout, pos);
             if (numericField != MovementNumericField.None)
@@ -424,7 +431,7 @@ namespace Selvador.UI
             if (layout.AnimNext.Contains(pos)) { _animIndex = CycleIndex(_animIndex, data.Animations.Count, 1); changed = true; }
             if (layout.AnimAdd.Contains(pos))
             {
-                data.Animations.Add(CreateDefaultAnimation(paletteSprite?.Id ?? 0, data.Animations.Count + 1));
+                data.Animations.Add(CreateDefaultAnimation(paletteSprite?.Id ?? 0, NextFreeAnimationIndex(data)));
                 _animIndex = data.Animations.Count - 1;
                 _frameIndex = 0;
                 _spriteIndex = 0;
@@ -445,7 +452,7 @@ namespace Selvador.UI
             if (layout.AnimCopy.Contains(pos))
             {
                 var copy = CloneAnimation(animation, paletteSprite?.Id ?? 0);
-                copy.Id = $"anim_{data.Animations.Count + 1}";
+                copy.Id = $"anim_{NextFreeAnimationIndex(data)}";
                 data.Animations.Add(copy);
                 _animIndex = data.Animations.Count - 1;
                 _frameIndex = 0;
@@ -577,7 +584,10 @@ namespace Selvador.UI
 
             if (layout.MovementAdd.Contains(pos))
             {
-                data.Movements.Add(CreateDefaultMovement(data.Movements.Count + 1));
+                int movementIndex = data.Movements.Count + 1;
+                while (data.Movements.Any(m => string.Equals(m.Id, $"movement_{movementIndex}", StringComparison.OrdinalIgnoreCase)))
+                    movementIndex++;
+                data.Movements.Add(CreateDefaultMovement(movementIndex));
                 _movementIndex = data.Movements.Count - 1;
                 _segmentIndex = 0;
                 changed = true;
@@ -1301,7 +1311,7 @@ namespace Selvador.UI
                     if (_movementNumericKeyHoldTime >= requiredTime)
                     {
                         shouldRepeat = true;
-                        _movementNumericKeyHoldTime -= requiredTime;
+                        _movementNumericKeyHoldTime -= TemplateRenameKeyRepeatInterval;
                     }
                 }
             }
@@ -1430,7 +1440,7 @@ namespace Selvador.UI
             var savedScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             var savedRs = spriteBatch.GraphicsDevice.RasterizerState;
             spriteBatch.End();
-            var scrollRs = new RasterizerState { ScissorTestEnable = true };
+            var scrollRs = _scissorRasterizerState;
             spriteBatch.GraphicsDevice.ScissorRectangle = scrollRegion;
             spriteBatch.Begin(samplerState: SamplerState.PointClamp, blendState: BlendState.AlphaBlend, rasterizerState: scrollRs);
 
@@ -1628,7 +1638,7 @@ namespace Selvador.UI
             var oldScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             var oldRs = spriteBatch.GraphicsDevice.RasterizerState;
             spriteBatch.End();
-            var rs = new RasterizerState { ScissorTestEnable = true };
+            var rs = _scissorRasterizerState;
             spriteBatch.GraphicsDevice.ScissorRectangle = rect;
             spriteBatch.Begin(samplerState: SamplerState.PointClamp, blendState: BlendState.AlphaBlend, rasterizerState: rs);
             var previewOrigin = new Vector2(rect.X + rect.Width / 2f, rect.Y + rect.Height / 2f);
@@ -1925,8 +1935,11 @@ namespace Selvador.UI
             int clampedScroll = Math.Clamp(_entityListScroll, 0, maxScroll);
             int endIndex = Math.Min(entries.Count, clampedScroll + visibleCount);
 
+            spriteBatch.End();
+            var prevRs = spriteBatch.GraphicsDevice.RasterizerState;
             var prevScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             spriteBatch.GraphicsDevice.ScissorRectangle = layout.EntityListRect;
+            spriteBatch.Begin(samplerState: SamplerState.PointClamp, blendState: BlendState.AlphaBlend, rasterizerState: _scissorRasterizerState);
 
             int y = layout.EntityListRect.Y + 4;
             for (int i = clampedScroll; i < endIndex; i++)
@@ -1960,7 +1973,9 @@ namespace Selvador.UI
                 y += EntityListRowHeight;
             }
 
+            spriteBatch.End();
             spriteBatch.GraphicsDevice.ScissorRectangle = prevScissor;
+            spriteBatch.Begin(samplerState: SamplerState.PointClamp, blendState: BlendState.AlphaBlend, rasterizerState: prevRs);
         }
 
         public int HandleEntityListClick(Point pos, IReadOnlyList<EntityListEntry> entries, bool isDoubleClick)
@@ -2049,7 +2064,7 @@ namespace Selvador.UI
                     if (_templateRenameKeyHoldTime >= requiredTime)
                     {
                         shouldRepeat = true;
-                        _templateRenameKeyHoldTime -= requiredTime;
+                        _templateRenameKeyHoldTime -= TemplateRenameKeyRepeatInterval;
                     }
                 }
                 else
@@ -2292,6 +2307,14 @@ namespace Selvador.UI
             if (next >= count)
                 next = 0;
             return next;
+        }
+
+        private static int NextFreeAnimationIndex(AnimatedEntityData data)
+        {
+            int index = data.Animations.Count + 1;
+            while (data.Animations.Any(a => string.Equals(a.Id, $"anim_{index}", StringComparison.OrdinalIgnoreCase)))
+                index++;
+            return index;
         }
 
         private Layout BuildLayout()
