@@ -17,6 +17,7 @@ namespace Selvador.UI
         private readonly Texture2D _tileset;
         private readonly Selvador.Graphics.BitmapFont _bitmapFont;
         private readonly Dictionary<string, SpriteDefinition> _spriteLookup;
+        private readonly RasterizerState _clipRasterizer = new RasterizerState { ScissorTestEnable = true };
 
         private bool _dragging;
         private Point _dragOffset;
@@ -325,7 +326,7 @@ namespace Selvador.UI
             var previousRasterizerState = device.RasterizerState;
             
             spriteBatch.End();
-            var clipRasterizer = new RasterizerState { ScissorTestEnable = true };
+            var clipRasterizer = _clipRasterizer;
             device.ScissorRectangle = Bounds;
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, 
                 null, clipRasterizer, null, null);

@@ -16,6 +16,7 @@ namespace Selvador.UI
     public sealed class DialogueEditor
     {
         private readonly Texture2D _pixel;
+        private readonly RasterizerState _scissorRasterizerState = new RasterizerState { ScissorTestEnable = true };
         private readonly BitmapFont _bitmapFont;
         private readonly BubbleDialogueUI _bubbleDialogueUI;
         private readonly BubbleDialogueSystem _previewDialogueSystem;
@@ -1270,7 +1271,7 @@ namespace Selvador.UI
 
             spriteBatch.End();
 
-            var rs = new RasterizerState { ScissorTestEnable = true };
+            var rs = _scissorRasterizerState;
             gd.ScissorRectangle = layout.SpeechListRect;
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, rs);
 
@@ -1527,7 +1528,7 @@ namespace Selvador.UI
             var gd = spriteBatch.GraphicsDevice;
             var originalScissor = gd.ScissorRectangle;
             gd.ScissorRectangle = usedRect;
-            var rs = new RasterizerState { ScissorTestEnable = true };
+            var rs = _scissorRasterizerState;
 
             spriteBatch.End();
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, rs);
