@@ -152,7 +152,7 @@ namespace Selvador.UI
                     int maxUsedOffset = Math.Max(0, totalContentHeight - layout.ColorPickerUsedColorsRect.Height);
                     int step = wheelDelta / 120;
                     if (step == 0) step = Math.Sign(wheelDelta);
-                    _colorUsedListScrollOffset += step * ScrollStep;
+                    _colorUsedListScrollOffset -= step * ScrollStep;
                     _colorUsedListScrollOffset = Math.Clamp(_colorUsedListScrollOffset, 0, maxUsedOffset);
                     return true;
                 }
