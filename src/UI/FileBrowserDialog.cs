@@ -168,6 +168,7 @@ namespace Selvador.UI
                 // Ignore file system errors for robustness
             }
 
+            _selectedFile = string.Empty;
             _selectedIndex = 0;
             _scrollOffset = 0;
         }
@@ -236,7 +237,7 @@ namespace Selvador.UI
                 if (listRect.Contains(mousePos))
                 {
                     int clickedIndex = (mousePos.Y - listRect.Y) / RowHeight + _scrollOffset;
-                    if (clickedIndex >= 0 && clickedIndex < totalItems)
+                    if (clickedIndex >= 0 && clickedIndex < totalItems && (mousePos.Y - listRect.Y) / RowHeight < contentHeight / RowHeight)
                     {
                         _selectedIndex = clickedIndex;
 
@@ -247,7 +248,7 @@ namespace Selvador.UI
                             string selectedDir = _directories[clickedIndex];
                             if (selectedDir == "..")
                             {
-                                var parent = Directory.GetParent(_currentDirectory);
+                                var parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(_currentDirectory));
                                 if (parent != null && parent.Exists)
                                 {
                                     _currentDirectory = parent.FullName;
