@@ -78,6 +78,7 @@ namespace Selvador.UI.PauseMenu
             count = Math.Min(_ripples.Count, centerX?.Length ?? 0);
             if (centerX == null || centerY == null || startTime == null)
             {
+                count = 0;
                 return;
             }
 
