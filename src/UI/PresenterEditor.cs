@@ -13,6 +13,7 @@ namespace Selvador.UI
     public sealed class PresenterEditor
     {
         private readonly Texture2D _pixel;
+        private readonly RasterizerState _scissorRasterizerState = new RasterizerState { ScissorTestEnable = true };
         private readonly BitmapFont _bitmapFont;
         
         // Constants
@@ -232,6 +233,9 @@ namespace Selvador.UI
                 if (_selectedPresentationIndex >= 0 && _selectedPresentationIndex < Presentations.Count)
                 {
                     Presentations.RemoveAt(_selectedPresentationIndex);
+                    _textEditing = false;
+                    _sequenceScrollOffset = 0;
+                    _textScrollOffset = 0;
                     if (Presentations.Count == 0)
                     {
                         Presentations.Add(CreateDefaultPresentation(Presentations));
@@ -314,6 +318,8 @@ namespace Selvador.UI
                     if (_selectedSequenceIndex >= 0 && _selectedSequenceIndex < presentation.Sequence.Count)
                     {
                         presentation.Sequence.RemoveAt(_selectedSequenceIndex);
+                        _textEditing = false;
+                        _textScrollOffset = 0;
                         if (presentation.Sequence.Count == 0)
                         {
                             _selectedSequenceIndex = -1;
@@ -519,6 +525,7 @@ namespace Selvador.UI
                     }
                     return true;
                 }
+                return true;
             }
 
             // Edição do Presentation ID (exclusiva de uma linha)
@@ -653,7 +660,7 @@ namespace Selvador.UI
             spriteBatch.End();
 
             // 2. Presentation List Content (COM CLIPES)
-            var scissor1 = new RasterizerState { ScissorTestEnable = true };
+            var scissor1 = _scissorRasterizerState;
             gd.ScissorRectangle = layout.PresentationListRect;
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, scissor1);
 
@@ -794,6 +801,8 @@ namespace Selvador.UI
         {
             _selectedPresentationIndex = index;
             _selectedSequenceIndex = Presentations[index].Sequence.Count > 0 ? 0 : -1;
+            _sequenceScrollOffset = 0;
+            _textScrollOffset = 0;
             _textEditing = false;
             _presentationIdEditing = false;
             _sequenceIdEditing = false;
@@ -1053,7 +1062,8 @@ namespace Selvador.UI
             int lineH = GetLineHeight();
 
             var wrappedLines = WrapTextForEditorWithMapping(text ?? string.Empty, availableWidth);
-            int drawY = rect.Y + padding - _textScrollOffset;
+            int scrollOffset = rect == BuildLayout().TextEditorRect ? _textScrollOffset : 0;
+            int drawY = rect.Y + padding - scrollOffset;
             int visibleTop = rect.Y + padding;
             int visibleBottom = rect.Bottom - padding;
 
@@ -1071,7 +1081,7 @@ namespace Selvador.UI
             {
                 GetCaretPixelOffsetWrapped(text ?? string.Empty, caretPos, availableWidth, out int caretX, out int caretY);
                 int drawX = rect.X + padding + caretX;
-                int drawCaretY = rect.Y + padding + caretY - _textScrollOffset;
+                int drawCaretY = rect.Y + padding + caretY - scrollOffset;
                 if (drawCaretY + lineH >= visibleTop && drawCaretY <= visibleBottom)
                 {
                     spriteBatch.Draw(_pixel, new Rectangle(drawX, drawCaretY, 2, lineH), Color.White);
