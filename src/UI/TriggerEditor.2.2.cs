@@ -479,7 +479,7 @@ public sealed partial class TriggerEditor
         {
             _bitmapFont.DrawString(
                 spriteBatch,
-                text,
+                FitHelpTextToHeight(text, textInnerW, titleRect.Height - padding * 2),
                 titleRect.X + padding,
                 titleRect.Y + padding,
                 Color.White,
@@ -499,6 +499,18 @@ public sealed partial class TriggerEditor
             DrawText(spriteBatch, line, new Vector2(titleRect.X + padding, y), Color.White);
             y += 16;
         }
+    }
+
+    private string FitHelpTextToHeight(string text, int maxWidth, int maxHeight)
+    {
+        while (text.Length > 0)
+        {
+            var (_, height, _) = _bitmapFont.MeasureText(text, maxWidth, 16);
+            if (height <= maxHeight) break;
+            int cut = text.TrimEnd().LastIndexOfAny(new[] { ' ', '\n' });
+            text = cut > 0 ? text.Substring(0, cut) : string.Empty;
+        }
+        return text;
     }
 
     private TriggerData GetSelectedTrigger(TriggerSetData data)

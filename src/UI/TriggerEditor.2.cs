@@ -544,7 +544,7 @@ public sealed partial class TriggerEditor
         if (_bitmapFont != null)
         {
             // The bitmap font wraps the text to textW with 16 px lines and a black shadow colour.
-            _bitmapFont.DrawString(spriteBatch, text, rect.X + pad, rect.Y + pad, Color.White, textW, 16, Color.Black, 0);
+            _bitmapFont.DrawString(spriteBatch, FitHelpTextToHeight(text, textW, rect.Height - pad * 2), rect.X + pad, rect.Y + pad, Color.White, textW, 16, Color.Black, 0);
         }
         else
         {
@@ -558,6 +558,18 @@ public sealed partial class TriggerEditor
                 lineY += 16;
             }
         }
+    }
+
+    private string FitHelpTextToHeight(string text, int maxWidth, int maxHeight)
+    {
+        while (text.Length > 0)
+        {
+            var (_, height, _) = _bitmapFont!.MeasureText(text, maxWidth, 16);
+            if (height <= maxHeight) break;
+            int cut = text.TrimEnd().LastIndexOfAny(new[] { ' ', '\n' });
+            text = cut > 0 ? text.Substring(0, cut) : string.Empty;
+        }
+        return text;
     }
 
     /// <summary>
