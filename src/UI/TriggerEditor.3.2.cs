@@ -431,7 +431,7 @@ namespace Selvador.UI
             }
             if (index < 0)
             {
-                index = 0;
+                index = delta > 0 ? -1 : 0;
             }
 
             index += delta;

@@ -686,8 +686,8 @@ namespace Selvador.UI
 
         /// <summary>
         /// Moves current by delta through list, matching case-insensitively, and the result takes
-        /// the list's spelling. A value not in the list counts as index 0 before stepping, so +1
-        /// from an unknown value lands on the second entry. Any step past the end goes to index 0
+        /// the list's spelling. A value not in the list counts as just before index 0 when stepping
+        /// forward, so +1 from an unknown value lands on the first entry. Any step past the end goes to index 0
         /// and any step before the start goes to the last index, whatever the size of delta; with 4
         /// entries, index 1 plus 5 gives 0.
         /// </summary>
@@ -715,7 +715,7 @@ namespace Selvador.UI
 
             if (index < 0)
             {
-                index = 0;
+                index = delta > 0 ? -1 : 0;
             }
 
             index += delta;

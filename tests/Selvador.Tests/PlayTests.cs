@@ -250,7 +250,7 @@ public sealed class PlayTests : IDisposable
 
         PlaceAt(0, 440);
         Hold(new DemoInput { MoveRight = true }, 60);
-        Assert.Equal("welcome", Get<DialogueBubbles.BubbleDialogueSystem>("_bubbleDialogue").ActiveDialogueId);
+        Assert.Equal("got_key", Get<DialogueBubbles.BubbleDialogueSystem>("_bubbleDialogue").ActiveDialogueId);
     }
 
     [Fact]
