@@ -289,7 +289,7 @@ namespace Selvador.UI
             bodyWidth = Bounds.Width - (bodyX - Bounds.X) - 6;
             rowY = listY;
 
-            var selectedInfo = new Rectangle(bodyX, rowY, bodyWidth, Bounds.Height - rowY - 6);
+            var selectedInfo = new Rectangle(bodyX, rowY, bodyWidth, Bounds.Bottom - rowY - 6);
 
             var nameRow = Row(smallRowH);
             var fieldRow = Row(smallRowH);
