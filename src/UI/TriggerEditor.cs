@@ -509,9 +509,9 @@ namespace Selvador.UI
 
         /// <summary>
         /// Restores scroll, collapsed folders and selection from editorData. A negative saved
-        /// scroll becomes 0 and blank paths are skipped. When a selected id was saved,
+        /// scroll becomes 0 and blank paths are skipped. When a saved selected id is found,
         /// SelectTriggerById positions the list and the method returns, so the final clamp runs
-        /// only when no id is saved.
+        /// only when no id is saved or the saved id no longer exists.
         /// </summary>
         public void LoadListEditorState(EditorData editorData, TriggerSetData triggers, TriggerEditorLists lists)
         {
@@ -530,8 +530,8 @@ namespace Selvador.UI
 
             if (!string.IsNullOrWhiteSpace(editorData.TriggerEditorSelectedTriggerId))
             {
-                SelectTriggerById(triggers, editorData.TriggerEditorSelectedTriggerId, lists);
-                return;
+                if (SelectTriggerById(triggers, editorData.TriggerEditorSelectedTriggerId, lists))
+                    return;
             }
 
             ClampListScroll(triggers, lists);
@@ -753,7 +753,7 @@ namespace Selvador.UI
             if (character >= ' ' && character < 127)
             {
                 char c = character;
-                if (c >= '0' && c <= '9')
+                if (c >= '0' && c <= '9' && (caret > 0 || text.Length == 0 || text[0] != '-'))
                 {
                     text = text.Insert(caret, c.ToString());
                     caret++;
