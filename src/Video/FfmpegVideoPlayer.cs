@@ -20,6 +20,7 @@ internal sealed partial class FfmpegVideoPlayer : IDisposable
     private bool _opened;
     private bool _disposed;
     private bool _hasFirstFrame;
+    private bool _reachedEnd;
 
     public int Width { get; private set; }
     public int Height { get; private set; }
@@ -123,12 +124,14 @@ internal sealed partial class FfmpegVideoPlayer : IDisposable
 
         if (!DecodeNextFrame())
         {
-            PlaythroughCount++;
+            if (!_reachedEnd)
+                PlaythroughCount++;
+            _reachedEnd = true;
             if (!loop)
                 return false;
 
             SeekToStart();
-            return DecodeNextFrame();
+            return CurrentFrameIndex > 0;
         }
 
         return true;
@@ -140,7 +143,12 @@ internal sealed partial class FfmpegVideoPlayer : IDisposable
         {
             int readResult = ffmpeg.av_read_frame(_formatCtx, _packet);
             if (readResult < 0)
-                return false;
+            {
+                ffmpeg.avcodec_send_packet(_codecCtx, null);
+                if (ffmpeg.avcodec_receive_frame(_codecCtx, _decodedFrame) < 0)
+                    return false;
+                break;
+            }
 
             if (_packet->stream_index != _streamIndex)
             {
@@ -177,7 +185,8 @@ internal sealed partial class FfmpegVideoPlayer : IDisposable
         ffmpeg.avcodec_flush_buffers(_codecCtx);
 
         CurrentFrameIndex = 0;
-        _elapsed = _frameDuration;
+        _reachedEnd = false;
+        _elapsed = 0.0;
         DecodeNextFrame();
     }
 
