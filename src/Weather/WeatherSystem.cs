@@ -151,6 +151,8 @@ public sealed class WeatherSystem
         _snowFlakes.Clear();
         _snowAccumulation.Clear();
         _heatShimmers.Clear();
+        IsRainingOnPlayer = false;
+        IsSnowingOnPlayer = false;
     }
 
     public void Update(GameTime gameTime, Room room, CollisionWorld collision, Rectangle playerHitbox)
@@ -183,6 +185,8 @@ public sealed class WeatherSystem
                     _activeEffectCopy = null;
                     _isFadingOut = false;
                     _snowAccumulation.Clear();
+                    IsRainingOnPlayer = false;
+                    IsSnowingOnPlayer = false;
                 }
             }
         }
@@ -283,6 +287,13 @@ public sealed class WeatherSystem
         // Pick duration between min and max (guaranteed to be valid now)
         float rawDuration = effectiveMin + ((float)this._random.NextDouble() * (effectiveMax - effectiveMin));
         _activeEffectRemainingTime = Math.Max(5f, rawDuration); // Ensure at least 5 seconds
+
+        _rainDrops.Clear();
+        _splashes.Clear();
+        _snowFlakes.Clear();
+        _heatShimmers.Clear();
+        IsRainingOnPlayer = false;
+        IsSnowingOnPlayer = false;
 
         if (effect.Type == WeatherType.Rain)
         {
@@ -707,7 +718,7 @@ public sealed class WeatherSystem
 
         foreach (var s in _splashes)
         {
-            float alpha = MathF.Min(0.1f, s.Life / 0.3f);
+            float alpha = MathF.Min(1.0f, s.Life / 0.3f);
             Color col = new(200, 200, 255, (int)(75 * alpha)); // 75 = 30% of 255
             int sz = (int)(s.Size * (1f - alpha));
             spriteBatch.Draw(pixel, new Vector2((int)s.Position.X + drawXOffset - sz, (int)s.Position.Y + drawYOffset - sz), new Rectangle(0, 0, sz * 2, sz * 2), col);
