@@ -16,10 +16,10 @@ public static class TileRenderUtils
         int cy = tile.CropY ?? 0;
         int cw = tile.CropWidth ?? src.Width;
         int ch = tile.CropHeight ?? src.Height;
-        cx = Math.Clamp(cx, 0, src.Width);
-        cy = Math.Clamp(cy, 0, src.Height);
-        cw = Math.Clamp(cw, 1, src.Width - cx);
-        ch = Math.Clamp(ch, 1, src.Height - cy);
+        cx = Math.Clamp(cx, 0, Math.Max(0, src.Width - 1));
+        cy = Math.Clamp(cy, 0, Math.Max(0, src.Height - 1));
+        cw = Math.Clamp(cw, 1, Math.Max(1, src.Width - cx));
+        ch = Math.Clamp(ch, 1, Math.Max(1, src.Height - cy));
         return new Rectangle(src.X + cx, src.Y + cy, cw, ch);
     }
 
