@@ -1422,7 +1422,7 @@ namespace Selvador.DialogueBubbles
 
                 SortNodes(ref nodes, count);
                 float startX = nodes[0] + inset;
-                float endX = nodes[1] - inset;
+                float endX = nodes[count - 1] - inset;
                 if (endX > startX)
                 {
                     // Start and width are cut to whole numbers by truncation, so partial pixels at

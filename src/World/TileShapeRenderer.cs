@@ -205,8 +205,9 @@ namespace Selvador.World
                 points.Add(Transform(local));
             }
 
-            var bottomRight = new Vector2(dest.X + w - 1, dest.Y + h - 1);
-            var bottomLeft = new Vector2(dest.X, dest.Y + h - 1);
+            float edgeY = tile.FlipV ? 0f : h;
+            var bottomRight = new Vector2(dest.X + w - 1, dest.Y + edgeY);
+            var bottomLeft = new Vector2(dest.X, dest.Y + edgeY);
             points.Add(Transform(bottomRight));
             points.Add(Transform(bottomLeft));
 
@@ -481,7 +482,7 @@ namespace Selvador.World
                     var a = points[i];
                     var b = points[(i + 1) % points.Count];
 
-                    if ((a.Y < y && b.Y < y) || (a.Y > y && b.Y > y))
+                    if ((a.Y <= y) == (b.Y <= y))
                     {
                         continue;
                     }
