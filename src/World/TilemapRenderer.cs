@@ -555,6 +555,6 @@ public sealed class TilemapRenderer
 
         var clampedPos = Math.Clamp(destPos, 0f, span);
         var normalizedStep = Math.Max(1f, step);
-        return Math.Clamp(MathF.Floor(clampedPos / normalizedStep) / span, 0f, 1f);
+        return Math.Clamp(MathF.Floor(clampedPos / normalizedStep) * normalizedStep / span, 0f, 1f);
     }
 }
