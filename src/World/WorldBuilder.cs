@@ -38,10 +38,10 @@ public static class WorldBuilder
             var localized = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["ENGLISH"] = string.IsNullOrWhiteSpace(map.Description) ? $"ROOM {roomId}" : map.Description,
-                ["FRENCH"] = string.IsNullOrWhiteSpace(map.DescriptionFrench) ? map.Description : map.DescriptionFrench,
-                ["GERMAN"] = string.IsNullOrWhiteSpace(map.DescriptionGerman) ? map.Description : map.DescriptionGerman,
-                ["SPANISH"] = string.IsNullOrWhiteSpace(map.DescriptionSpanish) ? map.Description : map.DescriptionSpanish,
-                ["ITALIAN"] = string.IsNullOrWhiteSpace(map.DescriptionItalian) ? map.Description : map.DescriptionItalian
+                ["FRENCH"] = string.IsNullOrWhiteSpace(map.DescriptionFrench) ? name : map.DescriptionFrench,
+                ["GERMAN"] = string.IsNullOrWhiteSpace(map.DescriptionGerman) ? name : map.DescriptionGerman,
+                ["SPANISH"] = string.IsNullOrWhiteSpace(map.DescriptionSpanish) ? name : map.DescriptionSpanish,
+                ["ITALIAN"] = string.IsNullOrWhiteSpace(map.DescriptionItalian) ? name : map.DescriptionItalian
             };
             room.SetNamesByLanguage(localized);
             rooms.Add(room);
