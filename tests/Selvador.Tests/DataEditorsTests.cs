@@ -24,7 +24,8 @@ public sealed class DataEditorsTests : IDisposable
     private const string Clipboard = "HELLO THERE";
 
     // Shows the window, puts Clipboard on the clipboard, presses the centre of each named layout
-    // rectangle in turn and returns the saved data.
+    // rectangle in turn (a name of a Keys value is typed into the editor's HandleTextInput instead)
+    // and returns the saved data.
     private static GameData Press(string kindName, string editorField, params string[] buttons)
     {
         using var game = new Take1Game();
@@ -44,6 +45,11 @@ public sealed class DataEditorsTests : IDisposable
         var room = GameStartTests.Field<WorldManager>(game, "_world").CurrentRoom;
         foreach (string button in buttons)
         {
+            if (Enum.TryParse<Keys>(button, out var key))
+            {
+                editor.GetType().GetMethod("HandleTextInput")!.Invoke(editor, new object[] { button[0], key });
+                continue;
+            }
             var pos = ((Rectangle)layout.GetType().GetField(button)!.GetValue(layout)!).Center;
             var mouse = new MouseState(pos.X, pos.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
             var consumed = typeof(Take1Game).GetMethod("TryHandleTopmostEditorWindowClick", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -54,10 +60,14 @@ public sealed class DataEditorsTests : IDisposable
     }
 
     // The editor seeds an empty template list with the panel's template; New appends a second.
+    // An animation added after one is removed gets an id of its own.
     [Fact]
     public void AnimatedEntityNewTemplateIsSaved()
     {
-        Assert.Equal(2, Press("AnimatedEntityEditor", "_animatedEntityEditor", "NewTemplate").AnimatedEntityTemplates.Count);
+        var saved = Press("AnimatedEntityEditor", "_animatedEntityEditor", "NewTemplate", "AnimAdd", "AnimPrev", "AnimRemove", "AnimAdd")
+            .AnimatedEntityTemplates;
+        Assert.Equal(2, saved.Count);
+        Assert.Equal(new[] { "anim_2", "anim_3" }, saved[1].Animations.Select(a => a.Id));
     }
 
     [Fact]
@@ -82,9 +92,10 @@ public sealed class DataEditorsTests : IDisposable
         Assert.Equal(Clipboard, Press("DialogueEditor", "_dialogueEditor", "MessageAdd", "TextPaste").DialogueList[0].Speech[1].Text);
     }
 
+    // Deleting the sequence being edited ends the text editing, so a key typed next does not throw.
     [Fact]
     public void PresentationAddIsSaved()
     {
-        Assert.Equal(2, Press("PresenterEditor", "_presenterEditor", "PresentationAdd").Presentations.Count);
+        Assert.Equal(2, Press("PresenterEditor", "_presenterEditor", "PresentationAdd", "SequenceAdd", "TextEditorRect", "TextPaste", "SequenceDelete", "A").Presentations.Count);
     }
 }

@@ -108,6 +108,25 @@ public sealed class EditorPanelsTests : IDisposable
     }
 
     [Fact]
+    public void GroupingAWholeGroupWithAnotherTileNestsItOnceAndKeepsItsLookup()
+    {
+        var room = RoomById(0);
+        var tiles = room.Map.Tiles.Where(t => t.Layer == 2).Take(3).ToList();
+        var selected = GameStartTests.Field<HashSet<TileInstance>>(_game, "_selectedTiles");
+        selected.UnionWith(tiles.Take(2));
+        ContextMenu("Group", room);
+        selected.Add(tiles[2]);
+        ContextMenu("Group", room);
+
+        object Get(object group, string name) => group.GetType().GetProperty(name)!.GetValue(group)!;
+        var layers = (System.Collections.IDictionary)((System.Collections.IDictionary)GameStartTests.Field<object>(_game, "_tileGroups"))[0]!;
+        var top = Assert.Single(Assert.Single(layers.Values.Cast<System.Collections.IList>()).Cast<object>());
+        var nested = Assert.Single(((System.Collections.IList)Get(top, "NestedGroups")).Cast<object>());
+        Assert.Equal(new[] { tiles[2] }, (List<TileInstance>)Get(top, "Tiles"));
+        Assert.Same(nested, ((System.Collections.IDictionary)GameStartTests.Field<object>(_game, "_tileToGroup"))[tiles[0]]);
+    }
+
+    [Fact]
     public void TileInfoPanelIsDraggedByItsHeaderAndItsPlaceIsSaved()
     {
         var start = ((Rectangle)Call("GetTileInfoPanelRect")!).Location;

@@ -40,6 +40,16 @@ public sealed class GameStartTests
         Assert.True(player.Lives > 0);
         Assert.InRange(player.Position.X, 13, 467);
     }
+
+    [Fact]
+    public void StartGoesOnWhenThePlatformDebugLogCannotBeWritten()
+    {
+        using var data = new TempDataFolder();
+        Directory.CreateDirectory("platform_debug.log");
+        using var game = new Take1Game();
+        RunFrames(game, 3);
+        Assert.Equal(0, Field<WorldManager>(game, "_world").CurrentRoomId);
+    }
 }
 
 /// <summary>

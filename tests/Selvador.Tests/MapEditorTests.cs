@@ -7,7 +7,9 @@
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Selvador.Data;
 using Selvador.Editor;
+using Selvador.Entities;
 using Selvador.World;
 using Xunit;
 
@@ -153,6 +155,40 @@ namespace Selvador.Tests
             Call("ApplyTileContextMenuAction", EnumArg("ApplyTileContextMenuAction", 0, "Lock"), CurrentRoom, new MouseState());
             Call("TryHandleMapEditorUndoRedoHotkeys", CurrentRoom, new KeyboardState(Keys.LeftControl, Keys.Z));
             Assert.Contains(CurrentRoom.Map.Tiles, t => t.CropWidth == 15 && !t.Locked);
+        }
+        [Fact]
+        public void DeleteRemovesTheSelectedItemNotAnOverlappingOne()
+        {
+            Call("SetEditorMode", true);
+            var room = CurrentRoom;
+            var data = GameStartTests.Field<GameData>(_game, "_data");
+            var items = new List<ItemEntity>();
+            foreach (var (id, at) in new[] { ("first", new Vector2(100, 100)), ("second", new Vector2(96, 96)) })
+            {
+                data.Entities.Add(new EntityData { Id = id, RoomId = room.Id, X = at.X, Y = at.Y, Pickable = true });
+                items.Add(new ItemEntity(id, id, "", "", room.Id, at, null!, new Rectangle(0, 0, 16, 16)));
+                room.Entities.Add(items[^1]);
+            }
+            Set("_selectedItem", items[0]);
+            Call("HandleItemEditor", room, new MouseState(800, 482, 0, default, default, default, default, default), new KeyboardState(Keys.Delete), false, false, true, true);
+            Assert.DoesNotContain(items[0], room.Entities);
+            Assert.Contains(items[1], room.Entities);
+            Assert.Equal(new[] { "second" }, data.Entities.Select(e => e.Id).Intersect(new[] { "first", "second" }));
+        }
+
+        [Fact]
+        public void ReleasingAPlacementDragOverTheOpenFlagsWindowPlacesNoTile()
+        {
+            Call("SetEditorMode", true);
+            var windows = GameStartTests.Field<object>(_game, "_visibleWindows");
+            windows.GetType().GetMethod("Add")!.Invoke(windows, new[] { Enum.Parse(typeof(Take1Game).GetNestedType("EditorWindowKind", BindingFlags.NonPublic)!, "Flags") });
+            // The view centre, where the room lies, is inside the window's default bounds.
+            Assert.True(GameStartTests.Field<Rectangle>(_game, "_flagsWindowBounds").Contains(800, 482));
+            int count = CurrentRoom.Map.Tiles.Count;
+            Call("BeginPlacementDrag", EnumArg("BeginPlacementDrag", 0, "Tile"), new TileInstance("", 0, 0, 2) { Kind = TileKind.Rect, ShapeWidth = 16, ShapeHeight = 16 });
+            Set("_prevMouseState", new MouseState(800, 482, 0, ButtonState.Pressed, default, default, default, default));
+            Call("HandlePlacementDrag", CurrentRoom, new MouseState(800, 482, 0, default, default, default, default, default));
+            Assert.Equal(count, CurrentRoom.Map.Tiles.Count);
         }
     }
 

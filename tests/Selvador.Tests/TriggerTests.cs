@@ -24,7 +24,8 @@ public sealed class TriggerTests : IDisposable
     {
       "settings": { "mapWidth": 2, "mapHeight": 1, "startRoomId": 0, "startX": 120, "startY": 200, "screenChangeFadeMs": 100 },
       "roomMaps": [
-        { "roomId": 0, "width": 480, "height": 270, "tiles": [ { "kind": "rect", "x": 13, "y": 241, "width": 454, "height": 16, "layer": 2 } ] },
+        { "roomId": 0, "width": 480, "height": 270, "tiles": [ { "kind": "rect", "x": 13, "y": 241, "width": 454, "height": 16, "layer": 2 },
+            { "spriteName": "ground_tile_0", "x": 400, "y": 100, "modifiable": 1 } ] },
         { "roomId": 1, "width": 480, "height": 270, "tiles": [ { "kind": "rect", "x": 13, "y": 241, "width": 454, "height": 16, "layer": 2 } ] } ],
       "entities": [
         { "id": "key", "roomId": 0, "x": 60, "y": 225, "sprite": { "src": { "x": 32, "w": 16, "h": 16 } }, "pickable": true },
@@ -32,6 +33,8 @@ public sealed class TriggerTests : IDisposable
       "presentations": [
         { "id": "intro", "sequence": [ { "style": "fade in-out", "speed": 0.1, "waitTime": 0.2, "text": "ONE" }, { "style": "scroll-up", "speed": 40, "waitTime": 0.1, "text": "TWO" } ] },
         { "id": "over", "sequence": [ { "style": "fade in-out", "speed": 0.1, "waitTime": 0.1, "text": "GAME OVER" } ] } ],
+      "dialogueList": [ { "id": "hi", "speech": [ { "source": 0, "text": "HI" } ] } ],
+      "dialogueSources": [ "player" ],
       "triggers": { "triggers": [
         { "id": "load", "events": [ { "triggerEvent": "on_game_load" } ], "actions": [ { "type": "set_flag", "entityId": "loaded" } ] },
         { "id": "off", "enabled": false, "events": [ { "triggerEvent": "on_game_start" } ], "actions": [ { "type": "set_flag", "entityId": "off" } ] },
@@ -40,6 +43,7 @@ public sealed class TriggerTests : IDisposable
         { "id": "allowed", "events": [ { "triggerEvent": "on_game_start" } ], "conditions": [ { "type": "flag", "entityId": "loaded", "value": "true" }, { "type": "player_lacks_item", "value": "key" }, { "type": "room_id", "value": "0" } ], "actions": [ { "type": "set_flag", "entityId": "allowed" } ] },
         { "id": "rect_in", "roomId": 0, "rect": { "x": 200, "y": 150, "w": 20, "h": 91 }, "events": [ { "triggerEvent": "on_enter_rectangle" } ], "actions": [ { "type": "set_flag", "entityId": "in_rect" } ] },
         { "id": "rect_out", "roomId": 0, "rect": { "x": 200, "y": 150, "w": 20, "h": 91 }, "events": [ { "triggerEvent": "on_exit_rectangle" } ], "actions": [ { "type": "set_flag", "entityId": "out_rect" } ] },
+        { "id": "rect_both", "roomId": 0, "rect": { "x": 200, "y": 150, "w": 20, "h": 91 }, "events": [ { "triggerEvent": "on_enter_rectangle" }, { "triggerEvent": "on_exit_rectangle" } ], "actions": [ { "type": "set_flag", "entityId": "both_rect" } ] },
         { "id": "gets", "events": [ { "triggerEvent": "player_gets_item", "targetEntityId": "key" } ], "actions": [ { "type": "set_flag", "entityId": "got" } ] },
         { "id": "enter1", "roomId": 1, "events": [ { "triggerEvent": "on_enter_room" } ], "actions": [ { "type": "set_flag", "entityId": "entered1" } ] },
         { "id": "act", "actions": [ { "type": "give_item", "entityId": "key" }, { "type": "set_visibility", "entityId": "sign", "value": "false" },
@@ -50,11 +54,13 @@ public sealed class TriggerTests : IDisposable
         { "id": "projector", "actions": [ { "type": "start_end_game_projector", "value": "intro", "roomId": 0, "x": 300, "y": 200 } ] },
         { "id": "demo", "actions": [ { "type": "start_demo", "roomId": 0, "x": 300, "y": 200, "value": "1" }, { "type": "set_flag", "entityId": "demo_done" } ] },
         { "id": "rec", "actions": [ { "type": "start_recording", "value": "1" } ] },
+        { "id": "rec_talk", "actions": [ { "type": "start_recording", "value": "1" }, { "type": "trigger_dialogue", "dialogueId": "hi" } ] },
         { "id": "play", "actions": [ { "type": "play_recorded_video" }, { "type": "set_flag", "entityId": "played" } ] },
         { "id": "timer", "enabled": false, "timerSeconds": 1, "events": [ { "triggerEvent": "on_timer_end" } ], "actions": [ { "type": "set_flag", "entityId": "timed" } ] },
         { "id": "start_timer", "actions": [ { "type": "enable_trigger", "entityId": "timer" } ] },
         { "id": "k_again", "events": [ { "triggerEvent": "on_key_press", "targetEntityId": "K" } ], "conditions": [ { "type": "flag", "entityId": "k_once" } ], "actions": [ { "type": "set_flag", "entityId": "k_twice" } ] },
         { "id": "k", "events": [ { "triggerEvent": "on_key_press", "targetEntityId": "K" } ], "actions": [ { "type": "set_flag", "entityId": "k_once" } ] },
+        { "id": "crop", "actions": [ { "type": "set_tile_attributes", "tileId": "room:0:tile:1", "tileAttributeChanges": [ { "attributePath": "crop_x", "targetValue": "16" } ] } ] },
         { "id": "film", "actions": [ { "type": "instant_roll_down_film_strip" }, { "type": "roll_up_film_strip" }, { "type": "set_flag", "entityId": "rolled_up" } ] } ] }
     }
     """;
@@ -136,10 +142,13 @@ public sealed class TriggerTests : IDisposable
         GameStartTests.RunFrames(_game, 5);
         Assert.True(Flags.IsSet("in_rect"));
         Assert.False(Flags.IsSet("out_rect"));
+        Assert.True(Flags.IsSet("both_rect"));
+        Flags.Set("both_rect", false);
 
         typeof(Take1Game).GetMethod("ApplyDebugMonitorTeleport", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_game, new object[] { 0, 300f, 230f });
         GameStartTests.RunFrames(_game, 5);
         Assert.True(Flags.IsSet("out_rect"));
+        Assert.True(Flags.IsSet("both_rect")); // one trigger with both events fires on leaving too
     }
 
     [Fact]
@@ -241,6 +250,23 @@ public sealed class TriggerTests : IDisposable
         Assert.True(Flags.IsSet("played"));
         Assert.Equal(before, (World.CurrentRoomId, Player.Position));
         Assert.True(Get<InventoryModel>("_inventory").HasItem("key"));
+    }
+
+    [Fact]
+    public void TileCroppedPastItsSpriteByATriggerDrawsItsLastColumn()
+    {
+        Fire("crop", 3);
+        TileInstance tile = World.CurrentRoom.Map.Tiles[1];
+        Assert.Equal(16, tile.CropX);
+        Assert.Equal(new Microsoft.Xna.Framework.Rectangle(47, 0, 1, 16), TileRenderUtils.GetCroppedSourceRect(tile, Get<Dictionary<string, Data.SpriteDefinition>>("_spriteLookup")["ground_tile_0"]));
+    }
+
+    // A line open for seconds while recording is kept for playback once, not every half second.
+    [Fact]
+    public void DialogueLineOpenDuringRecordingIsPlayedBackOnce()
+    {
+        Fire("rec_talk", 180);
+        Assert.Single(Get<RoomRecordingSystem>("_roomRecordingSystem").GetRecordingSnapshot().PlaybackDialogues, d => d.Text == "HI");
     }
 
     [Fact]

@@ -127,6 +127,12 @@ public sealed class WorldEffectsTests : IDisposable
             Assert.Equal(type, weather.ActiveWeather);
             Assert.True(CountWeatherPixels(weather) > 0);
         }
+
+        // Rain started over them still ends: the old flakes and shimmers do not keep it fading.
+        weather.ForceStartWeather(WeatherType.Rain);
+        weather.Update(Seconds(6f), room, collision, hitbox);
+        weather.Update(Seconds(0.02f), room, collision, hitbox);
+        Assert.Null(weather.ActiveWeather);
     }
 
     [Fact]
