@@ -699,7 +699,7 @@ namespace Selvador
                     }
                 }
 
-                // V1 hooks: dialogue and bubble dialogue start/end
+                // Trigger hooks: dialogue and bubble dialogue start/end
                 var currentBubbleActive = _bubbleDialogue?.IsActive ?? false;
                 // Start and end are detected as edges against last frame's flags. The id is stored
                 // at start so that OnDialogueEnd reports the same id after the dialogue has
