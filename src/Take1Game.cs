@@ -106,7 +106,7 @@ namespace Selvador
 
         // Projector pause-menu state
         /// <summary>
-        /// Starts at None (enum in Take1Game.27.cs). _projectorIsWinEnding starts false.
+        /// Starts at None (enum in Take1Game.NestedTypes.cs). _projectorIsWinEnding starts false.
         /// </summary>
         private ProjectorState _projectorState = ProjectorState.None;
         private bool _projectorIsWinEnding;
