@@ -469,19 +469,19 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
                         var drawOffset = GetRoomDrawOffset(room);
                         var roomOrigin = GetEditorRoomOrigin(room, _editorZoom);
                         if (TryGetTileScreenHandleRects(selectedTile, selectedSprite, drawOffset, roomOrigin,
-                                out var bh2,
-                                out var sh3,
-                                out var th3,
-                                out var rh3,
-                                out var fh3,
-                                out var fv3))
+                                out var stretchHandle,
+                                out var skewHandle,
+                                out var tilingHandle,
+                                out var rotationHandle,
+                                out var flipHHandle,
+                                out var flipVHandle))
                         {
-                            hoveringHandle = fv3.Contains(virtualMousePosition)
-                                || fh3.Contains(virtualMousePosition)
-                                || rh3.Contains(virtualMousePosition)
-                                || bh2.Contains(virtualMousePosition)
-                                || sh3.Contains(virtualMousePosition)
-                                || th3.Contains(virtualMousePosition);
+                            hoveringHandle = flipVHandle.Contains(virtualMousePosition)
+                                || flipHHandle.Contains(virtualMousePosition)
+                                || rotationHandle.Contains(virtualMousePosition)
+                                || stretchHandle.Contains(virtualMousePosition)
+                                || skewHandle.Contains(virtualMousePosition)
+                                || tilingHandle.Contains(virtualMousePosition);
                         }
                     }
                 }

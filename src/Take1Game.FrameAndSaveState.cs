@@ -336,14 +336,14 @@ namespace Selvador
             }
 
             // Right vertical boundary down to the film strip base
-            if (_uiFilmStripVerticalTile is { } vt2)
+            if (_uiFilmStripVerticalTile is { } rightRailTile)
             {
                 // The right rail does not scroll: tiles start at y=54 and only the last one is
                 // shortened to end at the strip base. Reassigning src is harmless because that
                 // shortened tile is always the final pass of the loop.
-                int tileHeight = vt2.Height;
+                int tileHeight = rightRailTile.Height;
                 int drawEndY = filmStripStartY; // Never draw past the strip base
-                var src = new Rectangle(vt2.X, vt2.Y, vt2.Width, tileHeight);
+                var src = new Rectangle(rightRailTile.X, rightRailTile.Y, rightRailTile.Width, tileHeight);
 
                 int y = 54;
                 while (y < drawEndY)
@@ -351,7 +351,7 @@ namespace Selvador
                     int remainingHeight = Math.Min(tileHeight, drawEndY - y);
                     if (remainingHeight < tileHeight)
                     {
-                        src = new Rectangle(vt2.X, vt2.Y, vt2.Width, remainingHeight);
+                        src = new Rectangle(rightRailTile.X, rightRailTile.Y, rightRailTile.Width, remainingHeight);
                     }
                     spriteBatch.Draw(tilesTexture, new Vector2(verticalTileX, y), src, XnaColor.White);
                     y += tileHeight;

@@ -500,9 +500,9 @@ public partial class Take1Game
         var startXDraw = _startXEditing ? _startXText : _data.Settings.StartX.ToString();
         var startXColor = _startXEditing ? Color.LightBlue : Color.White;
         DrawEditorText(startXDraw, new Vector2(startXRect.X + 4, startXRect.Y + 2), startXColor);
-        if (_startXEditing && TryMeasureEditorText(startXDraw.Substring(0, Math.Min(_startXCaretPosition, startXDraw.Length)), out var cx2))
+        if (_startXEditing && TryMeasureEditorText(startXDraw.Substring(0, Math.Min(_startXCaretPosition, startXDraw.Length)), out var startXCaretSize))
         {
-            var cx = startXRect.X + 4 + cx2.X;
+            var cx = startXRect.X + 4 + startXCaretSize.X;
             var cy = startXRect.Y + 2;
             var cellHeight = Math.Max(12, startXRect.Height - 4);
             _spriteBatch.Draw(_pixel, new Rectangle(cx, cy, 1, cellHeight), Color.White);
@@ -516,9 +516,9 @@ public partial class Take1Game
         var startYDraw = _startYEditing ? _startYText : _data.Settings.StartY.ToString();
         var startYColor = _startYEditing ? Color.LightBlue : Color.White;
         DrawEditorText(startYDraw, new Vector2(startYRect.X + 4, startYRect.Y + 2), startYColor);
-        if (_startYEditing && TryMeasureEditorText(startYDraw.Substring(0, Math.Min(_startYCaretPosition, startYDraw.Length)), out var cy2))
+        if (_startYEditing && TryMeasureEditorText(startYDraw.Substring(0, Math.Min(_startYCaretPosition, startYDraw.Length)), out var startYCaretSize))
         {
-            var cx = startYRect.X + 4 + cy2.X;
+            var cx = startYRect.X + 4 + startYCaretSize.X;
             var cy = startYRect.Y + 2;
             var cellHeight = Math.Max(12, startYRect.Height - 4);
             _spriteBatch.Draw(_pixel, new Rectangle(cx, cy, 1, cellHeight), Color.White);
