@@ -679,8 +679,7 @@ private void EnsureCenteredStartRoom()
         int newRoomId = (GridHeight / 2) * GridWidth + (GridWidth / 2);
         mapData.RoomId = newRoomId;
         _data.Settings.StartRoomId = newRoomId;
-        (var built2, _, _) = WorldBuilder.Build(_data, _textures, _spriteLookupById, _flags);
-        var rooms = built2;
+        var (rooms, _, _) = WorldBuilder.Build(_data, _textures, _spriteLookupById, _flags);
         _world = new WorldManager(rooms, newRoomId);
         _dialogue = new DialogueSystem(_data.ChatLines, _data.DialogueLinks, _world);
         _dialogueUI = _pixel != null ? new DialogueUI(_pixel, _dialogue, _bitmapFont) : null;

@@ -661,9 +661,7 @@ namespace Selvador
             _weatherSystem?.UpdateData(_data.Weather);
             _flags?.RestoreSnapshot(state.Flags);
 
-            (List<Room> rooms, List<Entity> allEntities, List<AnimatedEntity> animatedEntities) gameObjects = WorldBuilder.Build(_data, _textures, _spriteLookupById, _flags);
-            List<Room> rooms = gameObjects.rooms;
-            List<AnimatedEntity> animatedEntities = gameObjects.animatedEntities;
+            var (rooms, _, animatedEntities) = WorldBuilder.Build(_data, _textures, _spriteLookupById, _flags);
             _world = new WorldManager(rooms, state.CurrentRoomId);
 
             if (_inventory != null)
