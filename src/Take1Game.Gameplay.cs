@@ -285,7 +285,7 @@ public partial class Take1Game
 
             var rt = _vr.RenderTarget;
             using var stream = File.Create(filepath);
-            ((Texture2D)rt).SaveAsPng(stream, rt.Width, rt.Height);
+            rt.SaveAsPng(stream, rt.Width, rt.Height);
         }
         catch (Exception)
         {

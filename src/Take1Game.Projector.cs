@@ -179,7 +179,7 @@ public partial class Take1Game
         // for the null case.
         Vector2? demoStart = !(_projectorDemoX == 0f && _projectorDemoY == 0f)
             ? new Vector2(_projectorDemoX, _projectorDemoY)
-            : (Vector2?)null;
+            : null;
         _isolatedDemo.Start(_projectorDemoRoomId, _projectorDemoDurationSec, _player!, _world!, _inventory!, _demoMode, _input, demoStart, _bubbleDialogue, _dialogue);
     }
 

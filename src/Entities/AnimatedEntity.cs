@@ -319,7 +319,7 @@ public sealed class AnimatedEntity : Entity
                     if (Math.Abs(rot) < 0.001f)
                     {
                         var rawTopLeft = drawPos - tileOrigin;
-                        var roundedTopLeft = new Vector2((float)(int)rawTopLeft.X, (float)(int)rawTopLeft.Y);
+                        var roundedTopLeft = new Vector2((int)rawTopLeft.X, (int)rawTopLeft.Y);
                         drawPos = roundedTopLeft + tileOrigin;
                     }
                     else
@@ -417,7 +417,7 @@ public sealed class AnimatedEntity : Entity
                     if (Math.Abs(rot) < 0.001f)
                     {
                         var rawTopLeft = drawPos - tileOrigin;
-                        var roundedTopLeft = new Vector2((float)(int)rawTopLeft.X, (float)(int)rawTopLeft.Y);
+                        var roundedTopLeft = new Vector2((int)rawTopLeft.X, (int)rawTopLeft.Y);
                         drawPos = roundedTopLeft + tileOrigin;
                     }
                     else
@@ -538,7 +538,7 @@ public sealed class AnimatedEntity : Entity
                         definition.Width / 2f * ((float)cellW / definition.Width),
                         definition.Height / 2f * ((float)cellH / definition.Height));
                     var rawTopLeft = basePos + tileOffset - localOrigin;
-                    var topLeft = new Vector2((float)(int)rawTopLeft.X, (float)(int)rawTopLeft.Y);
+                    var topLeft = new Vector2((int)rawTopLeft.X, (int)rawTopLeft.Y);
                     result.Add(new Rectangle((int)topLeft.X, (int)topLeft.Y, cellW, cellH));
                 }
             }
@@ -594,7 +594,7 @@ public sealed class AnimatedEntity : Entity
                     if (Math.Abs(rot) < 0.001f)
                     {
                         var rawTopLeft = drawPos - tileOrigin;
-                        var roundedTopLeft = new Vector2((float)(int)rawTopLeft.X, (float)(int)rawTopLeft.Y);
+                        var roundedTopLeft = new Vector2((int)rawTopLeft.X, (int)rawTopLeft.Y);
                         drawPos = roundedTopLeft + tileOrigin;
                     }
                     else
