@@ -71,7 +71,7 @@ public partial class Take1Game
                 // s (1) it is hidden. Its x comes from measuring the text up to the caret, clamped
                 // to the text length. Its height is at least 12 px, so the caret still shows at
                 // position 0.
-                if ((int)(_roomNameCaretBlinkTimer / 0.5f) % 2 == 0
+                if ((int)(_roomNameCaretBlinkTimer / RoomNameCaretBlinkInterval) % 2 == 0
                     && TryMeasureEditorText(text.Substring(0, Math.Min(_roomNameCaretPosition, text.Length)), out var caretSize))
                 {
                     int caretX = titleX + 6 + labelSize.X + caretSize.X;

@@ -40,8 +40,8 @@ public partial class Take1Game : Game
         var baseSize = TileRenderUtils.GetBaseSize(tile, sprite);
         var scaleX = Math.Max(1, baseSize.X - 1);
         var scaleY = Math.Max(1, baseSize.Y - 1);
-        tile.SkewV = Math.Clamp((int)MathF.Round(deltaY / scaleX), -1024, 1024);
-        tile.SkewH = Math.Clamp((int)MathF.Round(deltaX / scaleY), -1024, 1024);
+        tile.SkewV = Math.Clamp((int)MathF.Round(deltaY / scaleX), -TileSkewMax, TileSkewMax);
+        tile.SkewH = Math.Clamp((int)MathF.Round(deltaX / scaleY), -TileSkewMax, TileSkewMax);
     }
     /// <summary>
     /// Rotation is the angle from the base centre to the cursor, snapped to TileRotationStep and
@@ -88,14 +88,14 @@ public partial class Take1Game : Game
             var extraTilesX = (float)(deltaX - baseSize.X) / stepX;
             // Floor rounds partial copies down, and when the cursor is left of the base's right
             // edge the negative result is clamped to 0.
-            tile.RepeatX = Math.Clamp((int)Math.Floor(extraTilesX), 0, 1024);
+            tile.RepeatX = Math.Clamp((int)Math.Floor(extraTilesX), 0, TileRepeatMax);
         }
 
         // If stepY is 0, repeatY has no visual effect, keep unchanged
         if (stepY != 0)
         {
             var extraTilesY = (float)(deltaY - baseSize.Y) / stepY;
-            tile.RepeatY = Math.Clamp((int)Math.Floor(extraTilesY), 0, 1024);
+            tile.RepeatY = Math.Clamp((int)Math.Floor(extraTilesY), 0, TileRepeatMax);
         }
     }
 
@@ -110,12 +110,12 @@ public partial class Take1Game : Game
     /// </summary>
     private void NormalizeTileTransform(TileInstance tile)
     {
-        tile.StretchX = Math.Clamp(tile.StretchX, 0, 1024);
-        tile.StretchY = Math.Clamp(tile.StretchY, 0, 1024);
-        tile.SkewV = Math.Clamp(tile.SkewV, -1024, 1024);
-        tile.SkewH = Math.Clamp(tile.SkewH, -1024, 1024);
-        tile.RepeatX = Math.Clamp(tile.RepeatX, 0, 1024);
-        tile.RepeatY = Math.Clamp(tile.RepeatY, 0, 1024);
+        tile.StretchX = Math.Clamp(tile.StretchX, 0, TileStretchMax);
+        tile.StretchY = Math.Clamp(tile.StretchY, 0, TileStretchMax);
+        tile.SkewV = Math.Clamp(tile.SkewV, -TileSkewMax, TileSkewMax);
+        tile.SkewH = Math.Clamp(tile.SkewH, -TileSkewMax, TileSkewMax);
+        tile.RepeatX = Math.Clamp(tile.RepeatX, 0, TileRepeatMax);
+        tile.RepeatY = Math.Clamp(tile.RepeatY, 0, TileRepeatMax);
         tile.RotationDeg %= 360f;
         if (tile.RotationDeg < 0f)
         {
@@ -229,7 +229,7 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileStretchHandleRect(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.Right - 12, baseRect.Bottom - 12, 12, 12);
+        return new Rectangle(baseRect.Right - TileHandleSize, baseRect.Bottom - TileHandleSize, TileHandleSize, TileHandleSize);
     }
 
     /// <summary>
@@ -237,12 +237,12 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileSkewHandleRect(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.X + (baseRect.Width - 12) / 2, baseRect.Bottom + 2, 12, 12);
+        return new Rectangle(baseRect.X + (baseRect.Width - TileHandleSize) / 2, baseRect.Bottom + 2, TileHandleSize, TileHandleSize);
     }
 
     private Rectangle GetTileRotationHandleRect(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.X + (baseRect.Width - 12) / 2, baseRect.Top - 12 - 2, 12, 12);
+        return new Rectangle(baseRect.X + (baseRect.Width - TileHandleSize) / 2, baseRect.Top - TileHandleSize - 2, TileHandleSize, TileHandleSize);
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileTilingHandleRect(Rectangle tiledRect, Rectangle baseRect)
     {
-        var handleRect = new Rectangle(tiledRect.Right - 12, tiledRect.Bottom - 12, 12, 12);
+        var handleRect = new Rectangle(tiledRect.Right - TileHandleSize, tiledRect.Bottom - TileHandleSize, TileHandleSize, TileHandleSize);
         var stretchHandle = GetTileStretchHandleRect(baseRect);
 
         if (handleRect.Intersects(stretchHandle))
@@ -268,13 +268,13 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileFlipHHandleRect(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.Left - 12 - 2, baseRect.Y + (baseRect.Height - 12) / 2, 12, 12);
+        return new Rectangle(baseRect.Left - TileHandleSize - 2, baseRect.Y + (baseRect.Height - TileHandleSize) / 2, TileHandleSize, TileHandleSize);
     }
 
     private Rectangle GetTileFlipVHandleRect(Rectangle baseRect)
     {
         var flipH = GetTileFlipHHandleRect(baseRect);
-        return new Rectangle(flipH.X, flipH.Bottom + 2, 12, 12);
+        return new Rectangle(flipH.X, flipH.Bottom + 2, TileHandleSize, TileHandleSize);
     }
 
 
@@ -284,22 +284,22 @@ public partial class Take1Game : Game
     /// </summary>
     private static Rectangle GetTileStretchHandleRectScreen(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.Right - 12, baseRect.Bottom - 12, 12, 12);
+        return new Rectangle(baseRect.Right - TileHandleSize, baseRect.Bottom - TileHandleSize, TileHandleSize, TileHandleSize);
     }
 
     private static Rectangle GetTileSkewHandleRectScreen(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.X + (baseRect.Width - 12) / 2, baseRect.Bottom + 2, 12, 12);
+        return new Rectangle(baseRect.X + (baseRect.Width - TileHandleSize) / 2, baseRect.Bottom + 2, TileHandleSize, TileHandleSize);
     }
 
     private static Rectangle GetTileRotationHandleRectScreen(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.X + (baseRect.Width - 12) / 2, baseRect.Top - 12 - 2, 12, 12);
+        return new Rectangle(baseRect.X + (baseRect.Width - TileHandleSize) / 2, baseRect.Top - TileHandleSize - 2, TileHandleSize, TileHandleSize);
     }
 
     private static Rectangle GetTileTilingHandleRectScreen(Rectangle tiledRect, Rectangle baseRect)
     {
-        var handleRect = new Rectangle(tiledRect.Right - 12, tiledRect.Bottom - 12, 12, 12);
+        var handleRect = new Rectangle(tiledRect.Right - TileHandleSize, tiledRect.Bottom - TileHandleSize, TileHandleSize, TileHandleSize);
         var stretchHandle = GetTileStretchHandleRectScreen(baseRect);
         if (handleRect.Intersects(stretchHandle))
         {
@@ -310,13 +310,13 @@ public partial class Take1Game : Game
 
     private static Rectangle GetTileFlipHHandleRectScreen(Rectangle baseRect)
     {
-        return new Rectangle(baseRect.Left - 12 - 2, baseRect.Y + (baseRect.Height - 12) / 2, 12, 12);
+        return new Rectangle(baseRect.Left - TileHandleSize - 2, baseRect.Y + (baseRect.Height - TileHandleSize) / 2, TileHandleSize, TileHandleSize);
     }
 
     private static Rectangle GetTileFlipVHandleRectScreen(Rectangle baseRect)
     {
         var flipH = GetTileFlipHHandleRectScreen(baseRect);
-        return new Rectangle(flipH.X, flipH.Bottom + 2, 12, 12);
+        return new Rectangle(flipH.X, flipH.Bottom + 2, TileHandleSize, TileHandleSize);
     }
 
     /// <summary>

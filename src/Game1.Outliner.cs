@@ -351,7 +351,7 @@ public partial class Take1Game
         if (entry.Kind != OutlinerEntryKind.Header && entry.Kind != OutlinerEntryKind.Group &&
             !ctrlHeld && !shiftHeld &&
             pos == _outlinerLastClickPos &&
-            currentTime - _outlinerLastClickTime < 0.3f)
+            currentTime - _outlinerLastClickTime < OutlinerDoubleClickTime)
         {
             isDoubleClick = true;
         }
@@ -597,7 +597,7 @@ public partial class Take1Game
             }
             // Width never drops below 200 and height never below OutlinerMinHeight. A 300-wide
             // start with the mouse moved 150 left gives max(200, 150) = 200.
-            var minWidth = 200;
+            var minWidth = OutlinerMinWidth;
             var minHeight = OutlinerMinHeight;
             var width = Math.Max(minWidth, window.ResizeStartSize.X + (pos.X - window.ResizeStartMouse.X));
             var height = Math.Max(minHeight, window.ResizeStartSize.Y + (pos.Y - window.ResizeStartMouse.Y));

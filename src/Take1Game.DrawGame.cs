@@ -516,8 +516,8 @@ public partial class Take1Game : Game {
     private float GetLoadingScreenAlpha(double totalTime) {
         if (!_loadingJingleEndedAt.HasValue) {
             if (_loadingScreenElapsed <= 0) return 0f;
-            if (_loadingScreenElapsed < 0.5f)
-                return (float)(_loadingScreenElapsed / 0.5f);
+            if (_loadingScreenElapsed < LoadingScreenFadeInDuration)
+                return (float)(_loadingScreenElapsed / LoadingScreenFadeInDuration);
             return 1f;
         }
         double elapsed = totalTime - _loadingJingleEndedAt.Value;

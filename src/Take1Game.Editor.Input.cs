@@ -295,7 +295,7 @@ public partial class Take1Game
             {
                 // Key is still held - accumulate time and check for repeat
                 _outlinerRenameKeyHoldTime += dt;
-                float repeatDelay = _outlinerRenameKeyHoldTime < 0.5f ? 0.5f : OutlinerRenameKeyRepeatInterval;
+                float repeatDelay = _outlinerRenameKeyHoldTime < OutlinerRenameKeyRepeatInitialDelay ? OutlinerRenameKeyRepeatInitialDelay : OutlinerRenameKeyRepeatInterval;
                 
                 if (_outlinerRenameKeyHoldTime >= repeatDelay)
                 {

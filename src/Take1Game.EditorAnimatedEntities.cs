@@ -883,7 +883,7 @@ public partial class Take1Game : Game
             {
                 // The outliner gets default bounds only when its bounds are missing or empty, so a
                 // size set earlier in the session is kept.
-                _outlinerWindow.Bounds = new Rectangle(8, 72, 260, OutlinerDefaultHeight);
+                _outlinerWindow.Bounds = new Rectangle(8, 72, OutlinerDefaultWidth, OutlinerDefaultHeight);
             }
 
             if (_flagsWindowBounds.Width <= 0 || _flagsWindowBounds.Height <= 0)

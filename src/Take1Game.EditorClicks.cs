@@ -207,7 +207,7 @@ namespace Selvador
                                     // another at (100,50) at t=2.20 gives a gap of 0.20, so it is
                                     // a double click.
                                     var now = (float)(_currentGameTime?.TotalGameTime.TotalSeconds ?? 0);
-                                    var isDoubleClick = pos == _templateListLastClickPos && (now - _templateListLastClickTime) < 0.3f;
+                                    var isDoubleClick = pos == _templateListLastClickPos && (now - _templateListLastClickTime) < TemplateDoubleClickTime;
                                     var clickedEntryIndex = _animatedEntityEditor.HandleEntityListClick(pos, animEntityList, isDoubleClick);
                                     // A negative index means no row was hit, and the click goes on
                                     // to the general handler.
@@ -297,7 +297,7 @@ namespace Selvador
                             // Trigger list double clicks use their own position and time fields,
                             // so clicks in the template list never combine with clicks here. They
                             // use the same rule: same pixel, under 0.3 s.
-                            var isDoubleClick = pos == _triggerListLastClickPos && (now - _triggerListLastClickTime) < 0.3f;
+                            var isDoubleClick = pos == _triggerListLastClickPos && (now - _triggerListLastClickTime) < TriggerDoubleClickTime;
                             // The handler gets the live trigger collection, the option lists for
                             // its pickers, and the current room id, so it can scope or create
                             // triggers for this room.
@@ -524,7 +524,7 @@ namespace Selvador
                             // This window shares the template-list double-click fields with the
                             // animated-entity list. The timestamp is updated before HandleClick,
                             // whether or not the click is consumed.
-                            var isDoubleClick = pos == _templateListLastClickPos && (now - _templateListLastClickTime) < 0.3f;
+                            var isDoubleClick = pos == _templateListLastClickPos && (now - _templateListLastClickTime) < TemplateDoubleClickTime;
                             if (isDoubleClick)
                             {
                                 _templateListLastClickPos = Point.Zero;

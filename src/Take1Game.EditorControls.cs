@@ -165,10 +165,10 @@ public partial class Take1Game : Game
         }
         else
         {
-            x = _vr.VirtualWidth - 240 - 8;
+            x = _vr.VirtualWidth - GeneralSettingsPanelWidth - 8;
             y = 70;
         }
-        return new Rectangle(x, y, 240, GeneralSettingsPanelHeight);
+        return new Rectangle(x, y, GeneralSettingsPanelWidth, GeneralSettingsPanelHeight);
     }
 
     private static Rectangle GetGeneralSettingsCloudPrevRect(Rectangle panelRect)

@@ -728,8 +728,8 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileContextMenuItemRect(Rectangle menuRect, int index)
     {
-        int y = menuRect.Y + 6 + index * 18;
-        return new Rectangle(menuRect.X + 6, y, menuRect.Width - 12, 18);
+        int y = menuRect.Y + TileContextMenuPadding + index * TileContextMenuRowHeight;
+        return new Rectangle(menuRect.X + TileContextMenuPadding, y, menuRect.Width - 12, TileContextMenuRowHeight);
     }
     
     /// <summary>

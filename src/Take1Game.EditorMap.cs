@@ -924,7 +924,7 @@ public partial class Take1Game : Microsoft.Xna.Framework.Game
 
         // Stretch never shrinks below the base size and is capped at 1024. With a shape width of
         // 16 and a new width of 31, StretchX becomes 15; a new width of 10 gives 0.
-        tile.StretchX = Math.Clamp(newWidth - spriteWidth, 0, 1024);
-        tile.StretchY = Math.Clamp(newHeight - spriteHeight, 0, 1024);
+        tile.StretchX = Math.Clamp(newWidth - spriteWidth, 0, TileStretchMax);
+        tile.StretchY = Math.Clamp(newHeight - spriteHeight, 0, TileStretchMax);
     }
 }

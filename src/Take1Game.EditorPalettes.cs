@@ -103,8 +103,8 @@ namespace Selvador
                     // The size is measured from the size and pointer position at the start of the
                     // resize. It never goes below 140 x 120, so the content rect and close button
                     // keep room to exist.
-                    int width = Math.Max(140, window.ResizeStartSize.X + (pos.X - window.ResizeStartMouse.X));
-                    int height = Math.Max(120, window.ResizeStartSize.Y + (pos.Y - window.ResizeStartMouse.Y));
+                    int width = Math.Max(PaletteMinWidth, window.ResizeStartSize.X + (pos.X - window.ResizeStartMouse.X));
+                    int height = Math.Max(PaletteMinHeight, window.ResizeStartSize.Y + (pos.Y - window.ResizeStartMouse.Y));
                     window.Bounds = new Rectangle(window.Bounds.X, window.Bounds.Y, width, height);
                     // A bigger window can show more rows, so the old scroll may now be past the
                     // new maximum.
@@ -161,8 +161,8 @@ namespace Selvador
                 else
                 {
                     // Uses the same 140 x 120 minimum as the floating palette windows.
-                    int width = Math.Max(140, _quickPaletteResizeStartSize.X + (pos.X - _quickPaletteResizeStartMouse.X));
-                    int height = Math.Max(120, _quickPaletteResizeStartSize.Y + (pos.Y - _quickPaletteResizeStartMouse.Y));
+                    int width = Math.Max(PaletteMinWidth, _quickPaletteResizeStartSize.X + (pos.X - _quickPaletteResizeStartMouse.X));
+                    int height = Math.Max(PaletteMinHeight, _quickPaletteResizeStartSize.Y + (pos.Y - _quickPaletteResizeStartMouse.Y));
                     _quickPaletteBounds = new Rectangle(_quickPaletteBounds.X, _quickPaletteBounds.Y, width, height);
                     ClampQuickPaletteScroll();
                 }
@@ -483,7 +483,7 @@ namespace Selvador
 
         private Rectangle GetQuickPaletteResizeHandleRect(Rectangle bounds)
         {
-            int handleSize = 10;
+            int handleSize = PaletteResizeHandleSize;
             return new Rectangle(bounds.Right - handleSize, bounds.Bottom - handleSize, handleSize, handleSize);
         }
 

@@ -55,7 +55,7 @@ public partial class Take1Game : Game
         if (_roomNameEditing)
         {
             KeyboardState roomNameKeyboard = Keyboard.GetState();
-            TextEditResult roomNameResult = HandleBasicTextEditing(roomNameKeyboard, _prevEditorKeyboard, ref _roomNameText, ref _roomNameCaretPosition, 64);
+            TextEditResult roomNameResult = HandleBasicTextEditing(roomNameKeyboard, _prevEditorKeyboard, ref _roomNameText, ref _roomNameCaretPosition, RoomNameMaxLength);
             if (roomNameResult == TextEditResult.Committed)
             {
                 // Commit path. The trimmed text becomes the room's name in the language being
@@ -283,7 +283,7 @@ public partial class Take1Game : Game
             float rightY = -gp.ThumbSticks.Right.Y;
             float leftY = -gp.ThumbSticks.Left.Y;
             // Despite its name, this is true when either trigger is pulled past 0.3.
-            bool rightTriggerHeld = gp.Triggers.Left > 0.3f || gp.Triggers.Right > 0.3f;
+            bool rightTriggerHeld = gp.Triggers.Left > GamepadTriggerThreshold || gp.Triggers.Right > GamepadTriggerThreshold;
 
             // EditorZoomStep doubles as the stick dead zone here: the sticks count as moved only
             // when an axis exceeds it.
@@ -320,8 +320,8 @@ public partial class Take1Game : Game
                 // The cursor moves up to 5 virtual pixels per frame per axis, truncated toward
                 // zero. For example, a deflection of 0.6 gives (int)3.0 = 3 pixels. It is then
                 // clamped to 0 through VirtualWidth−1 and VirtualHeight−1.
-                _virtualMousePosition.X += (int)(rightX * 5f);
-                _virtualMousePosition.Y += (int)(rightY * 5f);
+                _virtualMousePosition.X += (int)(rightX * GamepadMouseSpeed);
+                _virtualMousePosition.Y += (int)(rightY * GamepadMouseSpeed);
 
                 _virtualMousePosition.X = Math.Max(0, Math.Min(_vr.VirtualWidth - 1, _virtualMousePosition.X));
                 _virtualMousePosition.Y = Math.Max(0, Math.Min(_vr.VirtualHeight - 1, _virtualMousePosition.Y));
@@ -333,7 +333,7 @@ public partial class Take1Game : Game
                 // gives 2 and 0.3 gives 0. The old value is kept first, so a delta exists for this
                 // frame.
                 _prevVirtualMouseScroll = _virtualMouseScroll;
-                _virtualMouseScroll += (int)(leftY * 3f);
+                _virtualMouseScroll += (int)(leftY * GamepadScrollSpeed);
             }
             else if (_gamepadMouseActive)
             {
@@ -353,7 +353,7 @@ public partial class Take1Game : Game
             // the trigger is released, the button is forced released, so the real mouse's buttons
             // cannot click at the virtual cursor. The right trigger below works the same way for
             // the right button.
-            if (gp.Triggers.Left > 0.3f)
+            if (gp.Triggers.Left > GamepadTriggerThreshold)
             {
                 _virtualLeftButton = ButtonState.Pressed;
             }
@@ -365,7 +365,7 @@ public partial class Take1Game : Game
                     _virtualLeftButton = ButtonState.Released;
             }
 
-            if (gp.Triggers.Right > 0.3f)
+            if (gp.Triggers.Right > GamepadTriggerThreshold)
             {
                 _virtualRightButton = ButtonState.Pressed;
             }
@@ -566,8 +566,8 @@ public partial class Take1Game : Game
                 var editorRoom = _world?.CurrentRoom;
                 if (editorRoom != null && TryGetMouseVirtualPosition(mouse, out var zoomMousePos) && TryGetMouseWorldPosition(mouse, editorRoom, out var worldPos))
                 {
-                    float zoomDelta = (scroll > 0 ? EditorZoomStep : -0.1f) * _editorZoom;
-                    float newZoom = Math.Clamp(_editorZoom + zoomDelta, EditorZoomMin, 8f);
+                    float zoomDelta = (scroll > 0 ? EditorZoomStep : -EditorZoomStep) * _editorZoom;
+                    float newZoom = Math.Clamp(_editorZoom + zoomDelta, EditorZoomMin, EditorZoomMax);
 
                     // The view centre is the middle of the area below a 64-pixel top strip. For
                     // example, a 360-high virtual screen gives 64 + 148 = 212.
@@ -591,8 +591,8 @@ public partial class Take1Game : Game
                 {
                     // When the cursor maps to no world position, the zoom still changes, but the
                     // pan is left alone.
-                    float zoomDelta = (scroll > 0 ? EditorZoomStep : -0.1f) * _editorZoom;
-                    _editorZoom = Math.Clamp(_editorZoom + zoomDelta, EditorZoomMin, 8f);
+                    float zoomDelta = (scroll > 0 ? EditorZoomStep : -EditorZoomStep) * _editorZoom;
+                    _editorZoom = Math.Clamp(_editorZoom + zoomDelta, EditorZoomMin, EditorZoomMax);
                 }
             }
             else if (TryGetMouseVirtualPosition(mouse, out var scrollMousePos))
@@ -901,7 +901,7 @@ public partial class Take1Game : Game
                         // qualifies. If game time is missing, time counts as 0.
                         float nowSec = (float)(_currentGameTime?.TotalGameTime.TotalSeconds ?? 0);
                         bool isDoubleClick = mousePos == _templateListLastClickPos
-                            && (nowSec - _templateListLastClickTime) < 0.3f;
+                            && (nowSec - _templateListLastClickTime) < TemplateDoubleClickTime;
                         int clickedIndex = _animatedEntityEditor.HandleEntityListClick(mousePos, entries, isDoubleClick);
                         if (clickedIndex >= 0)
                         {

@@ -338,7 +338,7 @@ public partial class Take1Game
         _inventoryFrameDisplayedSlots = maxSlots;
         _inventoryFrameStartSlots = maxSlots;
         _inventoryFrameTargetSlots = maxSlots;
-        _inventoryFrameResizeElapsed = 1f;
+        _inventoryFrameResizeElapsed = InventoryFrameResizeDurationSeconds;
     }
 
     private void UpdateInventoryFrameResizeAnimation(float dt)
@@ -356,10 +356,10 @@ public partial class Take1Game
         }
 
         // Animate towards target
-        if (_inventoryFrameResizeElapsed < 1f)
+        if (_inventoryFrameResizeElapsed < InventoryFrameResizeDurationSeconds)
         {
-            _inventoryFrameResizeElapsed = Math.Min(1f, _inventoryFrameResizeElapsed + dt);
-            float t = _inventoryFrameResizeElapsed / 1f;
+            _inventoryFrameResizeElapsed = Math.Min(InventoryFrameResizeDurationSeconds, _inventoryFrameResizeElapsed + dt);
+            float t = _inventoryFrameResizeElapsed / InventoryFrameResizeDurationSeconds;
             // Ease-in-out curve
             t = t * t * (3f - 2f * t);
             _inventoryFrameDisplayedSlots = MathHelper.Lerp(_inventoryFrameStartSlots, _inventoryFrameTargetSlots, t);
@@ -448,7 +448,7 @@ public partial class Take1Game
         _energyRefillElapsed += dt;
         // Linear ramp over 2 s. Example: at 0.5 s energy is 25% of max. At 2 s it is set to
         // exactly max and death deferral ends.
-        float factor = Math.Min(1f, _energyRefillElapsed / 2f);
+        float factor = Math.Min(1f, _energyRefillElapsed / EnergyRefillDurationSeconds);
 
         if (factor >= 1f)
         {
@@ -475,8 +475,8 @@ public partial class Take1Game
         if (Math.Abs(current - previous) < 0.0001f)
             return;
 
-        int startStep = (int)Math.Floor(previous / 5f);
-        int endStep = (int)Math.Floor(current / 5f);
+        int startStep = (int)Math.Floor(previous / EnergyTickStep);
+        int endStep = (int)Math.Floor(current / EnergyTickStep);
         if (startStep == endStep)
             return;
 
@@ -497,7 +497,7 @@ public partial class Take1Game
         // Only play if sound exists
         if (_soundManager!.IsSoundLoaded(soundFile))
         {
-            _soundManager.PlaySound(soundFile, 0.5f);
+            _soundManager.PlaySound(soundFile, EnergyTickVolume);
         }
     }
 
@@ -512,9 +512,9 @@ public partial class Take1Game
             return 1;
 
         energy = Math.Clamp(energy, 0f, maxEnergy);
-        float bandSize = maxEnergy / 20f;
+        float bandSize = maxEnergy / EnergyTickBandCount;
         int bandIndex = (int)Math.Floor(energy / bandSize);
-        if (bandIndex >= 20)
+        if (bandIndex >= EnergyTickBandCount)
             bandIndex = 19;
         return bandIndex + 1;
     }

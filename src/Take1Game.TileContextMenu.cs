@@ -334,8 +334,8 @@ public partial class Take1Game : Game
             return false;
         }
 
-        var lineHeight = 18;
-        var padding = 6;
+        var lineHeight = TileContextMenuRowHeight;
+        var padding = TileContextMenuPadding;
         // Maps the click's y to a row. With the menu at y=100, a click at y=130 gives
         // (130-100-6)/18 = 1, the second entry. A click in the bottom padding gives Count, which
         // is ignored, but the menu still closes.
@@ -932,7 +932,7 @@ public partial class Take1Game : Game
     /// </summary>
     private Rectangle GetTileContextMenuRect(IReadOnlyList<TileContextMenuEntry> entries)
     {
-        var maxWidth = 120;
+        var maxWidth = TileContextMenuMinWidth;
         foreach (var entry in entries)
         {
             if (TryMeasureEditorText(entry.Label, out var size))
@@ -941,7 +941,7 @@ public partial class Take1Game : Game
             }
         }
 
-        var height = entries.Count * 18 + 12;
+        var height = entries.Count * TileContextMenuRowHeight + 12;
         var maxX = Math.Max(0, _vr.VirtualWidth - maxWidth);
         var maxY = Math.Max(0, _vr.VirtualHeight - height);
         var x = Math.Clamp(_tileContextMenuPos.X, 0, maxX);

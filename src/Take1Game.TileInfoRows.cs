@@ -235,7 +235,7 @@ public partial class Take1Game : Game
         }
         // This row only reports how many replacements exist and has no step callbacks.
         rows.Add(new TileInfoRow($"Color Replace ({tile.ColorReplacements.Count})"));
-        rows.Add(new TileInfoRow($"Hue: {MathF.Round(tile.Hue, 1)}", () => AdjustTileHue(tile, -5f), () => AdjustTileHue(tile, 5f)));
+        rows.Add(new TileInfoRow($"Hue: {MathF.Round(tile.Hue, 1)}", () => AdjustTileHue(tile, -TileHueStep), () => AdjustTileHue(tile, TileHueStep)));
         rows.Add(new TileInfoRow($"Tint: {GetTintLabel(tile.TintColor)}"));
         // Stretch, skew, repeat and offset values step by 1 with no clamp in these callbacks, so
         // any limits are applied wherever the values are used.
@@ -284,7 +284,7 @@ public partial class Take1Game : Game
         rows.Add(new TileInfoRow($"Consume On Use: {data.ConsumeOnUse}", () => ToggleItemFlag(data, "ConsumeOnUse", item), () => ToggleItemFlag(data, "ConsumeOnUse", item)));
         rows.Add(new TileInfoRow($"Immediate Consume: {data.ImmediatelyConsumable}", () => ToggleItemFlag(data, "ImmediatelyConsumable", item), () => ToggleItemFlag(data, "ImmediatelyConsumable", item)));
         rows.Add(new TileInfoRow($"Color Replace ({(data.ColorReplacements?.Count ?? 0)})"));
-        rows.Add(new TileInfoRow($"Hue: {MathF.Round(data.Hue, 1)}", () => AdjustEntityHue(data, item, -5f), () => AdjustEntityHue(data, item, 5f)));
+        rows.Add(new TileInfoRow($"Hue: {MathF.Round(data.Hue, 1)}", () => AdjustEntityHue(data, item, -TileHueStep), () => AdjustEntityHue(data, item, TileHueStep)));
         rows.Add(new TileInfoRow($"Tint: {GetTintLabel(data.TintColor?.ToColor())}"));
         rows.Add(new TileInfoRow($"Pickup Dialogue: {LabelValue(data.PickupDialogueId)}"));
         rows.Add(new TileInfoRow($"Drop Dialogue: {LabelValue(data.DropDialogueId)}"));
@@ -328,7 +328,7 @@ public partial class Take1Game : Game
             }
         }
         rows.Add(new TileInfoRow($"Color Replace ({(data.ColorReplacements?.Count ?? 0)})"));
-        rows.Add(new TileInfoRow($"Hue: {MathF.Round(data.Hue, 1)}", () => AdjustAnimatedHue(data, animated, -5f), () => AdjustAnimatedHue(data, animated, 5f)));
+        rows.Add(new TileInfoRow($"Hue: {MathF.Round(data.Hue, 1)}", () => AdjustAnimatedHue(data, animated, -TileHueStep), () => AdjustAnimatedHue(data, animated, TileHueStep)));
         rows.Add(new TileInfoRow($"Tint: {GetTintLabel(data.TintColor?.ToColor())}"));
         rows.Add(new TileInfoRow("Triggers:"));
         for (int i = 0; i < data.AttachedTriggerIds.Count; i++)

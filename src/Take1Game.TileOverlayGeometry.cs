@@ -280,7 +280,7 @@ namespace Selvador
         private Rectangle GetTilesPreviewRect()
         {
             var listRect = GetTilesDropdownListRect();
-            int previewWidth = 260;
+            int previewWidth = TilesPreviewWidth;
             int previewHeight = TilesPreviewHeight;
             int previewX = listRect.Right + 6;
             int previewY = listRect.Y;
@@ -325,11 +325,11 @@ namespace Selvador
             }
             else
             {
-                x = _vr.VirtualWidth - 240 - 8;
+                x = _vr.VirtualWidth - TileInfoPanelWidth - 8;
                 y = 70;
             }
 
-            return new Rectangle(x, y, 240, TileInfoPanelHeight);
+            return new Rectangle(x, y, TileInfoPanelWidth, TileInfoPanelHeight);
         }
 
         /// <summary>

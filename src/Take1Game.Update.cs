@@ -115,7 +115,7 @@ namespace Selvador
                 // message. The same edge pattern as Alt+Enter keeps one press from toggling
                 // repeatedly.
                 PostProcessRenderer.UseGreenMonitor = !PostProcessRenderer.UseGreenMonitor;
-                _toggleMessageQueue.Add(new ToggleMessage($"Green Monitor {(PostProcessRenderer.UseGreenMonitor ? "enabled" : "disabled")}", 2f));
+                _toggleMessageQueue.Add(new ToggleMessage($"Green Monitor {(PostProcessRenderer.UseGreenMonitor ? "enabled" : "disabled")}", ToggleMessageDuration));
             }
             _wasF8Pressed = isF8Pressed;
 
@@ -123,7 +123,7 @@ namespace Selvador
             if (isF9Pressed && !_wasF9Pressed)
             {
                 PostProcessRenderer.UseScale2x = !PostProcessRenderer.UseScale2x;
-                _toggleMessageQueue.Add(new ToggleMessage($"Scale2X {(PostProcessRenderer.UseScale2x ? "enabled" : "disabled")}", 2f));
+                _toggleMessageQueue.Add(new ToggleMessage($"Scale2X {(PostProcessRenderer.UseScale2x ? "enabled" : "disabled")}", ToggleMessageDuration));
             }
             _wasF9Pressed = isF9Pressed;
 
@@ -131,7 +131,7 @@ namespace Selvador
             if (isF10Pressed && !_wasF10Pressed)
             {
                 PostProcessRenderer.UseCrt = !PostProcessRenderer.UseCrt;
-                _toggleMessageQueue.Add(new ToggleMessage($"CRT {(PostProcessRenderer.UseCrt ? "enabled" : "disabled")}", 2f));
+                _toggleMessageQueue.Add(new ToggleMessage($"CRT {(PostProcessRenderer.UseCrt ? "enabled" : "disabled")}", ToggleMessageDuration));
             }
             _wasF10Pressed = isF10Pressed;
 
@@ -139,7 +139,7 @@ namespace Selvador
             if (isF11Pressed && !_wasF11Pressed)
             {
                 PostProcessRenderer.UsePhosphor = !PostProcessRenderer.UsePhosphor;
-                _toggleMessageQueue.Add(new ToggleMessage($"Phosphor {(PostProcessRenderer.UsePhosphor ? "enabled" : "disabled")}", 2f));
+                _toggleMessageQueue.Add(new ToggleMessage($"Phosphor {(PostProcessRenderer.UsePhosphor ? "enabled" : "disabled")}", ToggleMessageDuration));
             }
             _wasF11Pressed = isF11Pressed;
 
@@ -147,7 +147,7 @@ namespace Selvador
             if (isF12Pressed && !_wasF12Pressed)
             {
                 PostProcessRenderer.UseVhs = !PostProcessRenderer.UseVhs;
-                _toggleMessageQueue.Add(new ToggleMessage($"VHS {(PostProcessRenderer.UseVhs ? "enabled" : "disabled")}", 2f));
+                _toggleMessageQueue.Add(new ToggleMessage($"VHS {(PostProcessRenderer.UseVhs ? "enabled" : "disabled")}", ToggleMessageDuration));
             }
             _wasF12Pressed = isF12Pressed;
 
