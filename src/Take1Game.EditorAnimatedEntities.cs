@@ -257,12 +257,9 @@ public partial class Take1Game : Game
         {
             // The selected entity itself is taken out of the room, the data list and the platform
             // manager; locked entities are kept.
-            var target = _selectedAnimatedEntity;
-            if (!target.Data.Locked)
+            if (!_selectedAnimatedEntity.Data.Locked)
             {
-                _movingPlatformManager?.UnregisterPlatform(target);
-                room.Entities.Remove(target);
-                _data.AnimatedEntities.Remove(target.Data);
+                RemoveAnimatedEntity(room, _selectedAnimatedEntity);
             }
             _editorDirty = true;
             SaveCurrentRoomMap(room, true);
@@ -290,7 +287,7 @@ public partial class Take1Game : Game
         data.X = pos.X;
         data.Y = pos.Y;
 
-        // The data goes into _data.AnimatedEntities, the same list RemoveAnimatedEntityAt later
+        // The data goes into _data.AnimatedEntities, the same list RemoveAnimatedEntity later
         // removes it from.
         _data.AnimatedEntities.Add(data);
 
@@ -321,21 +318,13 @@ public partial class Take1Game : Game
     }
 
     /// <summary>
-    /// Removes an animated entity at the specified position from the room.
+    /// Removes the given animated entity from the room.
     /// Also removes it from game data and clears selection if it was selected.
     /// </summary>
     /// <param name="room">The room containing the entity to remove.</param>
-    /// <param name="pos">The world position to check for entities.</param>
-    private void RemoveAnimatedEntityAt(Room room, Vector2 pos)
+    /// <param name="target">The entity to remove.</param>
+    private void RemoveAnimatedEntity(Room room, AnimatedEntity target)
     {
-        // This uses the same hit test as clicking, so locked entities and entities with another
-        // RoomId are not removed this way; with no entity at the point, nothing changes.
-        var target = GetAnimatedEntityAtPosition(room, pos);
-        if (target == null)
-        {
-            return;
-        }
-
         // The entity is unregistered first, so the platform manager keeps no entry for an entity
         // that is leaving the room.
         _movingPlatformManager?.UnregisterPlatform(target);

@@ -499,11 +499,7 @@ public partial class Take1Game : Game
         // Delete removes the selected item. The map is saved afterwards.
         if (IsKeyJustPressed(Keys.Delete, keyboard) && _selectedItem is not null)
         {
-            var item = _selectedItem;
-            room.Entities.Remove(item);
-            RemoveItemAndAssociatedTriggers(item.Id);
-            _data.Entities.RemoveAll(e => e.Id == item.Id);
-            _selectedItem = null;
+            RemoveItem(room, _selectedItem);
             _editorDirty = true;
             SaveCurrentRoomMap(room, true);
             _editorDirty = false;
@@ -551,15 +547,12 @@ public partial class Take1Game : Game
     /// The item is removed from the room, its triggers and the data. _selectedItem is cleared only
     /// if it is this exact instance, while _selectedItems is left untouched.
     /// </summary>
-    private void RemoveItemAt(Room room, Vector2 pos)
+    private void RemoveItem(Room room, ItemEntity item)
     {
-        var hit = GetItemAtPosition(room, pos);
-        if (hit is null)
-            return;
-        room.Entities.Remove(hit);
-        RemoveItemAndAssociatedTriggers(hit.Id);
-        _data.Entities.RemoveAll(e => e.Id == hit.Id);
-        if (ReferenceEquals(_selectedItem, hit))
+        room.Entities.Remove(item);
+        RemoveItemAndAssociatedTriggers(item.Id);
+        _data.Entities.RemoveAll(e => e.Id == item.Id);
+        if (ReferenceEquals(_selectedItem, item))
             _selectedItem = null;
     }
 

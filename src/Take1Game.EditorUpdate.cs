@@ -1420,21 +1420,15 @@ public partial class Take1Game : Game
                             var item = _selectedItem;
                             if (_data.Entities.FirstOrDefault(e => e.Id == item.Id)?.Locked != true)
                             {
-                                room.Entities.Remove(item);
-                                RemoveItemAndAssociatedTriggers(item.Id);
-                                _data.Entities.RemoveAll(e => e.Id == item.Id);
-                                _selectedItem = null;
+                                RemoveItem(room, item);
                             }
                             deleted = true;
                         }
                         else if (_selectedAnimatedEntity != null)
                         {
-                            var target = _selectedAnimatedEntity;
-                            if (!target.Data.Locked)
+                            if (!_selectedAnimatedEntity.Data.Locked)
                             {
-                                _movingPlatformManager?.UnregisterPlatform(target);
-                                room.Entities.Remove(target);
-                                _data.AnimatedEntities.Remove(target.Data);
+                                RemoveAnimatedEntity(room, _selectedAnimatedEntity);
                             }
                             _selectedAnimatedEntity = null;
                             deleted = true;
