@@ -431,7 +431,7 @@ namespace Selvador.UI
             if (layout.AnimNext.Contains(pos)) { _animIndex = CycleIndex(_animIndex, data.Animations.Count, 1); changed = true; }
             if (layout.AnimAdd.Contains(pos))
             {
-                data.Animations.Add(CreateDefaultAnimation(paletteSprite?.Id ?? 0, NextFreeAnimationIndex(data)));
+                data.Animations.Add(CreateDefaultAnimation(paletteSprite?.Id ?? 0, NextFreeIndex(data.Animations, a => a.Id, "anim_")));
                 _animIndex = data.Animations.Count - 1;
                 _frameIndex = 0;
                 _spriteIndex = 0;
@@ -452,7 +452,7 @@ namespace Selvador.UI
             if (layout.AnimCopy.Contains(pos))
             {
                 var copy = CloneAnimation(animation, paletteSprite?.Id ?? 0);
-                copy.Id = $"anim_{NextFreeAnimationIndex(data)}";
+                copy.Id = $"anim_{NextFreeIndex(data.Animations, a => a.Id, "anim_")}";
                 data.Animations.Add(copy);
                 _animIndex = data.Animations.Count - 1;
                 _frameIndex = 0;
@@ -584,10 +584,7 @@ namespace Selvador.UI
 
             if (layout.MovementAdd.Contains(pos))
             {
-                int movementIndex = data.Movements.Count + 1;
-                while (data.Movements.Any(m => string.Equals(m.Id, $"movement_{movementIndex}", StringComparison.OrdinalIgnoreCase)))
-                    movementIndex++;
-                data.Movements.Add(CreateDefaultMovement(movementIndex));
+                data.Movements.Add(CreateDefaultMovement(NextFreeIndex(data.Movements, m => m.Id, "movement_")));
                 _movementIndex = data.Movements.Count - 1;
                 _segmentIndex = 0;
                 changed = true;
@@ -2309,10 +2306,10 @@ namespace Selvador.UI
             return next;
         }
 
-        private static int NextFreeAnimationIndex(AnimatedEntityData data)
+        private static int NextFreeIndex<T>(List<T> items, Func<T, string> getId, string prefix)
         {
-            int index = data.Animations.Count + 1;
-            while (data.Animations.Any(a => string.Equals(a.Id, $"anim_{index}", StringComparison.OrdinalIgnoreCase)))
+            int index = items.Count + 1;
+            while (items.Any(item => string.Equals(getId(item), $"{prefix}{index}", StringComparison.OrdinalIgnoreCase)))
                 index++;
             return index;
         }
