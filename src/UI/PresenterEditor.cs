@@ -768,7 +768,7 @@ namespace Selvador.UI
                     DrawColorPreview(spriteBatch, layout.TextColorPreview, textColor);
 
                     DrawLabel(spriteBatch, layout.TextEditorLabel, "Text (click to edit):");
-                    DrawTextEditor(spriteBatch, layout.TextEditorRect, sequence.Text ?? string.Empty, _textCaretPosition, _textEditing);
+                    DrawTextEditor(spriteBatch, layout.TextEditorRect, sequence.Text ?? string.Empty, _textCaretPosition, _textEditing, _textScrollOffset);
 
                     DrawButton(spriteBatch, layout.TextCopy, "Copy", false, true);
                     DrawButton(spriteBatch, layout.TextPaste, "Paste", false, true);
@@ -1052,7 +1052,7 @@ namespace Selvador.UI
             DrawLabel(spriteBatch, layout.ColorHexRect, _colorHexText);
         }
 
-        private void DrawTextEditor(SpriteBatch spriteBatch, Rectangle rect, string text, int caretPos, bool editing)
+        private void DrawTextEditor(SpriteBatch spriteBatch, Rectangle rect, string text, int caretPos, bool editing, int scrollOffset = 0)
         {
             spriteBatch.Draw(_pixel, rect, Color.Black * 0.95f);
             DrawRectOutline(spriteBatch, rect, editing ? Color.Yellow * 0.8f : Color.White * 0.5f);
@@ -1062,7 +1062,6 @@ namespace Selvador.UI
             int lineH = GetLineHeight();
 
             var wrappedLines = WrapTextForEditorWithMapping(text ?? string.Empty, availableWidth);
-            int scrollOffset = rect == BuildLayout().TextEditorRect ? _textScrollOffset : 0;
             int drawY = rect.Y + padding - scrollOffset;
             int visibleTop = rect.Y + padding;
             int visibleBottom = rect.Bottom - padding;
