@@ -14,6 +14,7 @@ namespace Selvador.Core
         public string MoveState { get; set; } = "Idle";
         public int CurrentRoomId { get; set; }
         public int Direction { get; set; }
+        public int Pow { get; set; }
         public bool FacingLeft { get; set; }
 
         // Energy and lives

@@ -920,6 +920,7 @@ public sealed class Player
             OnGround = OnGround,
             CurrentRoomId = CurrentRoomId,
             Direction = _dir,
+            Pow = _pow,
             FacingLeft = _facingLeft,
             Energy = Energy,
             Lives = Lives,
@@ -964,6 +965,7 @@ public sealed class Player
         Position = snapshot.Position;
         CurrentRoomId = snapshot.CurrentRoomId;
         _dir = snapshot.Direction;
+        _pow = snapshot.Pow;
         _facingLeft = snapshot.FacingLeft;
         _animationTime = snapshot.AnimationTime;
         _currentFrame = snapshot.CurrentFrame;

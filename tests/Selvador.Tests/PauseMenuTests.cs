@@ -246,5 +246,22 @@ namespace Selvador.Tests
             Assert.Equal(new List<int> { 1 }, RoomsHolding("key"));
             Assert.False(Get<FlagMemory>("_flags").IsSet("got"));
         }
+
+        [Fact]
+        public void LoadingASlotSavedInMidJumpGoesOnWithTheSameJump()
+        {
+            var input = Get<DemoInputManager>("_input");
+            input.SetDemoMode(true);
+            input.SetDemoInput(new DemoInput { Jump = true });
+            GameStartTests.RunFrames(_game, 4);
+            input.SetDemoInput(default);
+            Get<PauseMenuController>("_pauseMenuController").OnSaveSlotSelected!(1);
+            GameStartTests.RunFrames(_game, 2);
+            float y = Get<Selvador.Player.Player>("_player").Position.Y;
+
+            GameStartTests.RunFrames(_game, 60);
+            Load(1);
+            Assert.Equal(y, Get<Selvador.Player.Player>("_player").Position.Y);
+        }
     }
 }
