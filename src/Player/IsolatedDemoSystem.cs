@@ -135,6 +135,28 @@ namespace Selvador.Player
             player.CurrentRoomId = state.RoomId;
             player.Position = state.Position;
 
+            // Write back the inventory and dialogues saved at Start: an item the demo picked up
+            // goes back to the demo room where it lay, one it dropped goes back to the pocket.
+            foreach (var item in inventory.Slots)
+            {
+                if (item == null || state.InventoryItems.Contains(item)) continue;
+                item.RoomId = _targetRoomId;
+                world.TransferEntity(item, -1, _targetRoomId);
+            }
+            var savedSlots = new Core.InventoryStateSnapshot();
+            for (int i = 0; i < inventory.MaxSlots; i++)
+                savedSlots.SlotItemIds.Add(i < state.InventoryItems.Count ? state.InventoryItems[i].Id : string.Empty);
+            inventory.RestoreStateSnapshot(savedSlots, id => state.InventoryItems.Find(item => item.Id == id)!);
+            foreach (var item in state.InventoryItems)
+            {
+                world.TransferEntity(item, item.RoomId, -1);
+                item.RoomId = -1;
+            }
+            if (state.BubbleDialogueWasActive)
+                bubbleDialogue?.TryStart(state.BubbleDialogueId);
+            if (state.DialogueWasActive && state.DialogueOwnerId != null)
+                dialogue?.TryStart(state.DialogueOwnerId);
+
             _savedState = null;
             _isActive = false;
             _remainingTime = 0f;

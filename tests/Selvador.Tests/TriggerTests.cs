@@ -209,15 +209,22 @@ public sealed class TriggerTests : IDisposable
     public void DemoMovesThePlayerItselfThenPutsHimBack()
     {
         float x = Player.Position.X;
+        var bubble = Get<DialogueBubbles.BubbleDialogueSystem>("_bubbleDialogue");
+        bubble.TryStart("hi");
         Fire("demo");
         Assert.True(Get<IsolatedDemoSystem>("_isolatedDemo").IsActive);
         Assert.Equal(300f, Player.Position.X, 20f);
         Assert.False(Flags.IsSet("demo_done"));
+        var key = World.CurrentRoom.Entities.OfType<ItemEntity>().Single(e => e.Id == "key");
+        Assert.True(Get<InventoryModel>("_inventory").TryPickup(key, World.CurrentRoom, Player.Position)); // as the demo's Interact does
 
         GameStartTests.RunFrames(_game, 80);
         Assert.False(Get<IsolatedDemoSystem>("_isolatedDemo").IsActive);
         Assert.True(Flags.IsSet("demo_done"));
         Assert.Equal(x, Player.Position.X);
+        Assert.False(Get<InventoryModel>("_inventory").HasItem("key"));
+        Assert.Contains(key, World.CurrentRoom.Entities.Where(e => e.RoomId == 0));
+        Assert.Equal("hi", bubble.ActiveDialogueId);
     }
 
     [Fact]
