@@ -351,8 +351,8 @@ public partial class Take1Game
                     mx, my,
                     _gamepadMouseActive ? _virtualMouseScroll : (int)rawMouseState.ScrollWheelValue,
                     _virtualLeftButton,
-                    _virtualRightButton,
                     rawMouseState.MiddleButton,
+                    _virtualRightButton,
                     rawMouseState.XButton1,
                     rawMouseState.XButton2,
                     _gamepadMouseActive ? _virtualMouseScroll : (int)rawMouseState.ScrollWheelValue
@@ -1246,8 +1246,8 @@ public partial class Take1Game
                     mx, my,
                     _prevVirtualMouseScroll,
                     _prevVirtualLeftButton,
-                    _prevVirtualRightButton,
                     Microsoft.Xna.Framework.Input.ButtonState.Released,
+                    _prevVirtualRightButton,
                     Microsoft.Xna.Framework.Input.ButtonState.Released,
                     Microsoft.Xna.Framework.Input.ButtonState.Released,
                     _prevVirtualMouseScroll

@@ -440,8 +440,8 @@ public partial class Take1Game : Game
                 mouse = new MouseState(
                     screenX, screenY,
                     _gamepadMouseActive ? _virtualMouseScroll : effectiveMouse.ScrollWheelValue,
-                    _virtualLeftButton, _virtualRightButton,
-                    effectiveMouse.MiddleButton, effectiveMouse.XButton1, effectiveMouse.XButton2,
+                    _virtualLeftButton, effectiveMouse.MiddleButton,
+                    _virtualRightButton, effectiveMouse.XButton1, effectiveMouse.XButton2,
                     _gamepadMouseActive ? _virtualMouseScroll : effectiveMouse.ScrollWheelValue);
             }
 
@@ -1487,8 +1487,8 @@ public partial class Take1Game : Game
                 _prevMouseState = new MouseState(
                     screenX, screenY,
                     _virtualMouseScroll,
-                    _virtualLeftButton, _virtualRightButton,
-                    mouse.MiddleButton, mouse.XButton1, mouse.XButton2,
+                    _virtualLeftButton, mouse.MiddleButton,
+                    _virtualRightButton, mouse.XButton1, mouse.XButton2,
                     _virtualMouseScroll);
             }
             else
