@@ -257,10 +257,7 @@ public partial class Take1Game : Game
         {
             // The selected entity itself is taken out of the room, the data list and the platform
             // manager; locked entities are kept.
-            if (!_selectedAnimatedEntity.Data.Locked)
-            {
-                RemoveAnimatedEntity(room, _selectedAnimatedEntity);
-            }
+            RemoveAnimatedEntity(room, _selectedAnimatedEntity);
             _editorDirty = true;
             SaveCurrentRoomMap(room, true);
             _editorDirty = false;
@@ -319,12 +316,18 @@ public partial class Take1Game : Game
 
     /// <summary>
     /// Removes the given animated entity from the room.
-    /// Also removes it from game data and clears selection if it was selected.
+    /// Also removes it from game data and clears selection if it was selected. A locked entity is
+    /// kept.
     /// </summary>
     /// <param name="room">The room containing the entity to remove.</param>
     /// <param name="target">The entity to remove.</param>
     private void RemoveAnimatedEntity(Room room, AnimatedEntity target)
     {
+        if (target.Data.Locked)
+        {
+            return;
+        }
+
         // The entity is unregistered first, so the platform manager keeps no entry for an entity
         // that is leaving the room.
         _movingPlatformManager?.UnregisterPlatform(target);

@@ -545,10 +545,12 @@ public partial class Take1Game : Game
 
     /// <summary>
     /// The item is removed from the room, its triggers and the data. _selectedItem is cleared only
-    /// if it is this exact instance, while _selectedItems is left untouched.
+    /// if it is this exact instance, while _selectedItems is left untouched. A locked item is kept.
     /// </summary>
     private void RemoveItem(Room room, ItemEntity item)
     {
+        if (_data.Entities.FirstOrDefault(e => e.Id == item.Id)?.Locked == true)
+            return;
         room.Entities.Remove(item);
         RemoveItemAndAssociatedTriggers(item.Id);
         _data.Entities.RemoveAll(e => e.Id == item.Id);

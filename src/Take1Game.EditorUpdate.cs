@@ -1417,19 +1417,12 @@ public partial class Take1Game : Game
                         }
                         else if (_selectedItem != null)
                         {
-                            var item = _selectedItem;
-                            if (_data.Entities.FirstOrDefault(e => e.Id == item.Id)?.Locked != true)
-                            {
-                                RemoveItem(room, item);
-                            }
+                            RemoveItem(room, _selectedItem);
                             deleted = true;
                         }
                         else if (_selectedAnimatedEntity != null)
                         {
-                            if (!_selectedAnimatedEntity.Data.Locked)
-                            {
-                                RemoveAnimatedEntity(room, _selectedAnimatedEntity);
-                            }
+                            RemoveAnimatedEntity(room, _selectedAnimatedEntity);
                             _selectedAnimatedEntity = null;
                             deleted = true;
                         }
