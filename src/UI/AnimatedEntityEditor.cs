@@ -403,7 +403,7 @@ namespace Selvador.UI
             // Commit pending numeric movement edit when clicking elsewhere
             bool changed = CommitMovementNumericEdit(data);
 
-            var contentRegion = new Rectangle(Bounds.X, Bounds.Y + 70, Bounds.Width - 220, Bounds.Height - 70 - 50);
+            var contentRegion = GetContentScrollRegion();
             bool onPreviewControl = layout.PreviewPause.Contains(pos) || layout.PreviewPlay.Contains(pos) || layout.PreviewPrev.Contains(pos)
                 || layout.PreviewNext.Contains(pos) || layout.ResetView.Contains(pos) || layout.PreviewZoomIn.Contains(pos) || layout.PreviewZoomOut.Contains(pos);
             if (!contentRegion.Contains(pos) && !onPreviewControl)
@@ -1431,9 +1431,7 @@ namespace Selvador.UI
             DrawButton(spriteBatch, layout.UpdateTemplate, "Upd Tmpl");
 
             // Scrollable content: compute visible region
-            int contentY = Bounds.Y + 70;
-            int footerReserve = 50;
-            var scrollRegion = new Rectangle(Bounds.X, contentY, Bounds.Width - 220, Bounds.Height - 70 - footerReserve);
+            var scrollRegion = GetContentScrollRegion();
             var savedScissor = spriteBatch.GraphicsDevice.ScissorRectangle;
             var savedRs = spriteBatch.GraphicsDevice.RasterizerState;
             spriteBatch.End();
@@ -2312,6 +2310,16 @@ namespace Selvador.UI
             while (items.Any(item => string.Equals(getId(item), $"{prefix}{index}", StringComparison.OrdinalIgnoreCase)))
                 index++;
             return index;
+        }
+
+        /// <summary>
+        /// The scrolled content area that Draw clips to; clicks outside it reach no content row.
+        /// </summary>
+        private Rectangle GetContentScrollRegion()
+        {
+            int contentY = Bounds.Y + 70;
+            int footerReserve = 50;
+            return new Rectangle(Bounds.X, contentY, Bounds.Width - 220, Bounds.Height - 70 - footerReserve);
         }
 
         private Layout BuildLayout()
